@@ -163,13 +163,13 @@ namespace StrongholdEuropeDE.Runtime
             {
                 if (!relation.Allied || !coalition.Allied) return "alliance_already_ended";
                 // This reason-to-breach mapping must match the one used when the break is
-                // committed. Any unrecognised reason counts as a hostile act.
+                // committed. Any other reason counts as a failed support ultimatum.
                 DiplomacyV2BreachKind breach =
                     string.Equals(transition.Reason, TributeDefaultReason, StringComparison.Ordinal)
                     ? DiplomacyV2BreachKind.TributeDefault
                     : string.Equals(transition.Reason, VassalRebellionReason, StringComparison.Ordinal)
                         ? DiplomacyV2BreachKind.VassalRebellion
-                        : DiplomacyV2BreachKind.HostileAct;
+                        : DiplomacyV2BreachKind.FailedSupportUltimatum;
                 if (!DiplomacyV2StateMachine.CanCommitAllianceBreak(relation, transition.GameDay, breach))
                     return "alliance_break_no_longer_applicable";
                 return null;
@@ -241,7 +241,7 @@ namespace StrongholdEuropeDE.Runtime
                     _relations[transition.CoalitionId],
                     transition.GameDay,
                     coalition.Target,
-                    rebellion ? DiplomacyV2BreachKind.VassalRebellion : tributeDefault ? DiplomacyV2BreachKind.TributeDefault : DiplomacyV2BreachKind.HostileAct,
+                    rebellion ? DiplomacyV2BreachKind.VassalRebellion : tributeDefault ? DiplomacyV2BreachKind.TributeDefault : DiplomacyV2BreachKind.FailedSupportUltimatum,
                     _rules);
                 coalition.Allied = false;
                 PlayCoalitionSpeech(coalition, "SK_KICK_PLAYER", "kick_player");

@@ -162,7 +162,7 @@ namespace StrongholdEuropeDE.Runtime
                     generation,
                     fingerprint,
                     localVassal
-                        ? DiplomacyV2VassalActionKind.RequestEquality
+                        ? DiplomacyV2VassalActionKind.ClaimEquality
                         : DiplomacyV2VassalActionKind.Release,
                     vassal,
                     overlord,

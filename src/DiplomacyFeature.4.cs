@@ -832,7 +832,7 @@ namespace StrongholdEuropeDE.Runtime
                 PublishCombatProtectionSnapshot();
             }
             // Only the sender's own transfer may retire the sender's outcome fact.
-            if (probe.Purpose == NativeTransferPurpose.GroundFireAmmo
+            if (probe.Purpose == DiplomacyTransferPurpose.Gift
                 && ProbeSender(probe) == _localPlayer)
             {
                 ClearV2GoodsOutcome(probe.TargetPlayer);

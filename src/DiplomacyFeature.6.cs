@@ -702,7 +702,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
             _goodsTransfersUnavailable = false;
         }
         else if (probe.RollbackPending || probe.DirectAtomicTransfer ||
-            disposition != DiplomacyTransferJournalDisposition.NoChange)
+            disposition != DiplomacyTransferJournalDisposition.Unchanged)
         {
             // Captured before the abort. Only a plain, non-conflicting probe is re-armed, with a
             // fresh start tick, and only after the abort succeeds.
@@ -723,7 +723,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
                 probe.StartedTick = ReadSimulationTick();
                 _nativeTransferProbe = probe;
             }
-            else if (probe.DirectAtomicTransfer && probe.Purpose == TransferPurpose.None)
+            else if (probe.DirectAtomicTransfer && probe.Purpose == DiplomacyTransferPurpose.Gift)
             {
                 ShowMessage(Text(
                     "Eine beim Speichern noch unvollständige Gütersendung wurde zurückgenommen. Ihr könnt sie erneut senden.",

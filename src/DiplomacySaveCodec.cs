@@ -568,10 +568,10 @@ namespace StrongholdEuropeDE.Runtime
             var transfer = state.PendingTransfer;
             if (transfer == null) return;
             // Only the fields in WritePendingTransfer are stored. A transfer that needs
-            // RollbackPending, Progress, a Purpose other than Please, or a sender other than the
+            // RollbackPending, Progress, a Purpose other than Gift, or a sender other than the
             // local player is rejected instead of being saved partially. RecipientBefore plus
             // Amount must fit in an int.
-            if (transfer.TargetPlayer < 1 || transfer.RollbackPending || transfer.Progress != null || transfer.Purpose != PendingTransferPurpose.Please ||
+            if (transfer.TargetPlayer < 1 || transfer.RollbackPending || transfer.Progress != null || transfer.Purpose != DiplomacyTransferPurpose.Gift ||
                 transfer.SenderPlayer < 0 || (transfer.SenderPlayer > 0 && transfer.SenderPlayer != state.LocalPlayerId) ||
                 transfer.TargetPlayer > 8 || transfer.TargetPlayer == state.LocalPlayerId || !SendableGoods.Contains(transfer.GoodId) ||
                 transfer.Amount < 1 || transfer.Amount > 1000000 || transfer.SenderBefore < transfer.Amount ||

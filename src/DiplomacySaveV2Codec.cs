@@ -438,7 +438,7 @@ namespace StrongholdEuropeDE.Runtime
         /// <summary>
         /// Existing demands get a V2 purpose when migrated. Allied relations get an Ultimatum with
         /// urgency 3, and their relationship is put into the warned ultimatum stage on the last
-        /// processed day. Non-allied relations get EarnTrust with urgency 2. The final Serialize
+        /// processed day. Non-allied relations get AllianceTerms with urgency 2. The final Serialize
         /// call runs the full V2 validation on the result.
         /// </summary>
         internal static byte[] MigrateLegacyPayload(byte[] legacyPayload, DiplomacyRules rules = null)
@@ -457,7 +457,7 @@ namespace StrongholdEuropeDE.Runtime
                 DiplomacyV2StateMachine.InitializeFromLegacy(relation, coalition, state.LastProcessedDay);
                 if (relation.Demand != null)
                 {
-                    relation.Demand.V2Purpose = relation.Allied ? DiplomacyV2DemandPurpose.Ultimatum : DiplomacyV2DemandPurpose.EarnTrust;
+                    relation.Demand.V2Purpose = relation.Allied ? DiplomacyV2DemandPurpose.Ultimatum : DiplomacyV2DemandPurpose.AllianceTerms;
                     relation.Demand.V2Urgency = relation.Allied ? 3 : 2;
                     if (relation.Allied)
                     {
@@ -543,7 +543,7 @@ namespace StrongholdEuropeDE.Runtime
                 // rollback and no checkpoints. A SenderPlayer of 0 stands for the local player, as
                 // it does in ValidateModernTransfer.
                 if (source.PendingTransfer.RollbackPending || source.PendingTransfer.Progress != null ||
-                    source.PendingTransfer.Purpose != DiplomacyTransferPurpose.GiftMoney ||
+                    source.PendingTransfer.Purpose != DiplomacyTransferPurpose.Gift ||
                     (source.PendingTransfer.SenderPlayer > 0 &&
                      source.PendingTransfer.SenderPlayer != source.LocalPlayerId))
                 {
@@ -899,14 +899,14 @@ namespace StrongholdEuropeDE.Runtime
             ValidateModernTransfer(state);
             ValidatePackage(state);
             // The AI break cause comes from the reason string. Any reason other than the two
-            // tribute and vassal causes is checked as a military attack.
+            // tribute and vassal causes is checked as a failed support ultimatum.
             DiplomacyPendingTeamTransition pending = state.PendingTeamTransition;
             if (pending != null && pending.Kind == DiplomacyTeamTransitionKind.AiBreak)
             {
                 DiplomacyV2BreachKind breach =
                     pending.Reason == "tribute_default" ? DiplomacyV2BreachKind.TributeDefault :
                     pending.Reason == "vassal_rebellion" ? DiplomacyV2BreachKind.VassalRebellion :
-                    DiplomacyV2BreachKind.MilitaryAttack;
+                    DiplomacyV2BreachKind.FailedSupportUltimatum;
                 RelationState relation = state.Relations.Single(r => r.CoalitionId == pending.CoalitionId);
                 if (!DiplomacyV2StateMachine.CanCommitAllianceBreak(relation, pending.GameDay, breach))
                 {
@@ -1016,7 +1016,7 @@ namespace StrongholdEuropeDE.Runtime
             // today on exactly one active contract.
             if (t.RollbackPending)
                 return;
-            if (t.Purpose == DiplomacyTransferPurpose.GiftMoney)
+            if (t.Purpose == DiplomacyTransferPurpose.Gift)
             {
                 // SingleOrDefault throws if the target belongs to more than one coalition.
                 CoalitionState coalition = state.Coalitions.SingleOrDefault(c => c.MemberPlayerIds.Contains(t.TargetPlayer));
@@ -1095,7 +1095,7 @@ namespace StrongholdEuropeDE.Runtime
                 if (t == null || !lineGoods.Add(t.GoodId) || !state.FrozenPrices.ContainsKey(t.GoodId) ||
                     t.SenderPlayer != p.SenderPlayer || t.TargetPlayer != p.TargetPlayer ||
                     t.GameDay != p.GameDay ||
-                    t.Purpose != DiplomacyTransferPurpose.GiftMoney ||
+                    t.Purpose != DiplomacyTransferPurpose.Gift ||
                     !t.DirectAtomicTransfer || t.Progress == null ||
                     t.Amount < 1 || t.Amount > 1000000 ||
                     t.SenderBefore < t.Amount || t.RecipientBefore < 0 ||
@@ -1552,11 +1552,11 @@ namespace StrongholdEuropeDE.Runtime
                     else
                     {
                         // Schema 9 saves have neither field. The origin is inferred: an offer
-                        // player of 0 means None, and any other value means SubmissionPressure.
+                        // player of 0 means None, and any other value means AiOffer.
                         // The next demand day copies the next offer day.
                         state.SubmissionOfferOrigin = state.SubmissionOfferPlayerId == 0
                             ? DiplomacyV2SubmissionOfferOrigin.None
-                            : DiplomacyV2SubmissionOfferOrigin.SubmissionPressure;
+                            : DiplomacyV2SubmissionOfferOrigin.AiOffer;
                         state.SubmissionNextDemandDay = state.SubmissionNextOfferDay;
                     }
                 }

@@ -539,8 +539,8 @@ namespace StrongholdEuropeDE.Runtime
             AdvanceStage(relation, target, gameDay);
             if (CanFormAlliance(relation, target))
                 return Result(hostileCoalitionWouldRemain
-                    ? DiplomacyRequestOutcome.AwaitingRevocation
-                    : DiplomacyRequestOutcome.Offer);
+                    ? DiplomacyRequestOutcome.AllianceReady
+                    : DiplomacyRequestOutcome.AllianceBlocked);
             decimal relationship = RelationshipScore(state);
             // While restitution is owed the door stays open, so the debt can be demanded and paid.
             bool closed = state.RestitutionOutstandingValue <= 0m
@@ -578,8 +578,8 @@ namespace StrongholdEuropeDE.Runtime
                 // With a pact and terms already met, no new demand is made.
                 if (state.AllianceTermsFulfilled)
                     return Result(hostileCoalitionWouldRemain
-                        ? DiplomacyRequestOutcome.AwaitingRevocation
-                        : DiplomacyRequestOutcome.Offer);
+                        ? DiplomacyRequestOutcome.AllianceReady
+                        : DiplomacyRequestOutcome.AllianceBlocked);
                 purpose = DiplomacyV2DemandPurpose.AllianceTerms;
                 baseDemand = profile.AllianceDemandPercent;
             }
@@ -889,7 +889,7 @@ namespace StrongholdEuropeDE.Runtime
             relation.SpontaneousOfferBlockedUntilDay = relation.RelationshipBlockedUntilDay;
             state.Stage = DiplomacyV2NegotiationStage.Blocked;
             MarkNegative(state, incursion ? DiplomacyV2EventKind.MilitaryIncursion
-                : DiplomacyV2EventKind.AgreementBroken, gameDay, treacherous ? 38m : incursion ? 31m : 20m);
+                : DiplomacyV2EventKind.AgreementBrokenByPlayer, gameDay, treacherous ? 38m : incursion ? 31m : 20m);
             SyncGoodwill(relation, target);
         }
 

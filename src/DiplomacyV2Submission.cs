@@ -250,7 +250,7 @@ namespace StrongholdEuropeDE.Runtime
             {
                 return DiplomacyV2SubmissionAvailability.EqualAlliance;
             }
-            if (state.Agreement != DiplomacyV2TreatyKind.None)
+            if (state.Agreement != DiplomacyV2AgreementKind.None)
             {
                 return DiplomacyV2SubmissionAvailability.ActiveTreaty;
             }
@@ -355,7 +355,7 @@ namespace StrongholdEuropeDE.Runtime
             return !relation.Allied
                 && !relation.PendingOffer
                 && relation.Demand == null
-                && state.Agreement == DiplomacyV2TreatyKind.None
+                && state.Agreement == DiplomacyV2AgreementKind.None
                 && !DiplomacyV2Vassalage.IsActive(state)
                 && state.PendingVassalOverlordPlayerId == 0
                 && CanAiSubmit(state.SubmissionOfferLordId)
@@ -530,7 +530,7 @@ namespace StrongholdEuropeDE.Runtime
         private static bool CanStageQuote(RelationState relation, int player, int lordId, int amount, int day)
         {
             return relation != null && relation.V2 != null && !relation.Allied && relation.Demand == null
-                && !relation.PendingOffer && relation.V2.Agreement == DiplomacyV2TreatyKind.None
+                && !relation.PendingOffer && relation.V2.Agreement == DiplomacyV2AgreementKind.None
                 && !DiplomacyV2Vassalage.IsActive(relation.V2) && relation.V2.PendingVassalOverlordPlayerId == 0
                 && relation.V2.SubmissionPressureRuleVersion == CurrentPressureRuleVersion
                 && CanAiSubmit(lordId) && player >= 1 && player <= 8
@@ -664,7 +664,7 @@ namespace StrongholdEuropeDE.Runtime
             // Accepted and pending are never both set on a valid open offer.
             if ((state.SubmissionOfferAccepted && state.SubmissionAcceptancePending)
                 || relation.Allied || relation.PendingOffer || relation.Demand != null
-                || state.Agreement != DiplomacyV2TreatyKind.None || DiplomacyV2Vassalage.IsActive(state)
+                || state.Agreement != DiplomacyV2AgreementKind.None || DiplomacyV2Vassalage.IsActive(state)
                 || state.PendingVassalOverlordPlayerId != 0
                 || state.SubmissionOfferPlayerId < 1
                 || state.SubmissionOfferPlayerId > 8

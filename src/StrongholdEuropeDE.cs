@@ -140,7 +140,7 @@ namespace StrongholdEuropeDE.Runtime
 
         internal static bool IsEquality(DiplomacyV2VassalActionKind kind)
         {
-            return kind == DiplomacyV2VassalActionKind.GrantEquality || kind == DiplomacyV2VassalActionKind.RefuseEquality;
+            return kind == DiplomacyV2VassalActionKind.GrantEquality || kind == DiplomacyV2VassalActionKind.RejectEquality;
         }
 
         internal static bool HasPending(DiplomacyV2RelationState s)

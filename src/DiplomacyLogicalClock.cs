@@ -7,7 +7,7 @@ namespace StrongholdEuropeDE.Runtime {
     /// day (at most 365 plus rule periods) without overflow.
     /// </summary>
     internal static class DiplomacyLogicalClock {
-        internal const int MaximumDay = 1000000;
+        private const int MaximumDay = 1000000;
 
         internal static bool IsValidSavedDay(int day) {
             return day >= 0 && day <= MaximumDay;

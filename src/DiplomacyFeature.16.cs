@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using CrusaderDE;
-using EngineInterface;
 using HarmonyLib;
 using R3;
 using SHCDESE;

@@ -15,6 +15,12 @@ namespace StandIn
         public int Gold;
         public int Lord;
         public readonly int[] Goods = new int[World.GoodCount];
+        /// <summary>The order an AI lord carries out for its allies: 0 none, 1 attack OrderTarget, 2 defend OrderTarget.</summary>
+        public int Order;
+        public int OrderTarget;
+        /// <summary>The goods this lord asks the local player for (0 when it asks for nothing).</summary>
+        public int RequestGood;
+        public int RequestAmount;
     }
 
     public static class World

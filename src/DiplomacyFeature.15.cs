@@ -386,7 +386,7 @@ namespace StrongholdEuropeDE.Runtime
                 ? __0 == (int)TroopSelectionMode.RightClick : __2) || __4 || __5) return;
             var owner = Volatile.Read(ref _activeOwner);
             if (owner == null || !Volatile.Read(ref owner._mapActive) || Volatile.Read(ref owner._mapDisabled)) return;
-            owner.NoteLane(IntentLane.Consultation);
+            owner.NoteLane(LaneInput);
             _v2HumanCommandFrame = new V2HumanCommandFrame
             {
                 UnderCursor = __6 == null ? new int[0] : (int[])__6.Clone()
@@ -401,7 +401,7 @@ namespace StrongholdEuropeDE.Runtime
             // The capture runs only after a troop selection in the same run call, and only while
             // the native diplomacy section is held.
             if (owner == null || !IsNativeDiplomacySectionHeld) return;
-            owner.NoteLane(IntentLane.Consultation);
+            owner.NoteLane(LaneInput);
             try { owner.CaptureV2HumanWarIntent(frame, __0, __1); }
             catch { _v2HumanCommandFrame = null; }
         }

@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using CrusaderDE;
-using EngineInterface;
 using HarmonyLib;
 using R3;
 using SHCDESE;
@@ -601,7 +600,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 				{
 					return true;
 				}
-				BeginV2GoodsRequest(panel, result, showGoods: true);
+				BeginV2GoodsRequest(panel, result, returnToOverview: true);
 				return true;
 			}
 			// An unknown action name only redraws the view.

@@ -41,11 +41,11 @@ namespace StrongholdEuropeDE.Runtime
             DiplomacyFeature.V2ProbeSubject v2ProbeSubject = null;
             foreach (int num in list)
             {
-                int num2 = DiplomacyFeature.TribeOwner(num);
+                int num2 = this.TribeOwner(num);
                 bool flag;
                 // flag is false past this check, so the zone lookup below is always made from that
                 // side.
-                if (num2 > 0 && DiplomacyFeature.V2TryGetTreatySide(num2, out flag) && !flag)
+                if (num2 > 0 && this.V2TryGetTreatySide(num2, out flag) && !flag)
                 {
                     int leaderUnitId = instance.GetLeaderUnitId(num);
                     GameTribe* ptr;
@@ -248,7 +248,7 @@ namespace StrongholdEuropeDE.Runtime
                 return;
             }
             this._v2ProbeLogLines++;
-            DiplomacyFeature.Log("treaty_probe", fields);
+            this.Log("treaty_probe", fields);
         }
 
         private void DegradeV2Probe(string stage, Exception exception)
@@ -266,7 +266,7 @@ namespace StrongholdEuropeDE.Runtime
             this._v2ProbeStage = DiplomacyFeature.V2ProbeStage.Done;
             // Logs directly rather than through LogV2Probe, so the degradation line is written
             // even after the 120-line cap.
-            DiplomacyFeature.Log("treaty_probe", "stage=" + DiplomacyFeature.Safe(stage) + "|status=degraded|reason=" + DiplomacyFeature.Safe(exception.GetType().Name + ":" + exception.Message));
+            this.Log("treaty_probe", "stage=" + DiplomacyFeature.Safe(stage) + "|status=degraded|reason=" + DiplomacyFeature.Safe(exception.GetType().Name + ":" + exception.Message));
         }
 
         private void ResetV2ProbeState()

@@ -8,7 +8,6 @@ using System.Threading;
 using BepInEx;
 using CrusaderDE;
 using HarmonyLib;
-using Platform_Multiplayer;
 using SHCDESE;
 using SHCDESE.API;
 using SHCDESE.API.Components.SaveData;

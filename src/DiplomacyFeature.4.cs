@@ -792,7 +792,7 @@ namespace StrongholdEuropeDE.Runtime
             try
             {
                 // Ledger bookkeeping must stay atomic against a game-thread partial save.
-                BeginStableSaveSection("transfer_bookkeeping");
+                BeginStableSaveSection("transfer_bookkeeping", null);
                 transferSectionOpen = true;
                 CommitTransferBookkeeping(probe, transport);
                 _nativeTransferProbe = null;

@@ -600,7 +600,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 				{
 					return true;
 				}
-				BeginV2GoodsRequest(panel, result, showGoods: true);
+				BeginV2GoodsRequest(panel, result, returnToOverview: true);
 				return true;
 			}
 			// An unknown action name only redraws the view.

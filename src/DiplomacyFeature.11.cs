@@ -35,13 +35,13 @@ namespace StrongholdEuropeDE.Runtime
 
             // The Post phase only records the value the native function returned. Blocking happens
             // solely in Pre.
-            if (e.Phase == EventHookPhase.Post)
+            if (e.Phase == EventHookPhase.After)
             {
                 NoteV2AllyOrderDecision(false, e.TargetPlayerId, e.SourcePlayerId, e.ContextPlayerId, e.ReturnValue, false);
                 return;
             }
 
-            if (e.Phase != EventHookPhase.Pre)
+            if (e.Phase != EventHookPhase.Before)
             {
                 return;
             }
@@ -126,7 +126,7 @@ namespace StrongholdEuropeDE.Runtime
         private void OnDiplomacyReceivedGoods(PlayerAIRequestReceivedGoodsEventArg e)
         {
             NoteLane(2);
-            if (e == null || e.Phase != EventHookPhase.Post)
+            if (e == null || e.Phase != EventHookPhase.After)
             {
                 return;
             }
@@ -276,7 +276,7 @@ namespace StrongholdEuropeDE.Runtime
             GameTribe* tribe;
             if (manager == null || !manager.IsValidId(tribeId) ||
                 !manager.TryGetTribeById(tribeId, out tribe) || tribe == null ||
-                (*tribe).r_AliveState != AliveState.ALIVE) { return 0; }
+                (*tribe).r_AliveState != AliveState.Alive) { return 0; }
             var owner = (*tribe).r_PlayerIdOwner;
             return owner > 0 && owner <= 8 ? owner : 0;
         }
@@ -360,7 +360,7 @@ namespace StrongholdEuropeDE.Runtime
             var units = new List<int>();
             GameUnitManagerAPI.Instance.GetAllUnits(
                 units,
-                AliveState.ALIVE,
+                AliveState.Alive,
                 relationshipToPlayer: PlayerRelationship.Self,
                 targetPlayerId: 1);
             // Sorting makes the scan order deterministic, so the reported owner is the one for the
@@ -453,7 +453,7 @@ namespace StrongholdEuropeDE.Runtime
             RequireNativeDiplomacySection();
             var ids = new List<int>();
             var manager = GameTribeManagerAPI.Instance;
-            manager.GetAllTribes(ids, AliveState.ALIVE, PlayerRelationship.Self, 1);
+            manager.GetAllTribes(ids, AliveState.Alive, PlayerRelationship.Self, 1);
             var stopped = 0;
             foreach (var tribeId in ids)
             {
@@ -488,7 +488,7 @@ namespace StrongholdEuropeDE.Runtime
             RequireNativeDiplomacySection();
             var ids = new List<int>();
             var manager = GameProjectileManagerAPI.Instance;
-            manager.GetAllProjectiles(ids, AliveState.ALIVE);
+            manager.GetAllProjectiles(ids, AliveState.Alive);
             var deleted = 0;
             foreach (var projectileId in ids)
             {
@@ -551,7 +551,7 @@ namespace StrongholdEuropeDE.Runtime
             RequireNativeDiplomacySection();
             var ids = new List<int>();
             var manager = GameBuildingManagerAPI.Instance;
-            manager.GetAllBuildings(ids, AliveState.ALIVE, relationship: PlayerRelationship.Self, targetPlayerId: 1);
+            manager.GetAllBuildings(ids, AliveState.Alive, relationship: PlayerRelationship.Self, targetPlayerId: 1);
             ids.Sort();
             var extinguished = 0;
             GameBuilding* building = null;
@@ -591,7 +591,7 @@ namespace StrongholdEuropeDE.Runtime
                 GamePlayerResources* resources = null;
                 // Missing resources for a live skirmish AI abort the whole pass rather than
                 // skipping that player.
-                if (!GamePlayerManagerAPI.Instance.TryGetPlayerResourcesById(player, ref resources) || resources == null) { throw new InvalidOperationException("AI diplomacy target resources are unavailable for player " + player.ToString(CultureInfo.InvariantCulture)); }
+                if (!GamePlayerManagerAPI.Instance.TryGetPlayerResourcesById(player, out resources) || resources == null) { throw new InvalidOperationException("AI diplomacy target resources are unavailable for player " + player.ToString(CultureInfo.InvariantCulture)); }
                 var observedTarget = (*resources).r_AISiegePlayerIdTarget;
                 if (observedTarget < 1 || observedTarget > 8 ||
                     !PartitionAllies(targetPartition, player, (int)observedTarget)) { continue; }

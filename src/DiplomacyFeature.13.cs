@@ -43,7 +43,7 @@ namespace StrongholdEuropeDE.Runtime {
             var units = new List<int>();
             var api = SHCDESE.API.GameUnitManagerAPI.Instance;
             if (api == null) return false;
-            api.GetAllUnits(units, SHCDESE.Interop.Enums.AliveState.Alive, null, SHCDESE.Interop.Enums.PlayerRelationship.Ignore, 1);
+            api.GetAllUnits(units, SHCDESE.Interop.Enums.AliveState.Alive, null, SHCDESE.Interop.Enums.PlayerRelationship.None, 1);
             // Sorting the unit ids keeps the hit order independent of the order the API returns
             // them in.
             units.Sort();

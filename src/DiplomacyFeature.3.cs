@@ -74,7 +74,7 @@ namespace StrongholdEuropeDE.Runtime {
 
         void OnStartMap(MapStartEventArgs e) {
             NoteLane(3);
-            if (e == null || e.Phase != EventHookPhase.PostEvent) return;
+            if (e == null || e.Phase != EventHookPhase.After) return;
             lock (_gate) {
                 // This flag is consumed exactly once. The next map start with the flag clear opens
                 // a new epoch, unless it falls in the same feature tick as the last one.
@@ -297,7 +297,7 @@ namespace StrongholdEuropeDE.Runtime {
 
         void OnUnloadMap(MapUnloadEventArgs e) {
             NoteLane(3);
-            if (e == null || e.Phase != EventHookPhase.PreEvent) return;
+            if (e == null || e.Phase != EventHookPhase.Before) return;
             lock (_gate) {
                 // Also recover a deferred native restore/clear before local
                 // membership is cleared.

@@ -30,7 +30,7 @@ namespace StrongholdEuropeDE.Runtime
                 // good. So a failed probe widens what can be asked for rather than blocking every
                 // need.
                 var annehmbar = ReceivableGoods(player, aic);
-                AddNeed(totals, player, (int)eGoods.Apples, aic.buy_apples_at, annehmbar);
+                AddNeed(totals, player, (int)eGoods.Apple, aic.buy_apples_at, annehmbar);
                 AddNeed(totals, player, (int)eGoods.Cheese, aic.buy_cheese_at, annehmbar);
                 AddNeed(totals, player, (int)eGoods.Bread, aic.buy_bread_at, annehmbar);
                 AddNeed(totals, player, (int)eGoods.Wheat, aic.buy_wheat_at, annehmbar);
@@ -47,8 +47,8 @@ namespace StrongholdEuropeDE.Runtime
                 var armorPrice = Math.Max(aic.trade_weapons_at, aic.buy_weapons);
                 foreach (var good in new[]
                          {
-                             eGoods.Bows, eGoods.Crossbows, eGoods.Spears, eGoods.Pikes,
-                             eGoods.Maces, eGoods.Swords, eGoods.LeatherArmor, eGoods.MetalArmor
+                             eGoods.Bow, eGoods.Crossbow, eGoods.Spear, eGoods.Pike,
+                             eGoods.Mace, eGoods.Sword, eGoods.LeatherArmour, eGoods.Armour
                          })
                 {
                     AddNeed(totals, player, (int)good, armorPrice, annehmbar);
@@ -97,7 +97,7 @@ namespace StrongholdEuropeDE.Runtime
                         }
                     }
                 }
-                AddBuyThresholdGood(goods, (int)eGoods.Apples, aic.buy_apples_at);
+                AddBuyThresholdGood(goods, (int)eGoods.Apple, aic.buy_apples_at);
                 AddBuyThresholdGood(goods, (int)eGoods.Cheese, aic.buy_cheese_at);
                 AddBuyThresholdGood(goods, (int)eGoods.Bread, aic.buy_bread_at);
                 AddBuyThresholdGood(goods, (int)eGoods.Wheat, aic.buy_wheat_at);

@@ -513,7 +513,7 @@ namespace StrongholdEuropeDE.Runtime
             // finally, so it does not outlive the call even when TryAddGood throws.
             IDisposable subscription = PlayerR3EventHooks.OnPlayerAddResource.Observable.Subscribe(e =>
             {
-                if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Pre ||
+                if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before ||
                     preObserved || !DiplomacyRuntimeSafety.MatchesResourceCall(
                         ownerThread, Environment.CurrentManagedThreadId, player,
                         e.PlayerId, goodId, (int)e.Good, amount, e.Amount))
@@ -536,7 +536,7 @@ namespace StrongholdEuropeDE.Runtime
             // Same exact-argument check as the add path, applied to the subtract hook.
             IDisposable subscription = PlayerR3EventHooks.OnPlayerSubtractResource.Observable.Subscribe(e =>
             {
-                if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Pre ||
+                if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before ||
                     preObserved || !DiplomacyRuntimeSafety.MatchesResourceCall(
                         ownerThread, Environment.CurrentManagedThreadId, player,
                         e.PlayerId, goodId, (int)e.Good, amount, e.Amount))

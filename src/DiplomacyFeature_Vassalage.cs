@@ -246,7 +246,7 @@ namespace StrongholdEuropeDE.Runtime {
         /// </summary>
         private bool V2CanRequestGoodsFrom(int player){return player>=1&&player<=8&&player!=_localPlayer&&!V2VassalRequestForbidden(_localPlayer,player);}        private void PublishV2VassalRequestSnapshot(){long bits=0;if(_mapActive&&!_mapDisabled&&!_mapBootstrapPending)foreach(RelationState relation in _relations.Values)if(relation.Allied&&DiplomacyV2Vassalage.IsActive(relation.V2))for(int target=1;target<=8;target++)bits|=V2GoodsRequestPairBit(DiplomacyV2Vassalage.VassalOf(relation.V2),target);System.Threading.Volatile.Write(ref _v2VassalRequestBlockedPairs,bits);}
         private void OnV2NativeGoodsRequest(SHCDESE.EventAPI.Player.PlayerAIRequestGoodsEventArgs request){
-            if(request==null||request.Phase!=SHCDESE.EventAPI.EventHookPhase.OnBefore)return;
+            if(request==null||request.Phase!=SHCDESE.EventAPI.EventHookPhase.Before)return;
             // The event's TargetPlayerId fills the requester slot and SourcePlayerId fills the
             // requested slot. A zero bit (invalid or equal ids) never blocks.
             long bit=V2GoodsRequestPairBit(request.TargetPlayerId,request.SourcePlayerId);

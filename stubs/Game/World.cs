@@ -1,7 +1,9 @@
 // Stand-in for the game's world state (Assembly-CSharp), which can't be had here: the players with their
 // teams, gold and goods, and the game clock. The other stand-ins (game UI, engine actions, the script
-// extender's API) read and change the game through it.
+// extender's API) read and change the game through it. The rest of the world (lords, units, buildings, tribes,
+// projectiles, tiles) is in WorldEntities.cs.
 using System;
+using System.Runtime.InteropServices;
 
 namespace StandIn
 {
@@ -15,9 +17,19 @@ namespace StandIn
         public int Gold;
         public int Lord;
         public readonly int[] Goods = new int[World.GoodCount];
+        /// <summary>Keep door tile.</summary>
+        public int KeepX, KeepY;
+        /// <summary>The engine's resource block (native memory); offset 0 is the AI's siege target player.</summary>
+        public readonly IntPtr Resources = NativeRecord.Allocate();
+
+        public int SiegeTarget
+        {
+            get { return Marshal.ReadInt32(Resources, 0); }
+            set { Marshal.WriteInt32(Resources, 0, value); }
+        }
     }
 
-    public static class World
+    public static partial class World
     {
         public const int MaxPlayers = 8;
         public const int GoodCount = 32;
@@ -29,6 +41,13 @@ namespace StandIn
         public static int LocalPlayer = 1;
         public static int Day;
         public static int SimulationTick;
+        public const int TicksPerDay = 50;
+        public static bool Paused;
+        /// <summary>A networked (multiplayer) session.</summary>
+        public static bool Networked;
+
+        /// <summary>Raised after each simulation step with the new tick.</summary>
+        public static event Action<int> Ticked;
 
         /// <summary>Raised before goods are added or taken (player, good, amount); gold counts as good 15.</summary>
         public static event Action<int, int, int> AddingResource;
@@ -42,10 +61,30 @@ namespace StandIn
         public static void Reset()
         {
             for (int id = 0; id <= MaxPlayers; id++)
+            {
+                if (Players[id] != null) Marshal.FreeHGlobal(Players[id].Resources);
                 Players[id] = new PlayerState { Id = id, Team = id };
+            }
             LocalPlayer = 1;
             Day = 0;
             SimulationTick = 0;
+            Paused = false;
+            Networked = false;
+            ResetEntities();
+        }
+
+        /// <summary>One simulation step: the tick advances and every TicksPerDay steps a day passes.</summary>
+        public static void Step()
+        {
+            if (Paused)
+                return;
+            SimulationTick++;
+            if (SimulationTick % TicksPerDay == 0)
+                Day++;
+            BurnFires();
+            Session.Sync();
+            Action<int> hook = Ticked;
+            if (hook != null) hook(SimulationTick);
         }
 
         public static PlayerState Player(int id)

@@ -1,0 +1,210 @@
+// Stand-in for the game engine's functions that the script extender hooks (SHCDESE), which can't be had here:
+// each raises its hook's Before phase, runs the original unless a handler skipped it, changes the world, and
+// raises the After phase. The host's commands call them; each returns whether the game went on.
+using System;
+using System.Linq;
+using SHCDESE.API;
+using SHCDESE.EventAPI;
+using SHCDESE.EventAPI.Buildings;
+using SHCDESE.EventAPI.MapLoader;
+using SHCDESE.EventAPI.Player;
+using SHCDESE.EventAPI.Projectiles;
+using SHCDESE.EventAPI.Tribes;
+using SHCDESE.EventAPI.Units;
+using SHCDESE.Interop.Enums;
+
+namespace StandIn
+{
+    public static class Engine
+    {
+        public const int FireTicks = 100;
+        public const int MeleeDamage = 10;
+        public const int ProjectileDamage = 8;
+
+        private static void Raise<T>(R3EventHook<T> hook, T args, EventHookPhase phase) where T : HookEventArgs
+        {
+            args.Phase = phase;
+            hook.Raise(args);
+        }
+
+        /// <summary>Before and After of a hookable function; false when a Before handler skipped the original.</summary>
+        private static bool Run<T, TResult>(R3EventHook<T> hook, T args, Func<TResult> original) where T : SkippableEventArgs<TResult>
+        {
+            Raise(hook, args, EventHookPhase.Before);
+            if (args.SkipOriginalFunction)
+                return false;
+            args.ReturnValue = original();
+            Raise(hook, args, EventHookPhase.After);
+            return true;
+        }
+
+        /// <summary>A tribe is given an order with a target (attack orders on a unit set the tribe's target).</summary>
+        public static bool TribeOrder(int tribeId, TribeAICommand command, int target1, int target2)
+        {
+            Tribe tribe;
+            if (!World.Tribes.TryGetValue(tribeId, out tribe) || !tribe.IsAlive) return false;
+            var args = new TribeIssueOrderWithTargetEventArgs { TribeId = tribeId, AICommand = command, TargetValue1 = target1, TargetValue2 = target2 };
+            return Run(TribeR3EventHooks.OnTribeIssueOrderWithTarget, args, () =>
+            {
+                Unit target;
+                if (command == TribeAICommand.AttackTarget_Unit && World.Units.TryGetValue(target1, out target) && target.IsAlive)
+                {
+                    tribe.AttackTargetUnit = (ushort)target1;
+                    tribe.AttackTargetOwner = (uint)target.Owner;
+                }
+                return 1L;
+            });
+        }
+
+        /// <summary>A unit shoots at another; the projectile's id, or 0 when the spawn was stopped.</summary>
+        public static int Shoot(Unit source, Unit target, ProjectileType type)
+        {
+            var args = new ProjectileSpawnEventArgs { PlayerSourceId = source.Owner, UnitPlayerSourceId = source.Owner,
+                SourceUnitId = source.Id, AttackedUnitId = target.Id, TargetWorldTileX = target.X, TargetWorldTileY = target.Y, ProjectileType = type };
+            int id = 0;
+            Run(ProjectileR3EventHooks.OnProjectileSpawn, args, () =>
+            {
+                id = World.AddProjectile(source.Owner, source.Id, target.Id, target.X, target.Y, (int)type).Id;
+                return (long)id;
+            });
+            return id;
+        }
+
+        /// <summary>A player's fire starts at a world position; buildings within the spread catch fire.</summary>
+        public static bool SpawnFire(int sourcePlayer, int worldX, int worldY, int spreadRadius)
+        {
+            var args = new SpawnFireEventArgs { SourcePlayerId = sourcePlayer, WorldTileX = worldX, WorldTileY = worldY, SpreadRadius = spreadRadius };
+            return Run(ProjectileR3EventHooks.OnSpawnFire, args, () =>
+            {
+                long reach = (long)(spreadRadius + World.WorldUnitsPerTile) * (spreadRadius + World.WorldUnitsPerTile);
+                foreach (Building building in World.Buildings.Values.Where(b => b.IsAlive))
+                {
+                    long dx = building.X * World.WorldUnitsPerTile + World.WorldUnitsPerTile / 2 - worldX;
+                    long dy = building.Y * World.WorldUnitsPerTile + World.WorldUnitsPerTile / 2 - worldY;
+                    if (dx * dx + dy * dy > reach) continue;
+                    building.OnFireTicks = FireTicks;
+                    building.FireCausedBy = sourcePlayer;
+                }
+                return 1L;
+            });
+        }
+
+        public static bool Melee(Unit attacker, Unit victim)
+        {
+            var args = new UnitTakeDamageByMeleeEventArgs { AttackingUnitId = attacker.Id, DamagedUnitId = victim.Id };
+            return Run(UnitR3EventHooks.OnUnitTakeMeleeDamage, args, () => { World.DamageUnit(victim, MeleeDamage); return 1L; });
+        }
+
+        /// <summary>A projectile strikes a unit and is gone.</summary>
+        public static bool ProjectileHit(Projectile projectile, Unit victim)
+        {
+            var args = new UnitTakeDamageByProjectileEventArgs { ProjectileId = projectile.Id, AttackedUnitId = victim.Id };
+            bool went = Run(UnitR3EventHooks.OnUnitTakeProjectileDamage, args, () => { World.DamageUnit(victim, ProjectileDamage); return 1L; });
+            World.RemoveProjectile(projectile.Id);
+            return went;
+        }
+
+        /// <summary>A player's fire damages a building; the damage left after the hook is done and sets it on fire.</summary>
+        public static int BurnBuilding(int sourcePlayer, Building building, int damage)
+        {
+            var args = new BuildingTileTakeDamageEventArgs { PlayerIdSource = sourcePlayer,
+                TileId = building.Y * World.MapSize + building.X, Damage = damage };
+            Raise(BuildingR3EventHooks.OnBuildingTileTakeDamage, args, EventHookPhase.Before);
+            if (args.Damage > 0)
+            {
+                building.Health = Math.Max(0, building.Health - args.Damage);
+                building.OnFireTicks = FireTicks;
+                building.FireCausedBy = sourcePlayer;
+            }
+            Raise(BuildingR3EventHooks.OnBuildingTileTakeDamage, args, EventHookPhase.After);
+            return args.Damage;
+        }
+
+        public static Building PlaceBuilding(int owner, int type, int tileX, int tileY)
+        {
+            Building building = World.AddBuilding(owner, type, tileX, tileY);
+            if (type == (int)SHCDESE.Interop.eStructs.Wall)
+            {
+                Raise(BuildingR3EventHooks.OnBuildWall, new BuildWallEventArgs { BuildingId = building.Id }, EventHookPhase.Before);
+                Raise(BuildingR3EventHooks.OnBuildWall, new BuildWallEventArgs { BuildingId = building.Id }, EventHookPhase.After);
+            }
+            else
+            {
+                Raise(BuildingR3EventHooks.OnBuildingSpawn, new BuildingSpawnEventArgs { BuildingId = building.Id }, EventHookPhase.Before);
+                Raise(BuildingR3EventHooks.OnBuildingSpawn, new BuildingSpawnEventArgs { BuildingId = building.Id }, EventHookPhase.After);
+            }
+            return building;
+        }
+
+        /// <summary>An AI (consulted) weighs attacking a player for a requester; on yes it lays siege to it.
+        /// When a handler skipped the original, its ReturnValue is the answer (stopped).</summary>
+        public static bool EvaluateAttack(int ai, int requester, int target, out bool stopped)
+        {
+            var args = new PlayerAIEvaluateAttackOrder { SourcePlayerId = requester, TargetPlayerId = ai, ContextPlayerId = target };
+            stopped = !Run(PlayerR3EventHooks.OnPlayerAIEvaluateAttackOrder, args, () => Hostile(ai, target));
+            if (args.ReturnValue) World.Player(ai).SiegeTarget = target;
+            return args.ReturnValue;
+        }
+
+        /// <summary>An AI (consulted) weighs defending a player.</summary>
+        public static bool EvaluateDefend(int ai, int requester, out bool stopped)
+        {
+            var args = new PlayerAIEvaluateDefendOrder { SourcePlayerId = requester, TargetPlayerId = ai };
+            stopped = !Run(PlayerR3EventHooks.OnPlayerAIEvaluateDefendOrder, args, () => !Hostile(ai, requester));
+            return args.ReturnValue;
+        }
+
+        /// <summary>An AI asks a player for goods; the request stands in the play state unless stopped.</summary>
+        public static bool RequestGoods(int ai, int asked, int good, int amount)
+        {
+            var args = new PlayerAIRequestGoodsEventArgs { SourcePlayerId = asked, TargetPlayerId = ai };
+            return Run(PlayerR3EventHooks.OnPlayerAIRequestGoods, args, () =>
+            {
+                EngineInterface.PlayState state = GameData.Instance == null ? null : GameData.Instance.lastGameState;
+                if (state == null) return false;
+                state.skirmish_player_requesting_type[ai] = good;
+                state.skirmish_player_requesting_amount[ai] = amount;
+                return true;
+            });
+        }
+
+        /// <summary>Players are enemies unless both are on one team above 0.</summary>
+        public static bool Hostile(int a, int b)
+        {
+            PlayerState pa = World.Player(a), pb = World.Player(b);
+            return pa != null && pb != null && a != b && (pa.Team == 0 || pa.Team != pb.Team);
+        }
+
+        /// <summary>The map loader's events around starting a new map (setUp builds the world in between).</summary>
+        public static void StartMap(Action setUp)
+        {
+            Raise(MapLoaderR3EventHooks.OnLoadMap, new MapLoadEventArgs(), EventHookPhase.Before);
+            setUp();
+            Raise(MapLoaderR3EventHooks.OnLoadMap, new MapLoadEventArgs(), EventHookPhase.After);
+            Raise(MapLoaderR3EventHooks.OnStartMap, new MapStartEventArgs(), EventHookPhase.Before);
+            Raise(MapLoaderR3EventHooks.OnStartMap, new MapStartEventArgs(), EventHookPhase.After);
+        }
+
+        /// <summary>Loading a save: map and save events, then the mods' save slots, then the map starts.</summary>
+        public static void LoadSave(Action restoreWorld, System.Collections.Generic.IDictionary<string, byte[]> slots)
+        {
+            Raise(MapLoaderR3EventHooks.OnLoadMap, new MapLoadEventArgs(), EventHookPhase.Before);
+            Raise(MapLoaderR3EventHooks.OnLoadSave, new LoadSaveGameEventArgs(), EventHookPhase.Before);
+            restoreWorld();
+            ModSaveDataAPI.Instance.LoadAll(slots);
+            Raise(MapLoaderR3EventHooks.OnLoadSave, new LoadSaveGameEventArgs(), EventHookPhase.After);
+            Raise(MapLoaderR3EventHooks.OnLoadMap, new MapLoadEventArgs(), EventHookPhase.After);
+            Raise(MapLoaderR3EventHooks.OnStartMap, new MapStartEventArgs(), EventHookPhase.Before);
+            Raise(MapLoaderR3EventHooks.OnStartMap, new MapStartEventArgs(), EventHookPhase.After);
+        }
+
+        /// <summary>The map is torn down: the unload event comes while players and teams still exist.</summary>
+        public static void UnloadMap()
+        {
+            Raise(MapLoaderR3EventHooks.OnUnloadMap, new MapUnloadEventArgs(), EventHookPhase.Before);
+            Session.End();
+            World.Reset();
+            Raise(MapLoaderR3EventHooks.OnUnloadMap, new MapUnloadEventArgs(), EventHookPhase.After);
+        }
+    }
+}

@@ -792,7 +792,7 @@ namespace StrongholdEuropeDE.Runtime
             try
             {
                 // Ledger bookkeeping must stay atomic against a game-thread partial save.
-                BeginStableSaveSection("transfer_bookkeeping");
+                BeginStableSaveSection("transfer_bookkeeping", null);
                 transferSectionOpen = true;
                 CommitTransferBookkeeping(probe, transport);
                 _nativeTransferProbe = null;
@@ -832,7 +832,7 @@ namespace StrongholdEuropeDE.Runtime
                 PublishCombatProtectionSnapshot();
             }
             // Only the sender's own transfer may retire the sender's outcome fact.
-            if (probe.Purpose == NativeTransferPurpose.GroundFireAmmo
+            if (probe.Purpose == DiplomacyTransferPurpose.Gift
                 && ProbeSender(probe) == _localPlayer)
             {
                 ClearV2GoodsOutcome(probe.TargetPlayer);

@@ -27,6 +27,12 @@ namespace StandIn
             get { return Marshal.ReadInt32(Resources, 0); }
             set { Marshal.WriteInt32(Resources, 0, value); }
         }
+        /// <summary>The order an AI lord carries out for its allies: 0 none, 1 attack OrderTarget, 2 defend OrderTarget.</summary>
+        public int Order;
+        public int OrderTarget;
+        /// <summary>The goods this lord asks the local player for (0 when it asks for nothing).</summary>
+        public int RequestGood;
+        public int RequestAmount;
     }
 
     public static partial class World

@@ -108,9 +108,6 @@ namespace StandIn
         /// <summary>The last id given to a unit, building, tribe or projectile.</summary>
         public static int NextId;
 
-        /// <summary>Raised after goods an AI asked for arrived (source, target, good, amount); the handler may change the result.</summary>
-        public static event Func<int, int, int, int, bool, bool> GoodsReceived;
-
         private static void ResetEntities()
         {
             foreach (Unit unit in Units.Values) Marshal.FreeHGlobal(unit.Native);
@@ -197,19 +194,6 @@ namespace StandIn
                     building.OnFireTicks--;
                     building.Health = Math.Max(0, building.Health - 1);
                 }
-        }
-
-        /// <summary>Goods one player sends to another (the game's send-goods action).</summary>
-        public static bool SendGoods(int from, int to, int good, int amount)
-        {
-            bool sent = amount > 0 && GoodAmount(from, good) >= amount;
-            if (sent)
-            {
-                RemoveGood(from, good, amount);
-                AddGood(to, good, amount);
-            }
-            Func<int, int, int, int, bool, bool> hook = GoodsReceived;
-            return hook == null ? sent : hook(from, to, good, amount, sent);
         }
 
         /// <summary>The AI character of a lord (the game's AIC table): field name to value.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the game's save game (Assembly-CSharp), which can't be had here: the world state (clock, players,
-// units, buildings, tribes, projectiles, the play state's requests and orders) written to and read from a stream.
+// units, buildings, tribes, projectiles, the lords' orders and requests) written to and read from a stream.
 using System.IO;
 
 namespace StandIn
@@ -20,6 +20,7 @@ namespace StandIn
                 PlayerState p = Players[id];
                 writer.Write(p.InGame); writer.Write(p.Human); writer.Write(p.Alive); writer.Write(p.Team);
                 writer.Write(p.Gold); writer.Write(p.Lord); writer.Write(p.KeepX); writer.Write(p.KeepY); writer.Write(p.SiegeTarget);
+                writer.Write(p.Order); writer.Write(p.OrderTarget); writer.Write(p.RequestGood); writer.Write(p.RequestAmount);
                 foreach (int amount in p.Goods) writer.Write(amount);
             }
             writer.Write(Units.Count);
@@ -49,11 +50,6 @@ namespace StandIn
                 WriteRecord(writer, p);
                 writer.Write(p.SourceUnit); writer.Write(p.TargetUnit); writer.Write(p.TargetX); writer.Write(p.TargetY); writer.Write(p.Type);
             }
-            EngineInterface.PlayState state = data == null ? null : data.lastGameState;
-            writer.Write(state != null);
-            if (state != null)
-                foreach (int[] array in PlayStateArrays(state))
-                    foreach (int value in array) writer.Write(value);
         }
 
         /// <summary>Replaces the world with a saved one and sets up the session for it.</summary>
@@ -72,6 +68,7 @@ namespace StandIn
                 p.Gold = reader.ReadInt32(); p.Lord = reader.ReadInt32();
                 int keepX = reader.ReadInt32(), keepY = reader.ReadInt32();
                 p.SiegeTarget = reader.ReadInt32();
+                p.Order = reader.ReadInt32(); p.OrderTarget = reader.ReadInt32(); p.RequestGood = reader.ReadInt32(); p.RequestAmount = reader.ReadInt32();
                 for (int good = 0; good < GoodCount; good++) p.Goods[good] = reader.ReadInt32();
                 if (p.InGame) PlaceKeep(id, keepX, keepY);
             }
@@ -110,10 +107,6 @@ namespace StandIn
             }
             LastGlobalId = lastGlobalId; NextId = nextId;
             Session.Start(mapName, Networked);
-            if (reader.ReadBoolean())
-                foreach (int[] array in PlayStateArrays(GameData.Instance.lastGameState))
-                    for (int i = 0; i < array.Length; i++) array[i] = reader.ReadInt32();
-            Session.Sync();
         }
 
         private static void WriteRecord(BinaryWriter writer, NativeRecord record)
@@ -124,12 +117,6 @@ namespace StandIn
         private static void ReadRecord(BinaryReader reader, NativeRecord record)
         {
             record.IsAlive = reader.ReadBoolean(); record.Owner = reader.ReadInt32(); record.GlobalId = reader.ReadUInt32();
-        }
-
-        private static int[][] PlayStateArrays(EngineInterface.PlayState state)
-        {
-            return new[] { state.skirmish_order, state.skirmish_order_player, state.skirmish_needs_help,
-                state.skirmish_player_requesting_type, state.skirmish_player_requesting_amount };
         }
     }
 }

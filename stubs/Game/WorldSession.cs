@@ -148,14 +148,23 @@ namespace StandIn
             Sync();
         }
 
-        /// <summary>The engine refreshes the play state from the world every simulation step.</summary>
+        /// <summary>The engine refreshes the play state from the world every simulation step: lords alive, their
+        /// orders for their allies and the goods they ask for.</summary>
         public static void Sync()
         {
             GameData data = GameData.Instance;
             if (data == null || data.lastGameState == null)
                 return;
+            EngineInterface.PlayState state = data.lastGameState;
             for (int player = 1; player <= World.MaxPlayers; player++)
-                data.lastGameState.lord_alive[player] = World.Players[player].InGame && World.Players[player].Alive ? 1 : 0;
+            {
+                PlayerState p = World.Players[player];
+                state.lord_alive[player] = p.InGame && p.Alive ? 1 : 0;
+                state.skirmish_order[player] = p.Order;
+                state.skirmish_order_player[player] = p.OrderTarget;
+                state.skirmish_player_requesting_type[player] = p.RequestGood;
+                state.skirmish_player_requesting_amount[player] = p.RequestAmount;
+            }
         }
 
         public static void End()

@@ -22,6 +22,7 @@ namespace Host
             _commands["start"] = Start;
             _commands["team"] = args => SetTeam(Number(args, 0, 0), Number(args, 1, 0));
             _commands["day"] = args => AdvanceDays(Number(args, 0, 1));
+            _commands["resume"] = args => { World.Paused = false; Print("game resumed"); };
             _commands["stock"] = args => Print(Stock(Number(args, 0, World.LocalPlayer)));
             _commands["give"] = Give;
             _commands["teams"] = args => Print("teams: " + string.Join(" ", Enumerable.Range(1, World.MaxPlayers)
@@ -48,7 +49,7 @@ namespace Host
             _commands["aiattack"] = args =>
             {
                 bool stopped;
-                bool attacks = Engine.EvaluateAttack(Number(args, 0, 0), World.LocalPlayer, Number(args, 1, 0), out stopped);
+                bool attacks = Engine.EvaluateAttack(Number(args, 0, 0), Number(args, 1, 0), out stopped);
                 Print(Outcome("aiattack " + args[0] + " " + args[1] + ": " + (attacks ? "attacks" : "no attack"), !stopped));
             };
             _commands["aidefend"] = args =>
@@ -113,6 +114,7 @@ namespace Host
                 }
                 _pendingTeams.Clear();
                 Session.Start("skirmish", networked);
+                CrusaderDE.MainViewModel.Instance.SkirmishModeVisAlly = !networked;
             });
             Print("map started: " + count + " players" + (networked ? ", networked" : "") + ", day " + World.Day);
         }
@@ -275,6 +277,7 @@ namespace Host
                         string key = reader.ReadString();
                         slots.Add(key, reader.ReadBytes(reader.ReadInt32()));
                     }
+                    CrusaderDE.MainViewModel.Instance.SkirmishModeVisAlly = !World.Networked;
                 }, slots);
             }
             Print("loaded " + file + " (day " + World.Day + ")");

@@ -136,22 +136,23 @@ namespace StandIn
             return building;
         }
 
-        /// <summary>An AI (consulted) weighs attacking a player for a requester; on yes it lays siege to it.
-        /// When a handler skipped the original, its ReturnValue is the answer (stopped).</summary>
-        public static bool EvaluateAttack(int ai, int requester, int target, out bool stopped)
+        /// <summary>An AI lord weighs attacking a player on its own account; on yes it lays siege to it.</summary>
+        public static bool EvaluateAttack(int ai, int target, out bool stopped)
         {
-            var args = new PlayerAIEvaluateAttackOrder { SourcePlayerId = requester, TargetPlayerId = ai, ContextPlayerId = target };
-            stopped = !Run(PlayerR3EventHooks.OnPlayerAIEvaluateAttackOrder, args, () => Hostile(ai, target));
-            if (args.ReturnValue) World.Player(ai).SiegeTarget = target;
-            return args.ReturnValue;
+            var decision = new AiDecision { Kind = AiDecisionKind.AttackOrder, Lord = ai, Requester = ai, Target = target };
+            bool attacks = AiDecisions.Decide(decision);
+            stopped = decision.Decided;
+            if (attacks) World.Player(ai).SiegeTarget = target;
+            return attacks;
         }
 
-        /// <summary>An AI (consulted) weighs defending a player.</summary>
-        public static bool EvaluateDefend(int ai, int requester, out bool stopped)
+        /// <summary>An AI lord weighs defending a player.</summary>
+        public static bool EvaluateDefend(int ai, int defended, out bool stopped)
         {
-            var args = new PlayerAIEvaluateDefendOrder { SourcePlayerId = requester, TargetPlayerId = ai };
-            stopped = !Run(PlayerR3EventHooks.OnPlayerAIEvaluateDefendOrder, args, () => !Hostile(ai, requester));
-            return args.ReturnValue;
+            var decision = new AiDecision { Kind = AiDecisionKind.DefendOrder, Lord = ai, Requester = defended, Target = defended };
+            bool defends = AiDecisions.Decide(decision);
+            stopped = decision.Decided;
+            return defends;
         }
 
         /// <summary>An AI asks a player for goods; the request stands in the play state unless stopped.</summary>
@@ -160,10 +161,9 @@ namespace StandIn
             var args = new PlayerAIRequestGoodsEventArgs { SourcePlayerId = asked, TargetPlayerId = ai };
             return Run(PlayerR3EventHooks.OnPlayerAIRequestGoods, args, () =>
             {
-                EngineInterface.PlayState state = GameData.Instance == null ? null : GameData.Instance.lastGameState;
-                if (state == null) return false;
-                state.skirmish_player_requesting_type[ai] = good;
-                state.skirmish_player_requesting_amount[ai] = amount;
+                World.Player(ai).RequestGood = good;
+                World.Player(ai).RequestAmount = amount;
+                Session.Sync();
                 return true;
             });
         }

@@ -1,7 +1,8 @@
 // Stand-in for the script extender's event API (SHCDESE.EventAPI), which can't be had here: R3 event streams
 // the game raises synchronously, on the calling thread, around the things that happen (Before, then After
 // unless a Before handler skipped the original function). Goods added to or taken from a player anywhere in
-// the world raise the resource events (Before) with exactly that player, good and amount.
+// the world raise the resource events (Before) with exactly that player, good and amount; AI lords' decisions
+// (StandIn.AiDecisions) raise the AI evaluation and received-goods events.
 using System;
 using R3;
 using SHCDESE.EventAPI.Buildings;
@@ -80,13 +81,44 @@ namespace SHCDESE.EventAPI
                 new PlayerAddResourceEventArgs { Phase = EventHookPhase.Before, PlayerId = player, Good = (eGoods)good, Amount = amount });
             World.SubtractingResource += (player, good, amount) => OnPlayerSubtractResource.Raise(
                 new PlayerSubtractResourceEventArgs { Phase = EventHookPhase.Before, PlayerId = player, Good = (eGoods)good, Amount = amount });
-            World.GoodsReceived += (source, target, good, amount, result) =>
+            AiDecisions.Deciding += Deciding;
+            AiDecisions.Decided += Decided;
+        }
+
+        /// <summary>Before an AI lord decides: a handler that skips the original function decides in its place.</summary>
+        private static void Deciding(AiDecision decision)
+        {
+            if (decision.Kind == AiDecisionKind.AttackOrder)
             {
-                var args = new PlayerAIRequestReceivedGoodsEventArg { Phase = EventHookPhase.After, SourcePlayerId = source,
-                    TargetPlayerId = target, Good = (eGoods)good, Amount = amount, ReturnValue = result };
+                var args = new PlayerAIEvaluateAttackOrder { Phase = EventHookPhase.Before, SourcePlayerId = decision.Requester,
+                    TargetPlayerId = decision.Lord, ContextPlayerId = decision.Target };
+                OnPlayerAIEvaluateAttackOrder.Raise(args);
+                if (args.SkipOriginalFunction) { decision.Decided = true; decision.Result = args.ReturnValue; }
+            }
+            else if (decision.Kind == AiDecisionKind.DefendOrder)
+            {
+                var args = new PlayerAIEvaluateDefendOrder { Phase = EventHookPhase.Before, SourcePlayerId = decision.Requester, TargetPlayerId = decision.Lord };
+                OnPlayerAIEvaluateDefendOrder.Raise(args);
+                if (args.SkipOriginalFunction) { decision.Decided = true; decision.Result = args.ReturnValue; }
+            }
+        }
+
+        /// <summary>After an AI lord decided (natively or by a handler); the received-goods handler may change the result.</summary>
+        private static void Decided(AiDecision decision)
+        {
+            if (decision.Kind == AiDecisionKind.AttackOrder)
+                OnPlayerAIEvaluateAttackOrder.Raise(new PlayerAIEvaluateAttackOrder { Phase = EventHookPhase.After, SourcePlayerId = decision.Requester,
+                    TargetPlayerId = decision.Lord, ContextPlayerId = decision.Target, ReturnValue = decision.Result, SkipOriginalFunction = decision.Decided });
+            else if (decision.Kind == AiDecisionKind.DefendOrder)
+                OnPlayerAIEvaluateDefendOrder.Raise(new PlayerAIEvaluateDefendOrder { Phase = EventHookPhase.After, SourcePlayerId = decision.Requester,
+                    TargetPlayerId = decision.Lord, ReturnValue = decision.Result, SkipOriginalFunction = decision.Decided });
+            else
+            {
+                var args = new PlayerAIRequestReceivedGoodsEventArg { Phase = EventHookPhase.After, SourcePlayerId = decision.Requester,
+                    TargetPlayerId = decision.Lord, Good = (eGoods)decision.Good, Amount = decision.Amount, ReturnValue = decision.Result };
                 OnPlayerAIRequestReceivedGoods.Raise(args);
-                return args.ReturnValue;
-            };
+                decision.Result = args.ReturnValue;
+            }
         }
     }
 

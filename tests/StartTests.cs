@@ -20,6 +20,19 @@ namespace Tests
         }
 
         [Fact]
+        public void FeatureIsAppliedBootstrapsTheMapAndRollsBackAtQuit()
+        {
+            using (HostSession host = new HostSession("start 4", "frames 5"))
+            {
+                Assert.Contains("event=activation|status=active|", host.Output);
+                Assert.Contains("status=map_active|coalitions=3|", host.Output);
+                string quit = host.Run("quit");
+                Assert.Contains("status=map_unloaded", quit);
+                Assert.Contains("gameplay.diplomacy.v2 rolled back", quit);
+            }
+        }
+
+        [Fact]
         public void AnAlteredPinnedFileFailsTheCoreLane()
         {
             string copy = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));

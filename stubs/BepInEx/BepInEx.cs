@@ -129,4 +129,8 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
+    /// <summary>Marks the namespace the plug-in imports; the loader's configuration is not used.</summary>
+    internal static class ConfigurationNamespace
+    {
+    }
 }

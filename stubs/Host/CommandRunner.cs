@@ -60,6 +60,7 @@ namespace Host
             if (Quit)
                 return;
             Quit = true;
+            OnQuit();
             if (_loader != null)
                 _loader.Quit();
             BepInEx.Logging.Logger.LineWritten -= Print;
@@ -92,6 +93,7 @@ namespace Host
 
         static partial void OnLayOutGameFolder(string gameRoot);
         partial void OnFrame();
+        partial void OnQuit();
         partial void RegisterWorldCommands();
         partial void RegisterPanelCommands();
     }

@@ -80,6 +80,13 @@ namespace Host
                 Print("game over: victory");
         }
 
+        /// <summary>At quit the game unloads the running map before the loader destroys the plug-ins.</summary>
+        partial void OnQuit()
+        {
+            if (GameMap.tilemapSize > 0)
+                Engine.UnloadMap();
+        }
+
         private static string Outcome(string what, bool wentOn)
         {
             return what + (wentOn ? " -> went on" : " -> stopped by the plug-in");

@@ -35,4 +35,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
+    /// <summary>Marks the namespace the plug-in imports; no engine event type is used.</summary>
+    internal static class EventsNamespace
+    {
+    }
 }

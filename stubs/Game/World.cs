@@ -14,6 +14,8 @@ namespace StandIn
         public bool Human;
         public bool Alive;
         public int Team;
+        /// <summary>The game refuses to change this player's team (a test sets it to make a team change fail).</summary>
+        public bool TeamLocked;
         public int Gold;
         public int Lord;
         public readonly int[] Goods = new int[World.GoodCount];

@@ -38,7 +38,12 @@ namespace SHCDESE.API
 
         public int GetPlayerTeam(int playerId) { return World.Player(playerId).Team; }
 
-        public void SetPlayerTeam(int playerId, int team) { World.Player(playerId).Team = team; }
+        /// <summary>The game leaves the team as it is for a player whose team it refuses to change.</summary>
+        public void SetPlayerTeam(int playerId, int team)
+        {
+            PlayerState state = World.Player(playerId);
+            if (!state.TeamLocked) state.Team = team;
+        }
 
         public int GetPlayerGold(int playerId) { return World.GoodAmount(playerId, World.GoldGood); }
 

@@ -91,10 +91,14 @@ namespace StrongholdEuropeDE.Runtime
                         // Set only for the duration of the native call. The finally clears it even
                         // when the call throws.
                         _v2DispatchingAllyOrder = order;
-                        EngineInterface.GameAction(Enums.GameActionCommand.AI_Order,
+                        int result = EngineInterface.GameAction(Enums.GameActionCommand.AI_Order,
                             order.Opcode, order.Consulted, order.Target);
+                        // A withdrawal is answered by the action's own result.
                         if (order.Opcode == GoodsTransferRollbackGiveUp)
+                        {
+                            order.Accepted = result != 0;
                             PublishV2AllyOrderReply(order);
+                        }
                     }
                     catch (Exception ex)
                     {

@@ -126,6 +126,11 @@ public partial class EngineInterface
         }
         Screen.Show("order: player " + Number(consulted) + (accepted ? " accepts" : " refuses") +
             (defend ? " to defend player " : " to attack player ") + Number(decision.Target));
+        // The lord answers an order it weighed itself; a handler that decided in its place answers for it.
+        if (!decision.Decided && SFXManager.instance != null)
+            SFXManager.instance.playSpeech(1, "*" + Number(consulted) + "*" + (accepted
+                ? (defend ? "SK_WILL_SEND_TROOPS" : "SK_WILL_ATTACK_ENEMY")
+                : (defend ? "SK_CANT_HELP" : "SK_CANT_ATTACK")), 1f, false, false);
         return accepted;
     }
 

@@ -103,9 +103,11 @@ namespace SHCDESE.EventAPI
             }
         }
 
-        /// <summary>After an AI lord decided (natively or by a handler); the received-goods handler may change the result.</summary>
+        /// <summary>After an AI lord decided natively (as with every hookable function, no After when a Before handler
+        /// skipped the original); the received-goods handler may change the result.</summary>
         private static void Decided(AiDecision decision)
         {
+            if (decision.Decided) return;
             if (decision.Kind == AiDecisionKind.AttackOrder)
                 OnPlayerAIEvaluateAttackOrder.Raise(new PlayerAIEvaluateAttackOrder { Phase = EventHookPhase.After, SourcePlayerId = decision.Requester,
                     TargetPlayerId = decision.Lord, ContextPlayerId = decision.Target, ReturnValue = decision.Result, SkipOriginalFunction = decision.Decided });

@@ -305,8 +305,9 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         }
         object title = FindElement(panel, "EuropeDiplomacyTitle");
         if (title != null) SetProperty(title, "Text", VanillaAlliesTitle());
-        // Margins are moved back only on the panel that was extended. The title is restored either
-        // way.
+        HideV2DetailPanel(panel);
+        // Margins are moved back only on the panel that was extended. The title and the native
+        // detail view are restored either way.
         if (!_portraitLayoutApplied || !ReferenceEquals(_portraitLayoutPanel, panel))
         {
             _portraitLayoutApplied = false;

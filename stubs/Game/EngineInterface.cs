@@ -14,6 +14,7 @@ public partial class EngineInterface
     private static int[] _selectedUnits;
     private static int _commandX = -1;
     private static int _commandY = -1;
+    private static Action _pendingInput;
 
     /// <summary>How many game actions the game itself carried out (an action a patch skips is not counted).</summary>
     public static int ActionsCarriedOut { get; private set; }
@@ -47,7 +48,7 @@ public partial class EngineInterface
 
     /// <summary>The player's troop selection: remembers the selected units and the tile of the command.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void TroopSelection(int mode, bool command, bool append, int[] selected, bool cancel, bool deselect,
+    public static void TroopSelection(int mode, bool append, bool command, int[] selected, bool cancel, bool deselect,
         int[] underCursor, int x, int y, bool queued, int[] groups)
     {
         if (cancel || deselect)
@@ -58,14 +59,29 @@ public partial class EngineInterface
         _selectedUnits = selected == null ? new int[0] : (int[])selected.Clone();
         _commandX = command ? x : -1;
         _commandY = command ? y : -1;
+        foreach (Unit unit in World.Units.Values)
+            if (unit.Owner == World.LocalPlayer)
+                unit.SelectedBy = Array.IndexOf(_selectedUnits, unit.Id) >= 0 ? World.LocalPlayer : 0;
     }
 
-    /// <summary>One engine step under the engine lock: a pending troop command goes to the tile it names.</summary>
+    /// <summary>The player selects units and right-clicks a tile (units under the cursor); the next engine step
+    /// reads this input.</summary>
+    public static void RightClick(int[] selected, int[] underCursor, int x, int y)
+    {
+        _pendingInput = () => TroopSelection((int)TroopSelectionMode.RightClick, false, true, selected, false, false,
+            underCursor, x, y, false, null);
+    }
+
+    /// <summary>One engine step under the engine lock: the player's input is read, then a pending troop command
+    /// goes to the tile it names.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static int run(bool paused)
     {
         lock (threadLock)
         {
+            Action input = _pendingInput;
+            _pendingInput = null;
+            if (!paused && input != null) input();
             if (paused || _commandX < 0 || _selectedUnits == null)
                 return 0;
             int x = _commandX, y = _commandY;

@@ -1,5 +1,5 @@
 // Stand-in for the game's executable: the world commands (new skirmish, clock, goods, teams, placing troops and
-// buildings, combat and AI events, save and load). Each frame is one simulation step.
+// buildings, the player's troop orders, combat and AI events, save and load). Each frame is one simulation step.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,6 +19,8 @@ namespace Host
 
         partial void RegisterWorldCommands()
         {
+            EngineInterface.TroopsOrdered -= Engine.OrderTroops;
+            EngineInterface.TroopsOrdered += Engine.OrderTroops;
             _commands["start"] = Start;
             _commands["team"] = args => SetTeam(Number(args, 0, 0), Number(args, 1, 0));
             _commands["day"] = args => AdvanceDays(Number(args, 0, 1));
@@ -31,6 +33,13 @@ namespace Host
             _commands["building"] = PlaceBuilding;
             _commands["attack"] = args => Combat("attack", args, (source, target) =>
                 Engine.TribeOrder(source.Tribe, TribeAICommand.AttackTarget_Unit, target.Id, 0) ? "" : null);
+            _commands["order"] = args => Combat("order", args, (source, target) =>
+            {
+                EngineInterface.RightClick(new[] { source.Id }, new[] { target.Id },
+                    target.X / World.WorldUnitsPerTile, target.Y / World.WorldUnitsPerTile);
+                EngineInterface.run(World.Paused);
+                return World.Tribes[source.Tribe].AttackTargetUnit == target.Id ? "" : null;
+            });
             _commands["shoot"] = args => Combat("shoot", args, (source, target) =>
             {
                 int projectile = Engine.Shoot(source, target, ProjectileType.ARROW);

@@ -47,13 +47,29 @@ namespace StandIn
             return Run(TribeR3EventHooks.OnTribeIssueOrderWithTarget, args, () =>
             {
                 Unit target;
-                if (command == TribeAICommand.AttackTarget_Unit && World.Units.TryGetValue(target1, out target) && target.IsAlive)
+                if ((command == TribeAICommand.AttackTarget_Unit || command == TribeAICommand.UnitTarget)
+                    && World.Units.TryGetValue(target1, out target) && target.IsAlive)
                 {
                     tribe.AttackTargetUnit = (ushort)target1;
                     tribe.AttackTargetOwner = (uint)target.Owner;
                 }
                 return 1L;
             });
+        }
+
+        /// <summary>The player's troops are sent to a tile: each selected unit's tribe is ordered onto the other
+        /// player's unit standing there (the unit and its global id).</summary>
+        public static void OrderTroops(int[] units, int tileX, int tileY)
+        {
+            foreach (int id in units)
+            {
+                Unit unit;
+                if (!World.Units.TryGetValue(id, out unit) || !unit.IsAlive) continue;
+                Unit target = World.Units.Values.FirstOrDefault(other => other.IsAlive && other.Owner != unit.Owner
+                    && other.X / World.WorldUnitsPerTile == tileX && other.Y / World.WorldUnitsPerTile == tileY);
+                if (target != null)
+                    TribeOrder(unit.Tribe, TribeAICommand.UnitTarget, target.Id, (int)target.GlobalId);
+            }
         }
 
         /// <summary>A unit shoots at another; the projectile's id, or 0 when the spawn was stopped.</summary>

@@ -307,7 +307,9 @@ namespace StrongholdEuropeDE.Runtime
                         // before vassalage runs.
                         coalition = _coalitions[coalition.CoalitionId];
                         state = _relations[coalition.CoalitionId];
-                        ProcessV2Vassalage(coalition, state, day);
+                        // The strength reads need the native section, as tribute does.
+                        TryEnterNativeInventorySection(out var vassalSection);
+                        using (vassalSection) ProcessV2Vassalage(coalition, state, day);
                     }
                 });
             PublishCombatProtectionSnapshot();

@@ -137,6 +137,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AVassalLongStrongerThanHisOverlordRebelsWhenRefused()
+        {
+            using (var host = Vassal())
+            {
+                host.Run(Enumerable.Range(0, 30).Select(i => "unit 2 Knight " + (500 + i % 5) + " " + (600 + i / 5)).ToArray());
+                Assert.Contains("|edge_days=40", host.Run("day 40"));
+                string refused = host.Run("no", "frames 3");
+                Assert.Contains("status=equality_refused|resolve=95|threshold=40|breaks=true", refused);
+                Assert.Contains("event=break|coalition=team:2|actor=ai|reason=vassal_rebellion", refused);
+                Assert.Contains("Your vassal has broken away. He is your enemy now.", refused);
+                Assert.Equal(2, World.Players[2].Team);
+            }
+        }
+
+        [Fact]
         public void TheOverlordReleasesHisVassalAndTheAllianceRemainsWithoutTribute()
         {
             using (var host = Vassal())

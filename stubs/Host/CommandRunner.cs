@@ -48,10 +48,17 @@ namespace Host
             string[] args = new string[words.Length - 1];
             Array.Copy(words, 1, args, 0, args.Length);
             Action<string[]> command;
-            if (_commands.TryGetValue(words[0], out command))
-                command(args);
-            else
+            if (!_commands.TryGetValue(words[0], out command))
                 Print("unknown command: " + words[0]);
+            else
+            {
+                try { command(args); }
+                catch (Exception error) when (error is FormatException || error is ArgumentException ||
+                    error is IndexOutOfRangeException)
+                {
+                    Print("bad arguments for " + words[0] + ": " + error.Message);
+                }
+            }
             return !Quit;
         }
 

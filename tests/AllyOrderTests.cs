@@ -71,10 +71,8 @@ namespace Tests
         /// <summary>Puts the coalition of the vassal under the overlord (as a submission would).</summary>
         private static void MakeVassal(int vassal, int overlord)
         {
-            const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-            object feature = typeof(DiplomacyFeature).GetField("_activeOwner", Any).GetValue(null);
-            var coalitions = (Dictionary<int, string>)typeof(DiplomacyFeature).GetField("_playerCoalition", Any).GetValue(feature);
-            var relations = (Dictionary<string, RelationState>)typeof(DiplomacyFeature).GetField("_relations", Any).GetValue(feature);
+            var coalitions = HostSession.FeatureField<Dictionary<int, string>>("_playerCoalition");
+            var relations = HostSession.FeatureField<Dictionary<string, RelationState>>("_relations");
             Assert.True(DiplomacyV2Vassalage.Establish(relations[coalitions[vassal]], vassal, overlord, 1, 0));
         }
     }

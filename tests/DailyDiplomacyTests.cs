@@ -16,16 +16,9 @@ namespace Tests
     {
         private static readonly string[] StartWithAlly = { "team 2 1", "start 4", "frames 5" };
 
-        /// <summary>The running feature's private state (the plug-in keeps its relations to itself).</summary>
-        private static T Feature<T>(string field)
-        {
-            object owner = typeof(DiplomacyFeature).GetField("_activeOwner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            return (T)typeof(DiplomacyFeature).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
         private static RelationState Relation(string coalition)
         {
-            return Feature<Dictionary<string, RelationState>>("_relations")[coalition];
+            return HostSession.FeatureField<Dictionary<string, RelationState>>("_relations")[coalition];
         }
 
         private static string Days(int until)
@@ -45,7 +38,7 @@ namespace Tests
                 decimal gratitude = ally.V2.Gratitude;
 
                 host.Run(Days(ally.AllianceGraceUntilDay));
-                Assert.Equal(World.Day, Feature<int>("_lastProcessedDay"));
+                Assert.Equal(World.Day, HostSession.FeatureField<int>("_lastProcessedDay"));
                 Assert.Equal(World.Day, ally.LastProcessedDay);
                 Assert.Equal(gratitude, ally.V2.Gratitude);
                 host.Run("day 5");

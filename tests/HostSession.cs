@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Host;
+using StrongholdEuropeDE.Runtime;
 
 namespace Tests
 {
@@ -26,6 +28,22 @@ namespace Tests
             foreach (string line in lines)
                 _runner.Run(line);
             return _output.ToString().Substring(start);
+        }
+
+        /// <summary>The feature the running plug-in applied.</summary>
+        internal static DiplomacyFeature Feature
+        {
+            get
+            {
+                return (DiplomacyFeature)typeof(DiplomacyFeature).GetField("_activeOwner", BindingFlags.NonPublic | BindingFlags.Static)
+                    .GetValue(null);
+            }
+        }
+
+        /// <summary>The running feature's private state (the feature keeps its relations to itself).</summary>
+        internal static T FeatureField<T>(string name)
+        {
+            return (T)typeof(DiplomacyFeature).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Feature);
         }
 
         public void Dispose()

@@ -19,8 +19,8 @@ namespace Tests
                 Assert.Contains("status=map_active|coalitions=2|", host.Output);
                 Assert.Contains("coalition=player:2|economy=3095|military=250|margin=15|target=600|", host.Output);
                 Assert.Contains("coalition=team:2|economy=6190|military=500|margin=25|", host.Output);
-                IDictionary coalitions = Field<IDictionary>("_coalitions");
-                IDictionary relations = Field<IDictionary>("_relations");
+                IDictionary coalitions = HostSession.FeatureField<IDictionary>("_coalitions");
+                IDictionary relations = HostSession.FeatureField<IDictionary>("_relations");
                 Assert.Equal(new[] { 3, 4 }, ((CoalitionState)coalitions["team:2"]).MemberPlayerIds);
                 // A knight (40 gold, sword, armour) and an archer (12 gold, bow) at their frozen prices.
                 Assert.Equal(250 + 40 + 29 + 29 + 12 + 15, ((CoalitionState)coalitions["player:2"]).Military);
@@ -106,13 +106,6 @@ namespace Tests
                     FatControler.locale = "enen";
                 }
             }
-        }
-
-        private static T Field<T>(string name)
-        {
-            object owner = typeof(DiplomacyFeature).GetField("_activeOwner", BindingFlags.NonPublic | BindingFlags.Static)
-                .GetValue(null);
-            return (T)typeof(DiplomacyFeature).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         private static ViewElement Element(string name)

@@ -150,23 +150,13 @@ namespace Tests
 
         private static void Call(string method, params object[] args)
         {
-            typeof(DiplomacyFeature).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Feature, args);
-        }
-
-        private static DiplomacyFeature Feature
-        {
-            get
-            {
-                return (DiplomacyFeature)typeof(DiplomacyFeature).GetField("_activeOwner", BindingFlags.Static | BindingFlags.NonPublic)
-                    .GetValue(null);
-            }
+            typeof(DiplomacyFeature).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(HostSession.Feature, args);
         }
 
         /// <summary>The plug-in's coalitions or relations by coalition id.</summary>
         private static System.Collections.IDictionary Field(string name)
         {
-            return (System.Collections.IDictionary)typeof(DiplomacyFeature)
-                .GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Feature);
+            return HostSession.FeatureField<System.Collections.IDictionary>(name);
         }
 
         /// <summary>The panel as it shows the lord in that slot (the game's lines only).</summary>

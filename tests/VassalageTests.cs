@@ -177,9 +177,7 @@ namespace Tests
             using (var host = Vassal())
             {
                 // A contract with the player as vassal only comes from a save: turn this one round.
-                object feature = typeof(DiplomacyFeature).GetField("_activeOwner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                var relations = (Dictionary<string, RelationState>)typeof(DiplomacyFeature)
-                    .GetField("_relations", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(feature);
+                var relations = HostSession.FeatureField<Dictionary<string, RelationState>>("_relations");
                 RelationState relation = relations["team:2"];
                 DiplomacyV2Vassalage.Release(relation.V2);
                 Assert.True(DiplomacyV2Vassalage.Establish(relation, 1, 2, 1, 8));

@@ -15,8 +15,14 @@ namespace Tests
         /// <summary>Twenty knights of the player camp in front of the keep of the player at tile X,Y.</summary>
         static string[] Siege(int keepX, int keepY)
         {
-            return Enumerable.Range(0, 20)
-                .Select(i => "unit 1 Knight " + (keepX - 5 + i % 5) + " " + (keepY - 5 + i / 5)).ToArray();
+            return Knights(1, 20, keepX - 5, keepY - 5);
+        }
+
+        /// <summary>COUNT knights of PLAYER in rows of five from tile X,Y.</summary>
+        static string[] Knights(int player, int count, int x, int y)
+        {
+            return Enumerable.Range(0, count)
+                .Select(i => "unit " + player + " Knight " + (x + i % 5) + " " + (y + i / 5)).ToArray();
         }
 
         /// <summary>Lord 1 (player 2) offers fealty on day 8 under the siege; yes makes him the player's vassal.</summary>
@@ -110,7 +116,7 @@ namespace Tests
                 {
                     host.Run("day 35");
                     // The vassal's army outgrows the player's for the five days before the term ends (day 48).
-                    host.Run(Enumerable.Range(0, 30).Select(i => "unit 2 Knight " + (500 + i % 5) + " " + (600 + i / 5)).ToArray());
+                    host.Run(Knights(2, 30, 500, 600));
                     string asked = host.Run("day 5");
                     Assert.Contains("status=equality_queued|vassal_military=2940|overlord_military=1960|edge_days=5", asked);
                     Assert.Contains("Lord 1 · Request for equal standing: Your vassal has grown stronger than you", asked);
@@ -141,7 +147,7 @@ namespace Tests
         {
             using (var host = Vassal())
             {
-                host.Run(Enumerable.Range(0, 30).Select(i => "unit 2 Knight " + (500 + i % 5) + " " + (600 + i / 5)).ToArray());
+                host.Run(Knights(2, 30, 500, 600));
                 Assert.Contains("|edge_days=40", host.Run("day 40"));
                 string refused = host.Run("no", "frames 3");
                 Assert.Contains("status=equality_refused|resolve=95|threshold=40|breaks=true", refused);

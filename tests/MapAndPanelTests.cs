@@ -90,14 +90,12 @@ namespace Tests
             {
                 try
                 {
-                    FatControler.locale = "dede";
-                    string german = host.Run("panel", "hover Request");
+                    string german = host.Run("locale dede", "panel", "hover Request");
                     Assert.Contains("EuropeDiplomacyTitle Visible \"Diplomatie\"", german);
                     Assert.Contains("CrusaderDiplomacyV2AttitudeLine1 Visible \"Vertrauen 15 (sehr gering)\"", german);
                     Assert.Contains("CrusaderDiplomacyV2PrimaryLabel Visible \"Waffenruhe erbitten\"", german);
                     Assert.Contains("rollover: Waffenruhe anfragen", german);
-                    FatControler.locale = "frfr";
-                    string table = host.Run("panel", "hover Request");
+                    string table = host.Run("locale frfr", "panel", "hover Request");
                     Assert.Contains("CrusaderDiplomacyV2AttitudeLine1 Visible \"Trust 15 (very low)\"", table);
                     Assert.Contains("rollover: Request truce terms", table);
                 }

@@ -107,9 +107,17 @@ public partial class EngineInterface
         }
         Screen.Show("goods: player " + Number(sender) + " sends " + Number(amount) + " " +
             Translate.Instance.lookUpText(Enums.eTextSections.GoodsSingular, good) + " to player " + Number(receiver));
-        if (!target.Human)
-            AiDecisions.Decide(new AiDecision { Kind = AiDecisionKind.ReceivedGoods, Lord = receiver, Requester = sender,
-                Good = good, Amount = amount });
+        if (target.Human)
+            return true;
+        AiDecisions.Decide(new AiDecision { Kind = AiDecisionKind.ReceivedGoods, Lord = receiver, Requester = sender,
+            Good = good, Amount = amount });
+        // The lord's request ends once it has received at least the amount of the good it asked for.
+        if (target.RequestGood == good && amount >= target.RequestAmount)
+        {
+            target.RequestGood = 0;
+            target.RequestAmount = 0;
+            Session.Sync();
+        }
         return true;
     }
 

@@ -54,7 +54,7 @@ namespace Host
             {
                 try { command(args); }
                 catch (Exception error) when (error is FormatException || error is ArgumentException ||
-                    error is IndexOutOfRangeException)
+                    error is IndexOutOfRangeException || error is IOException)
                 {
                     Print("bad arguments for " + words[0] + ": " + error.Message);
                 }

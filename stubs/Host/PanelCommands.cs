@@ -26,6 +26,11 @@ namespace Host
             _commands["yes"] = args => Answer(true, false);
             _commands["no"] = args => Answer(false, false);
             _commands["ok"] = args => Answer(true, true);
+            _commands["locale"] = args =>
+            {
+                FatControler.locale = args[0];
+                Print("locale " + FatControler.locale);
+            };
             _commands["allyorder"] = args => AllyOrder(Number(args, 0, 0), Number(args, 1, 0), Number(args, 2, 0));
         }
 
@@ -65,12 +70,16 @@ namespace Host
             Print("rollover: " + MainViewModel.Instance.AlliesCommandsRolloverText);
         }
 
-        /// <summary>The goods picker: the good (id or name) and the amount, then what the goods view shows.</summary>
+        /// <summary>The goods picker: the good (id, text name or the name `stock` prints) and the amount, then what
+        /// the goods view shows.</summary>
         private void Pick(string[] args)
         {
             int good;
             if (args.Length < 2 || !int.TryParse(args[0], NumberStyles.None, CultureInfo.InvariantCulture, out good))
                 good = args.Length > 0 ? Translate.GoodByName(args[0]) : -1;
+            SHCDESE.Interop.eGoods named;
+            if (good < 0 && args.Length > 0 && System.Enum.TryParse(args[0], true, out named))
+                good = (int)named;
             Panel.ButtonClicked("G" + good.ToString(CultureInfo.InvariantCulture));
             Panel.ButtonClicked("X" + Number(args, 1, 0).ToString(CultureInfo.InvariantCulture));
             Print("goods: " + MainViewModel.Instance.AlliesGoods_Info);

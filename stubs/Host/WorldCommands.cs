@@ -15,6 +15,7 @@ namespace Host
     public sealed partial class CommandRunner
     {
         private const string StartGoods = "Wood=100 Stone=50 Iron=20 Bread=40 Apple=30 Bow=5";
+        private const string NoTarget = ": the game found no target";
         private readonly Dictionary<int, int> _pendingTeams = new Dictionary<int, int>();
 
         partial void RegisterWorldCommands()
@@ -38,7 +39,8 @@ namespace Host
                 EngineInterface.RightClick(new[] { source.Id }, new[] { target.Id },
                     target.X / World.WorldUnitsPerTile, target.Y / World.WorldUnitsPerTile);
                 EngineInterface.run(World.Paused);
-                return World.Tribes[source.Tribe].AttackTargetUnit == target.Id ? "" : null;
+                if (World.Tribes[source.Tribe].AttackTargetUnit == target.Id) return "";
+                return target.Owner == source.Owner ? NoTarget : null;
             });
             _commands["shoot"] = args => Combat("shoot", args, (source, target) =>
             {
@@ -57,15 +59,15 @@ namespace Host
             _commands["burn"] = Burn;
             _commands["aiattack"] = args =>
             {
-                bool stopped;
-                bool attacks = Engine.EvaluateAttack(Number(args, 0, 0), Number(args, 1, 0), out stopped);
-                Print(Outcome("aiattack " + args[0] + " " + args[1] + ": " + (attacks ? "attacks" : "no attack"), !stopped));
+                bool decided;
+                bool attacks = Engine.EvaluateAttack(Number(args, 0, 0), Number(args, 1, 0), out decided);
+                Print(Decision("aiattack " + args[0] + " " + args[1] + ": " + (attacks ? "attacks" : "no attack"), attacks, decided));
             };
             _commands["aidefend"] = args =>
             {
-                bool stopped;
-                bool defends = Engine.EvaluateDefend(Number(args, 0, 0), Number(args, 1, 0), out stopped);
-                Print(Outcome("aidefend " + args[0] + " " + args[1] + ": " + (defends ? "defends" : "no defence"), !stopped));
+                bool decided;
+                bool defends = Engine.EvaluateDefend(Number(args, 0, 0), Number(args, 1, 0), out decided);
+                Print(Decision("aidefend " + args[0] + " " + args[1] + ": " + (defends ? "defends" : "no defence"), defends, decided));
             };
             _commands["march"] = March;
             _commands["airequest"] = args => Print(Outcome("airequest " + string.Join(" ", args),
@@ -99,6 +101,12 @@ namespace Host
         private static string Outcome(string what, bool wentOn)
         {
             return what + (wentOn ? " -> went on" : " -> stopped by the plug-in");
+        }
+
+        /// <summary>An AI lord's decision: a yes the plug-in gave is its decision, a no it gave stops the game's action.</summary>
+        private static string Decision(string what, bool yes, bool decided)
+        {
+            return decided && yes ? what + " -> decided by the plug-in" : Outcome(what, !decided);
         }
 
         /// <summary>`start N [net]`: a new skirmish, player 1 human, 2..N AI lords (net: networked, player 2 human).</summary>
@@ -202,7 +210,8 @@ namespace Host
             Print("building " + building.Id + ": player " + owner + " type " + type + " at " + args[2] + "," + args[3]);
         }
 
-        /// <summary>A combat event between two units; the action returns null when the plug-in stopped it.</summary>
+        /// <summary>A combat event between two units; the action returns null when the plug-in stopped it, NoTarget when
+        /// the game found no target.</summary>
         private void Combat(string name, string[] args, Func<Unit, Unit, string> action)
         {
             Unit source = LiveUnit(Number(args, 0, 0)), target = LiveUnit(Number(args, 1, 0));
@@ -211,8 +220,8 @@ namespace Host
                 Print(name + ": no such unit");
                 return;
             }
-            string detail = action(source, target);
-            Print(Outcome(name + " " + source.Id + " -> " + target.Id + (detail ?? ""), detail != null));
+            string detail = action(source, target), what = name + " " + source.Id + " -> " + target.Id;
+            Print(detail == NoTarget ? what + detail : Outcome(what + (detail ?? ""), detail != null));
         }
 
         private static Unit LiveUnit(int id)

@@ -153,21 +153,21 @@ namespace StandIn
         }
 
         /// <summary>An AI lord weighs attacking a player on its own account; on yes it lays siege to it.</summary>
-        public static bool EvaluateAttack(int ai, int target, out bool stopped)
+        public static bool EvaluateAttack(int ai, int target, out bool decided)
         {
             var decision = new AiDecision { Kind = AiDecisionKind.AttackOrder, Lord = ai, Requester = ai, Target = target };
             bool attacks = AiDecisions.Decide(decision);
-            stopped = decision.Decided;
+            decided = decision.Decided;
             if (attacks) World.Player(ai).SiegeTarget = target;
             return attacks;
         }
 
         /// <summary>An AI lord weighs defending a player.</summary>
-        public static bool EvaluateDefend(int ai, int defended, out bool stopped)
+        public static bool EvaluateDefend(int ai, int defended, out bool decided)
         {
             var decision = new AiDecision { Kind = AiDecisionKind.DefendOrder, Lord = ai, Requester = defended, Target = defended };
             bool defends = AiDecisions.Decide(decision);
-            stopped = decision.Decided;
+            decided = decision.Decided;
             return defends;
         }
 

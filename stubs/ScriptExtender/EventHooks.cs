@@ -110,10 +110,10 @@ namespace SHCDESE.EventAPI
             if (decision.Decided) return;
             if (decision.Kind == AiDecisionKind.AttackOrder)
                 OnPlayerAIEvaluateAttackOrder.Raise(new PlayerAIEvaluateAttackOrder { Phase = EventHookPhase.After, SourcePlayerId = decision.Requester,
-                    TargetPlayerId = decision.Lord, ContextPlayerId = decision.Target, ReturnValue = decision.Result, SkipOriginalFunction = decision.Decided });
+                    TargetPlayerId = decision.Lord, ContextPlayerId = decision.Target, ReturnValue = decision.Result });
             else if (decision.Kind == AiDecisionKind.DefendOrder)
                 OnPlayerAIEvaluateDefendOrder.Raise(new PlayerAIEvaluateDefendOrder { Phase = EventHookPhase.After, SourcePlayerId = decision.Requester,
-                    TargetPlayerId = decision.Lord, ReturnValue = decision.Result, SkipOriginalFunction = decision.Decided });
+                    TargetPlayerId = decision.Lord, ReturnValue = decision.Result });
             else
             {
                 var args = new PlayerAIRequestReceivedGoodsEventArg { Phase = EventHookPhase.After, SourcePlayerId = decision.Requester,

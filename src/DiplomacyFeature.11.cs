@@ -33,8 +33,8 @@ namespace StrongholdEuropeDE.Runtime
                 return;
             }
 
-            // The Post phase only records the value the native function returned. Blocking happens
-            // solely in Pre.
+            // The After phase only records the value the native function returned. Blocking happens
+            // solely in Before.
             if (e.Phase == EventHookPhase.After)
             {
                 NoteV2AllyOrderDecision(false, e.TargetPlayerId, e.SourcePlayerId, e.ContextPlayerId, e.ReturnValue, false);

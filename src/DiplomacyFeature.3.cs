@@ -80,7 +80,7 @@ namespace StrongholdEuropeDE.Runtime {
                 if (_epochOpenedByMapLoad) {
                     // MapLoaded deliberately checked this exact authoritative
                     // map surface first. Skip exactly once while preserving
-                    // every guard below and the later Post-only bootstrap.
+                    // every guard below and the later After-only bootstrap.
                     _epochOpenedByMapLoad = false;
                 } else {
                     // One feature tick can carry both facts, so don't double-open.
@@ -269,7 +269,7 @@ namespace StrongholdEuropeDE.Runtime {
             } finally { if(operation!=null)operation.Dispose(); }
         }
 
-        // Post-only readiness: the object model is populated and a living
+        // After-only readiness: the object model is populated and a living
         // local player is present on a loaded tile map.
         static bool IsPlayableMapRuntimeReady() {
             // Any exception while probing the object model counts as not ready.

@@ -308,7 +308,7 @@ namespace StrongholdEuropeDE.Runtime
                         coalition = _coalitions[coalition.CoalitionId];
                         state = _relations[coalition.CoalitionId];
                         // The strength reads need the native section, as tribute does.
-                        TryEnterNativeInventorySection(out var vassalSection);
+                        if (!TryEnterNativeInventorySection(out var vassalSection)) return;
                         using (vassalSection) ProcessV2Vassalage(coalition, state, day);
                     }
                 });

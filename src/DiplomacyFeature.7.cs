@@ -508,7 +508,7 @@ namespace StrongholdEuropeDE.Runtime
         {
             bool preObserved = false;
             int ownerThread = Environment.CurrentManagedThreadId;
-            // Only a Pre-phase event on this thread with exactly this player, good and amount sets
+            // Only a Before-phase event on this thread with exactly this player, good and amount sets
             // the flag; later or mismatching events are ignored. The subscription is disposed in
             // finally, so it does not outlive the call even when TryAddGood throws.
             IDisposable subscription = PlayerR3EventHooks.OnPlayerAddResource.Observable.Subscribe(e =>

@@ -1,7 +1,4 @@
-using System.Collections.Generic;
-using System.Reflection;
 using StandIn;
-using StrongholdEuropeDE.Runtime;
 using Xunit;
 
 namespace Tests
@@ -56,9 +53,8 @@ namespace Tests
         [Fact]
         public void AVassalObeysItsOverlordAndThePluginAnswersForIt()
         {
-            using (HostSession host = new HostSession(AlliedMap))
+            using (HostSession host = VassalageTests.Vassal())
             {
-                MakeVassal(2, 1);
                 host.Run("allyorder 2 1 3");
                 string answered = host.Run("frames 2");
                 Assert.Contains("event=vassal_order|hook=attack|status=obeyed", answered);
@@ -66,14 +62,6 @@ namespace Tests
                 Assert.Contains("_willattack_01.wav", answered);
                 Assert.DoesNotContain("SK_WILL_ATTACK_ENEMY", answered);
             }
-        }
-
-        /// <summary>Puts the coalition of the vassal under the overlord (as a submission would).</summary>
-        private static void MakeVassal(int vassal, int overlord)
-        {
-            var coalitions = HostSession.FeatureField<Dictionary<int, string>>("_playerCoalition");
-            var relations = HostSession.FeatureField<Dictionary<string, RelationState>>("_relations");
-            Assert.True(DiplomacyV2Vassalage.Establish(relations[coalitions[vassal]], vassal, overlord, 1, 0));
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using System.Reflection;
 using SHCDESE.Interop;
 using StandIn;
 using StrongholdEuropeDE.Runtime;
@@ -131,16 +130,14 @@ namespace Tests
         [Fact]
         public void AVassalMayNotBegGoodsFromItsOverlord()
         {
-            // No quick player path leads to vassalage (it takes days of military pressure), so the
-            // vassalage is set up through the plug-in's internals.
-            using (HostSession host = new HostSession(StartWithAlly))
+            // Lord 1 asks for stone, then submits under the player's siege: his request ends and he may ask no more.
+            using (HostSession host = VassalageTests.Vassal("airequest 2 Stone 5"))
             {
-                host.Run("airequest 2 Stone 5");
-                Assert.True(DiplomacyV2Vassalage.Establish(Relation("team:1"), 2, 1, 1, World.Day));
-                Assert.Contains("request: player 2 no longer asks for goods", host.Run("frames 2"));
-                Assert.Contains("airequest 2 Stone 5 -> stopped by the plug-in", host.Run("day 1", "airequest 2 Stone 5"));
+                Assert.Contains("request: player 2 no longer asks for goods", host.Output);
+                Assert.Contains("airequest 2 Stone 5 -> stopped by the plug-in", host.Run("airequest 2 Stone 5"));
                 Assert.Equal(0, World.Players[2].RequestGood);
             }
+            // A contract with the player as vassal only comes from a save, so it is set up through the plug-in's internals.
             using (HostSession host = new HostSession(StartWithAlly))
             {
                 Assert.True(DiplomacyV2Vassalage.Establish(Relation("team:1"), 1, 2, 1, World.Day));

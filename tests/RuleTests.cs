@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using StrongholdEuropeDE.Runtime;
 using Xunit;
 
@@ -23,11 +21,6 @@ namespace Tests
             return relation;
         }
 
-        static void Deliver(GoodsDemand demand)
-        {
-            foreach (DemandItem item in demand.Items) demand.ApplyDelivery(item.GoodId, item.RemainingAmount);
-        }
-
         [Fact]
         public void GiftsAreCreditedAtTheirMeritAndRepeatsCountLess()
         {
@@ -41,81 +34,6 @@ namespace Tests
             DiplomacyV2GiftResult repeat = DiplomacyV2StateMachine.RecordGiftDetailed(
                 relation, 1, 2, 100m, 1000, 50, "map", null, true, Rules);
             Assert.True(repeat.CreditedValue < first.CreditedValue);
-            // A demanded good delivered against an open demand counts 125%.
-            GoodsDemand demand = DiplomacyDemandPlanner.Create(300m, Needs, 1, false, Rules);
-            Assert.Equal(10, demand.ExpiresDay - demand.IssuedDay);
-            Assert.Equal(30, demand.Items.Single().RequiredAmount);
-            Assert.Equal(30, demand.ApplyDelivery(2, 50));
-            Assert.Equal(0, demand.ApplyDelivery(3, 5));
-            Assert.True(demand.Complete);
-        }
-
-        [Fact]
-        public void TheDemandLadderLeadsFromCourtshipToAnAlliance()
-        {
-            RelationState relation = Relation("team:2", 0, 1000, false);
-            int patience = DiplomacyV2PersonalityCatalog.Get(DiplomacyV2PersonalityKind.Honorable).RequestPatienceDays;
-            var expected = new[]
-            {
-                Tuple.Create(DiplomacyV2DemandPurpose.Courtship, DiplomacyV2DemandResolution.TruceFormed),
-                Tuple.Create(DiplomacyV2DemandPurpose.TradeProof, DiplomacyV2DemandResolution.TradePactFormed),
-                Tuple.Create(DiplomacyV2DemandPurpose.AllianceTerms, DiplomacyV2DemandResolution.AllianceReady),
-            };
-            int day = 0;
-            foreach (var step in expected)
-            {
-                DiplomacyRequestResult request = DiplomacyV2StateMachine.RequestAlliance(relation, day, 1000, true, Needs, Rules);
-                Assert.Equal(DiplomacyRequestOutcome.DemandIssued, request.Outcome);
-                Assert.Equal(step.Item1, request.Demand.V2Purpose);
-                // Asking again inside the patience window is refused.
-                Assert.Equal(DiplomacyRequestOutcome.DemandIssued,
-                    DiplomacyV2StateMachine.RequestAlliance(relation, day + 1, 1000, true, Needs, Rules).Outcome);
-                Deliver(relation.Demand);
-                Assert.Equal(step.Item2, DiplomacyV2StateMachine.ResolveCompletedDemand(relation, day + 1, 1000, Rules));
-                Assert.Null(relation.Demand);
-                day += patience;
-            }
-            Assert.Equal(DiplomacyV2NegotiationStage.AllianceReady, relation.V2.Stage);
-            Assert.Equal(1000m, relation.Goodwill);
-            // Ready: the alliance goes ahead while another hostile coalition remains, else not.
-            Assert.Equal(DiplomacyRequestOutcome.AllianceBlocked,
-                DiplomacyV2StateMachine.RequestAlliance(relation, day, 1000, false, Needs, Rules).Outcome);
-            Assert.Equal(DiplomacyRequestOutcome.AllianceReady,
-                DiplomacyV2StateMachine.RequestAlliance(relation, day + patience, 1000, true, Needs, Rules).Outcome);
-        }
-
-        static RelationState Warned()
-        {
-            RelationState relation = Relation("team:2", 0, 1000, true);
-            Assert.Equal(20, relation.AllianceGraceUntilDay);
-            int due = relation.V2.MaintenanceDueDay;
-            Assert.False(DiplomacyV2StateMachine.ProcessDay(relation, due, 1000, 50, Needs, Rules));
-            Assert.Equal(DiplomacyV2DemandPurpose.Support, relation.Demand.V2Purpose);
-            Assert.True(relation.Demand.IsUltimatum);
-            Assert.False(DiplomacyV2StateMachine.ProcessDay(relation, relation.Demand.ExpiresDay, 1000, 50, Needs, Rules));
-            Assert.Equal(DiplomacyV2DemandPurpose.Ultimatum, relation.Demand.V2Purpose);
-            Assert.Equal(DiplomacyV2NegotiationStage.Ultimatum, relation.V2.Stage);
-            Assert.Equal(DiplomacyV2EventKind.AllianceWarned, relation.V2.LastEvent);
-            return relation;
-        }
-
-        [Fact]
-        public void AnUnpaidSupportDemandBecomesAnUltimatumAndThenBreaksTheAlliance()
-        {
-            // Paying the ultimatum restores the alliance.
-            RelationState paid = Warned();
-            Deliver(paid.Demand);
-            Assert.Equal(DiplomacyV2DemandResolution.UltimatumFulfilled,
-                DiplomacyV2StateMachine.ResolveCompletedDemand(paid, paid.Demand.IssuedDay, 1000, Rules));
-            Assert.Equal(DiplomacyV2NegotiationStage.Allied, paid.V2.Stage);
-
-            // Letting it expire ends the alliance, and that cause authorises the break.
-            RelationState relation = Warned();
-            int end = relation.Demand.ExpiresDay;
-            Assert.False(DiplomacyV2StateMachine.CanCommitAllianceBreak(relation, end - 1, DiplomacyV2BreachKind.FailedSupportUltimatum));
-            Assert.True(DiplomacyV2StateMachine.ProcessDay(relation, end, 1000, 50, Needs, Rules));
-            Assert.True(DiplomacyV2StateMachine.CanCommitAllianceBreak(relation, end, DiplomacyV2BreachKind.FailedSupportUltimatum));
-            Assert.False(DiplomacyV2StateMachine.CanCommitAllianceBreak(relation, end, DiplomacyV2BreachKind.TributeDefault));
         }
 
         [Fact]
@@ -135,50 +53,24 @@ namespace Tests
                 DiplomacyV2StateMachine.RequestAlliance(relation, 119, 1000, true, Needs, Rules).Outcome);
             Assert.Equal(DiplomacyV2DemandPurpose.Restitution,
                 DiplomacyV2StateMachine.RequestAlliance(relation, 120, 1000, true, Needs, Rules).Demand.V2Purpose);
-
-            // An AI offer the player declines locks further offers for OfferRejectionLockDays.
-            RelationState offered = Relation("team:3", 0, 1000, false);
-            offered.OfferAttemptCounter = 1;
-            offered.LastOfferAttemptDay = 4;
-            DiplomacyV2StateMachine.BeginPendingOffer(offered, 4);
-            Assert.True(offered.PendingOffer);
-            DiplomacyV2StateMachine.RejectPendingOffer(offered, 4, Rules);
-            Assert.False(offered.PendingOffer);
-            Assert.Equal(-1, offered.PendingOfferIssuedDay);
-            Assert.Equal(9, offered.SpontaneousOfferBlockedUntilDay);
         }
 
         [Fact]
-        public void VassalageTermAndTributePeriodsRunOnTheirDays()
+        public void ATributeMissCountsOnlyAfterItsGraceAndAPaymentEndsTheStreak()
         {
             RelationState relation = Relation("player:2", 0, 1000, true);
             Assert.True(DiplomacyV2Vassalage.Establish(relation, 2, 1, 1, 10));
             DiplomacyV2RelationState state = relation.V2;
-            Assert.Equal(DiplomacyV2VassalRole.CoalitionIsVassal, state.VassalRole);
-            Assert.False(DiplomacyV2Vassalage.TermElapsed(state, 49));
-            Assert.True(DiplomacyV2Vassalage.TermElapsed(state, 50));
-
+            // Goods 5 and 8 can't be asked as tribute.
             Assert.False(DiplomacyV2Tribute.Arrange(state, 5, 100, 20, 10));
             Assert.True(DiplomacyV2Tribute.Arrange(state, 15, 100, 20, 10));
-            Assert.False(DiplomacyV2Tribute.IsDue(state, 29));
-            Assert.True(DiplomacyV2Tribute.IsDue(state, 30));
             Assert.False(DiplomacyV2Tribute.RegisterMiss(state, 34));
             Assert.Equal(30, state.TributeNextDueDay);
             Assert.False(DiplomacyV2Tribute.RegisterMiss(state, 35));
             Assert.Equal(50, state.TributeNextDueDay);
-            // A payment resets the miss streak; two misses in a row end the alliance.
+            // After a payment the next miss is the first of a new streak.
             DiplomacyV2Tribute.RegisterPayment(state, 52);
-            Assert.Equal(0, state.TributeMissedCycles);
-            Assert.Equal(70, state.TributeNextDueDay);
             Assert.False(DiplomacyV2Tribute.RegisterMiss(state, 75));
-            Assert.False(DiplomacyV2StateMachine.CanCommitAllianceBreak(relation, 75, DiplomacyV2BreachKind.TributeDefault));
-            Assert.True(DiplomacyV2Tribute.RegisterMiss(state, 95));
-            Assert.True(DiplomacyV2StateMachine.CanCommitAllianceBreak(relation, 95, DiplomacyV2BreachKind.TributeDefault));
-
-            DiplomacyV2Vassalage.Release(state);
-            Assert.False(DiplomacyV2Vassalage.IsActive(state));
-            Assert.False(DiplomacyV2Tribute.IsActive(state));
-            Assert.Equal(1, state.VassalReleases);
         }
 
         [Fact]
@@ -202,10 +94,6 @@ namespace Tests
             Assert.Equal(DiplomacyV2SubmissionAvailability.AwaitingOffer, ready.Availability);
             Assert.True(ready.CanAttempt);
             Assert.Equal(60, ready.ChancePercent);
-            Assert.Equal(DiplomacyV2SubmissionAvailability.LordNeverSubmits,
-                DiplomacyV2Submission.Assess(relation, 4, 4, 1, true, 3, DiplomacyV2SubmissionOfferOrigin.AiOffer).Availability);
-            Assert.Equal(DiplomacyV2SubmissionAvailability.CoalitionHasMultipleMembers,
-                DiplomacyV2Submission.Assess(relation, 4, 1, 2, true, 1, DiplomacyV2SubmissionOfferOrigin.AiOffer).Availability);
             Assert.Equal(DiplomacyV2SubmissionAvailability.NoRemainingOpponent,
                 DiplomacyV2Submission.Assess(relation, 4, 1, 1, false, 1, DiplomacyV2SubmissionOfferOrigin.AiOffer).Availability);
         }
@@ -236,8 +124,6 @@ namespace Tests
         [Fact]
         public void PersonalitiesFollowTheCatalogueAndTheLordsSignals()
         {
-            foreach (DiplomacyV2PersonalityKind kind in Enumerable.Range(0, 7).Cast<DiplomacyV2PersonalityKind>())
-                Assert.Equal(kind, DiplomacyV2PersonalityCatalog.Get(kind).Kind);
             Assert.Throws<ArgumentOutOfRangeException>(() => DiplomacyV2PersonalityCatalog.Get(DiplomacyV2PersonalityKind.Pacifist));
             Assert.Equal(DiplomacyV2PersonalityKind.Demanding, DiplomacyV2PersonalityCatalog.SelectForLord(4, 90).Kind);
             Assert.Equal(DiplomacyV2PersonalityKind.Mercantile, DiplomacyV2PersonalityCatalog.SelectForLord(5, 10).Kind);

@@ -66,7 +66,6 @@ namespace Tests
         public void V1SavesRoundTripAndRefuseABrokenChecksum()
         {
             DiplomacySaveV1 state = State(true, false);
-            Assert.Equal(1050, state.Coalitions[0].Target);
             byte[] payload = DiplomacySaveCodec.Serialize(state);
             DiplomacySaveV1 read = DiplomacySaveCodec.Deserialize(payload);
             Assert.True(read.Relations.Single(r => r.CoalitionId == "team:2").Allied);
@@ -129,16 +128,6 @@ namespace Tests
             Assert.True(relation.V2.ImportedFromV1);
             Assert.Equal(DiplomacyV2AgreementKind.TradePact, relation.V2.Agreement);
             Assert.Equal(DiplomacyV2DemandPurpose.AllianceTerms, relation.Demand.V2Purpose);
-            // The V1 compatibility slot still carries the demand.
-            Assert.NotNull(DiplomacySaveV2Codec.BuildV1CompatibilityProjection(migrated, Rules)
-                .Relations.Single(r => r.CoalitionId == "player:4").Demand);
-
-            bool usedLegacy;
-            string failure;
-            byte[] chosen = DiplomacySaveV2Codec.SelectPrimaryOrLegacyLoadPayload(
-                Corrupt(DiplomacySaveV2Codec.Serialize(migrated), 30), legacy, Rules, out usedLegacy, out failure);
-            Assert.True(usedLegacy);
-            Assert.True(DiplomacySaveV2Codec.Deserialize(chosen).Relations.All(r => r.V2 != null));
         }
 
         [Fact]

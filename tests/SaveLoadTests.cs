@@ -112,18 +112,15 @@ namespace Tests
             File.Delete(file);
         }
 
-        /// <summary>A skirmish with an alliance the plug-in formed (team 2 joins team 1) whose lord becomes a vassal,
-        /// a truce bought by paying its terms (player 3) and open truce terms (player 4).</summary>
+        /// <summary>A skirmish with an alliance the plug-in formed when Lord 1 (team 2 joins team 1) became the player's
+        /// vassal, a truce bought by paying its terms (player 3) and open truce terms (player 4).</summary>
         private static HostSession RichSession()
         {
-            HostSession host = new HostSession("start 4", "frames 5");
+            HostSession host = VassalageTests.Vassal();
             try
             {
-                Offer("team:2");
-                host.Run("frames 2", "yes", "frames 10", "ok");
                 RelationState ally = (RelationState)Field("_relations")["team:2"];
                 Assert.True(ally.Allied);
-                Call("EstablishV2Vassalage", Field("_coalitions")["team:2"], ally, 2, 1, 0, "player_demand", 30);
                 Assert.True(DiplomacyV2Vassalage.IsActive(ally.V2));
                 host.Run("give 1 Hops 3", "give 1 Wheat 3", "panel", "click 1", "click Request", "ok", "click Request", "frames 3", "ok",
                     "click 2", "click Request", "ok", "frames 2", "ok");

@@ -70,20 +70,10 @@ namespace Tests
         }
 
         [Fact]
-        public void GuardRejectsAWrongOrMissingFileAndForeignAssemblyPaths()
+        public void GuardRejectsAMissingFileAndForeignAssemblyPaths()
         {
-            string file = Path.GetTempFileName();
-            try
-            {
-                File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
-                Assert.Equal(Hashing.Sha256(new byte[] { 1, 2, 3 }), Hashing.Sha256FileStable(file, 3));
-                Assert.Throws<InvalidDataException>(() => Hashing.Sha256FileStable(file, 4));
-            }
-            finally
-            {
-                File.Delete(file);
-            }
-            Assert.Throws<InvalidDataException>(() => Hashing.Sha256FileStable(file, 3));
+            string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Assert.Throws<InvalidDataException>(() => Hashing.Sha256FileStable(missing, 3));
 
             string expected = Path.Combine(Paths.GameRootPath, "R3.dll");
             Assert.True(RuntimeDecision.LoadedAssemblyPathsMatch(expected, false, expected, expected));

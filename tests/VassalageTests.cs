@@ -25,11 +25,13 @@ namespace Tests
                 .Select(i => "unit " + player + " Knight " + (x + i % 5) + " " + (y + i / 5)).ToArray();
         }
 
-        /// <summary>Lord 1 (player 2) offers fealty on day 8 under the siege; yes makes him the player's vassal.</summary>
-        static HostSession Vassal()
+        /// <summary>Lord 1 (player 2) offers fealty on day 8 under the siege; yes makes him the player's vassal
+        /// (the lines given run once the siege stands).</summary>
+        internal static HostSession Vassal(params string[] before)
         {
             var host = new HostSession("start 4", "frames 5");
             host.Run(Siege(300, 200));
+            host.Run(before);
             host.Run("day 8", "yes", "frames 5", "ok", "ok");
             return host;
         }

@@ -525,7 +525,7 @@ namespace StrongholdEuropeDE.Runtime
 
 		/// <summary>
 		/// Drops a payload staged in the ending epoch on an earlier tick. One staged in the same
-		/// tick survives for ReconcileV2LegacySaveEpoch to adopt.
+		/// tick moves into the new epoch.
 		/// </summary>
 		private void BeginV2LegacyMapEpoch(long previousEpoch)
 		{
@@ -533,6 +533,9 @@ namespace StrongholdEuropeDE.Runtime
 				_v2PendingLegacySaveEpoch == previousEpoch &&
 				_v2PendingLegacySaveTick < _featureTicks) {
 				DiscardV2PendingLegacySave("native_epoch");
+			} else if (_v2PendingLegacySavePayload != null &&
+				_v2PendingLegacySaveEpoch == previousEpoch) {
+				_v2PendingLegacySaveEpoch = _mapEpoch;
 			}
 		}
 

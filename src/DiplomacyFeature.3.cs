@@ -37,8 +37,8 @@ namespace StrongholdEuropeDE.Runtime {
             ResetV2GoodsRequests();
             BeginV2LegacyMapEpoch(previousEpoch);
             // A payload staged in the previous epoch is dropped only if it was staged on an
-            // earlier feature tick. A load staged in the same tick that opens this epoch is left
-            // in place here.
+            // earlier feature tick. A load staged in the same tick that opens this epoch moves
+            // into this epoch.
             if (_pendingSavePayload != null
                 && _pendingSaveEpoch == previousEpoch
                 && _pendingSaveStagedFeatureTick < _featureTicks) {
@@ -46,7 +46,8 @@ namespace StrongholdEuropeDE.Runtime {
                 _pendingSaveEpoch = -1L;
                 _pendingSaveStagedFeatureTick = -1L;
                 Log("saving","status=stale_payload_discarded|trigger=native_epoch");
-            }
+            } else if (_pendingSavePayload != null && _pendingSaveEpoch == previousEpoch)
+                _pendingSaveEpoch = _mapEpoch;
             _sessionGeneration++;
             _mapActive = false;
             _mapDisabled = false;

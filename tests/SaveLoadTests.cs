@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using SHCDESE.API;
+using SHCDESE.EventAPI;
+using SHCDESE.EventAPI.MapLoader;
 using StandIn;
 using StrongholdEuropeDE.Runtime;
 using Xunit;
@@ -59,6 +62,26 @@ namespace Tests
                     RelationState migrated = after.Relations.Single(r => r.CoalitionId == relation.CoalitionId);
                     Assert.Equal(relation.Allied, migrated.Allied);
                     Assert.Equal(relation.Demand == null, migrated.Demand == null);
+                }
+            }
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void ASaveStagedInTheTickAMapStartOpensItsEpochIsRestored()
+        {
+            string file = Path.GetTempFileName();
+            using (var host = new HostSession("start 4", "frames 5"))
+            {
+                host.Run("save " + file);
+                foreach (string dropped in new[] { null, V2 })
+                {
+                    // The game hands the save's slots over, then starts the map, in one frame.
+                    ModSaveDataAPI.Instance.LoadAll(Slots(file).Where(slot => slot.Key != dropped).ToDictionary(slot => slot.Key, slot => slot.Value));
+                    MapLoaderR3EventHooks.OnStartMap.Raise(new MapStartEventArgs { Phase = EventHookPhase.After });
+                    string load = host.Run("frames 5");
+                    Assert.Contains(dropped == null ? "status=restored|" : "status=v1_import_migrated|", load);
+                    Assert.DoesNotContain("discarded", load);
                 }
             }
             File.Delete(file);

@@ -1392,9 +1392,9 @@ namespace StrongholdEuropeDE.Runtime
                 && state.Grudge > PermanentGrudgeFloor(state))
                 state.Grudge = Clamp100(Math.Max(PermanentGrudgeFloor(state),
                     state.Grudge - Profile(state).GrudgeRecoveryBasisPoints / 100m));
-            // An expired demand counts as missed and blocks further requests for the patience
-            // period.
-            if (relation.Demand != null && day >= relation.Demand.ExpiresDay)
+            // An expired demand not yet delivered counts as missed and blocks further requests for
+            // the patience period.
+            if (relation.Demand != null && day >= relation.Demand.ExpiresDay && !relation.Demand.Complete)
             {
                 MissDemand(relation, day, target);
                 relation.Demand = null;

@@ -56,6 +56,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ADeliveredDemandIsResolvedNotMissedOnceItsDayPasses()
+        {
+            RelationState relation = Relation("team:2", 0, 1000, false);
+            DiplomacyV2StateMachine.RecordGiftDetailed(relation, 0, 2, 300m, 1000, 50, "map", null, true, Rules);
+            GoodsDemand demand = DiplomacyV2StateMachine.RequestAlliance(relation, 0, 1000, true, Needs, Rules).Demand;
+            foreach (DemandItem item in demand.Items) demand.ApplyDelivery(item.GoodId, item.RequiredAmount);
+            DiplomacyV2StateMachine.ProcessDay(relation, demand.ExpiresDay, 1000, 50, Needs, Rules);
+            Assert.Same(demand, relation.Demand);
+            Assert.Equal(0, relation.V2.MissedDemands);
+            Assert.Equal(DiplomacyV2DemandResolution.TruceFormed,
+                DiplomacyV2StateMachine.ResolveCompletedDemand(relation, demand.ExpiresDay, 1000, Rules));
+        }
+
+        [Fact]
         public void ATributeMissCountsOnlyAfterItsGraceAndAPaymentEndsTheStreak()
         {
             RelationState relation = Relation("player:2", 0, 1000, true);

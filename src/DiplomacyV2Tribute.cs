@@ -130,7 +130,9 @@ namespace StrongholdEuropeDE.Runtime
             }
             state.TributeMissedCycles++;
             state.TributeDefaults++;
-            state.TributeNextDueDay = NextScheduledDay(state, day);
+            // The next slot follows the missed due day, so a grace as long as the interval skips
+            // none.
+            state.TributeNextDueDay = NextScheduledDay(state, day - GraceDays);
             state.TributeReassessmentPending = state.TributeGoodId == GoldGoodId;
             // True once consecutive misses reach 2. A payment resets the streak.
             return state.TributeMissedCycles >= MissedCyclesUntilBreak;

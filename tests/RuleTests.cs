@@ -85,6 +85,11 @@ namespace Tests
             // After a payment the next miss is the first of a new streak.
             DiplomacyV2Tribute.RegisterPayment(state, 52);
             Assert.False(DiplomacyV2Tribute.RegisterMiss(state, 75));
+            // A five-day tribute missed on its grace deadline is due again that day, and a second miss breaks.
+            Assert.True(DiplomacyV2Tribute.Arrange(state, 15, 100, 5, 80));
+            Assert.False(DiplomacyV2Tribute.RegisterMiss(state, 90));
+            Assert.Equal(90, state.TributeNextDueDay);
+            Assert.True(DiplomacyV2Tribute.RegisterMiss(state, 95));
         }
 
         [Fact]

@@ -225,7 +225,7 @@ namespace StrongholdEuropeDE.Runtime
                 return Text(
                     "Gleichstellung: mindestens ",
                     "Equal standing: at least ") +
-                    V2VassalOrderLogBudget.ToString(
+                    DiplomacyV2Vassalage.MinimumTermDays.ToString(
                         CultureInfo.InvariantCulture) +
                     Text(" Tage Lehnstreue und ",
                     " days of fealty and ") +

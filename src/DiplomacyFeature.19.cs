@@ -143,8 +143,8 @@ namespace StrongholdEuropeDE.Runtime
                                 if ((num3 & 1 << k) != 0)
                                 {
                                     int num4;
-                                    dictionary2.TryGetValue(k, out num4);
-                                    dictionary2[k] = num4 + 1;
+                                    dictionary2.TryGetValue(k + 1, out num4);
+                                    dictionary2[k + 1] = num4 + 1;
                                 }
                             }
                         }

@@ -438,7 +438,7 @@ namespace StrongholdEuropeDE.Runtime
             try
             {
                 owner.NoteLane(6);
-                skip = !owner.PopulateCombinedRoster(__instance, lordData);
+                skip = owner.PopulateCombinedRoster(__instance, lordData);
             }
             catch (Exception exception)
             {
@@ -447,7 +447,7 @@ namespace StrongholdEuropeDE.Runtime
                 owner.DisableMap("ui_roster", exception, false);
                 skip = true;
             }
-            return skip;
+            return !skip;
         }
 
         /// <summary>
@@ -497,7 +497,7 @@ namespace StrongholdEuropeDE.Runtime
             lock (OwnerGate) owner = _activeOwner;
             if (owner == null) return true;
             bool skip;
-            try { skip = !owner.HandleRollover(sender); }
+            try { skip = owner.HandleRollover(sender); }
             catch (Exception exception)
             {
                 // A rollover failure skips the native rollover. No panel is passed, so nothing is
@@ -505,7 +505,7 @@ namespace StrongholdEuropeDE.Runtime
                 owner.DegradeUiRefresh("ui_rollover", null, exception);
                 skip = true;
             }
-            return skip;
+            return !skip;
         }
 
         private static bool AlliesButtonPrefix(object __instance, string param)

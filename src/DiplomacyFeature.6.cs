@@ -490,11 +490,6 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         // restored.
         if (legacyMapIdentity && !LegacySaveMatchesNativePartition(saved))
             throw new InvalidDataException("legacy diplomacy save does not match the native team state");
-        _originalTeamPartition.Clear();
-        foreach (var original in saved.OriginalTeamPartition)
-        {
-            _originalTeamPartition.Add(original.Key, original.Value);
-        }
         if (legacyMapIdentity) Log("saving", "status=legacy_map_fingerprint_migrated");
         // Duplicate coalition ids among the relations throw here.
         Dictionary<string, RelationState> savedRelations = saved.Relations.ToDictionary(
@@ -523,11 +518,6 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
             }
         }
 
-        _frozenPrices.Clear();
-        foreach (var price in saved.FrozenPrices)
-        {
-            _frozenPrices.Add(price.Key, price.Value);
-        }
         // A saved team of zero is accepted only with a team journal, or when the live partition
         // already matches the save exactly.
         bool rawTeamZero = saved.TeamPartition.Values.Any(team => team == 0);
@@ -564,6 +554,16 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
                 expectedBase.OrderBy(entry => entry.Key)))
         {
             throw new InvalidOperationException("attested save partition changed before ownership adoption");
+        }
+        _originalTeamPartition.Clear();
+        foreach (var original in saved.OriginalTeamPartition)
+        {
+            _originalTeamPartition.Add(original.Key, original.Value);
+        }
+        _frozenPrices.Clear();
+        foreach (var price in saved.FrozenPrices)
+        {
+            _frozenPrices.Add(price.Key, price.Value);
         }
         // Always rebuild from the exact revalidated layer.  The initial native
         // game-start partition is transient and must never become a persistent

@@ -503,9 +503,9 @@ namespace StrongholdEuropeDE.Runtime
             DiplomacyV2Personality profile = Profile(state);
             if (relation.Demand != null)
             {
-                // An open demand is returned again until it expires. Once expired it counts as
-                // missed and blocks further requests.
-                if (gameDay < relation.Demand.ExpiresDay)
+                // An open demand is returned again until it expires, a delivered one until it is
+                // resolved. Once expired it counts as missed and blocks further requests.
+                if (gameDay < relation.Demand.ExpiresDay || relation.Demand.Complete)
                     return new DiplomacyRequestResult { Outcome = DiplomacyRequestOutcome.DemandIssued, Demand = relation.Demand };
                 MissDemand(relation, gameDay, target);
                 relation.Demand = null;

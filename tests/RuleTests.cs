@@ -64,6 +64,7 @@ namespace Tests
             foreach (DemandItem item in demand.Items) demand.ApplyDelivery(item.GoodId, item.RequiredAmount);
             DiplomacyV2StateMachine.ProcessDay(relation, demand.ExpiresDay, 1000, 50, Needs, Rules);
             Assert.Same(demand, relation.Demand);
+            Assert.Same(demand, DiplomacyV2StateMachine.RequestAlliance(relation, demand.ExpiresDay, 1000, true, Needs, Rules).Demand);
             Assert.Equal(0, relation.V2.MissedDemands);
             Assert.Equal(DiplomacyV2DemandResolution.TruceFormed,
                 DiplomacyV2StateMachine.ResolveCompletedDemand(relation, demand.ExpiresDay, 1000, Rules));

@@ -183,8 +183,8 @@ namespace StrongholdEuropeDE.Runtime
                 return !DiplomacyV2Vassalage.IsActive(s) && s.PendingVassalActionVassalPlayerId == local
                     && s.PendingVassalActionSinceDay == -1 && s.PendingVassalActionOverlordPlayerId == s.PendingVassalOverlordPlayerId
                     && s.PendingVassalActionRequestDay == s.PendingVassalOfferDay && s.PendingVassalActionQuoteAmount == s.PendingVassalTributeAmount
-                    && s.PendingVassalActionRequestDay >= 0 && s.PendingVassalActionQuoteAmount >= 25
-                    && s.PendingVassalActionQuoteAmount <= 1000
+                    && s.PendingVassalActionRequestDay >= 0 && s.PendingVassalActionQuoteAmount >= DiplomacyV2Vassalage.MinimumTributeAmount
+                    && s.PendingVassalActionQuoteAmount <= DiplomacyV2Vassalage.MaximumTributeAmount
                     && !DiplomacyV2StateMachine.HasOutstandingUltimatum(relation);
             // The remaining kinds act on the active vassalage. They must be anchored to its
             // current vassal, overlord and start day, and carry no quote.

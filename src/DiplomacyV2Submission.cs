@@ -312,13 +312,14 @@ namespace StrongholdEuropeDE.Runtime
             // cannot overflow. 100 becomes 125, 10 becomes 12 and is raised to the floor of 25,
             // and 900 becomes 1125 and is capped at 1000.
             long improved = ((long)amount * 125L) / 100L;
-            // OfferImprovementPercent doubles as the minimum tribute here, the same floor
-            // CanStageQuote, CanAcceptQuote and Validate enforce.
-            if (improved < OfferImprovementPercent)
+            // The minimum tribute is the same floor CanStageQuote, CanAcceptQuote and Validate
+            // enforce.
+            if (improved < DiplomacyV2Vassalage.MinimumTributeAmount)
             {
-                improved = OfferImprovementPercent;
+                improved = DiplomacyV2Vassalage.MinimumTributeAmount;
             }
-            return improved > 1000L ? 1000 : (int)improved;
+            return improved > DiplomacyV2Vassalage.MaximumTributeAmount
+                ? DiplomacyV2Vassalage.MaximumTributeAmount : (int)improved;
         }
 
         // Used when the recognized preconditions for a live offer are no
@@ -365,8 +366,8 @@ namespace StrongholdEuropeDE.Runtime
                 && state.SubmissionResponseDaysRemaining > 0
                 && state.SubmissionResponseDaysRemaining <= ResponseDays
                 && ValidOrigin(state.SubmissionOfferOrigin)
-                && state.SubmissionOfferTributeAmount >= OfferImprovementPercent
-                && state.SubmissionOfferTributeAmount <= 1000;
+                && state.SubmissionOfferTributeAmount >= DiplomacyV2Vassalage.MinimumTributeAmount
+                && state.SubmissionOfferTributeAmount <= DiplomacyV2Vassalage.MaximumTributeAmount;
         }
 
         internal static bool ObservePressure(DiplomacyV2RelationState state, int day, bool eligible)
@@ -536,7 +537,8 @@ namespace StrongholdEuropeDE.Runtime
                 && CanAiSubmit(lordId) && player >= 1 && player <= 8
                 && DiplomacyLogicalClock.IsValidSavedDay(day)
                 && day >= relation.RelationshipBlockedUntilDay && !HasOffer(relation.V2)
-                && amount >= OfferImprovementPercent && amount <= 1000;
+                && amount >= DiplomacyV2Vassalage.MinimumTributeAmount
+                && amount <= DiplomacyV2Vassalage.MaximumTributeAmount;
         }
 
         private static void CreateQuote(DiplomacyV2RelationState state, int player, int lordId, int amount,
@@ -672,8 +674,8 @@ namespace StrongholdEuropeDE.Runtime
                 || !ValidOrigin(state.SubmissionOfferOrigin)
                 || state.SubmissionOfferCreatedDay < 0 || state.SubmissionOfferCreatedDay > day
                 || state.SubmissionResponseDaysRemaining < 1 || state.SubmissionResponseDaysRemaining > ResponseDays
-                || state.SubmissionOfferTributeAmount < OfferImprovementPercent
-                || state.SubmissionOfferTributeAmount > 1000)
+                || state.SubmissionOfferTributeAmount < DiplomacyV2Vassalage.MinimumTributeAmount
+                || state.SubmissionOfferTributeAmount > DiplomacyV2Vassalage.MaximumTributeAmount)
             {
                 throw new InvalidOperationException("pending submission is invalid");
             }

@@ -68,12 +68,11 @@ namespace StrongholdEuropeDE.Runtime {
         /// Tick 100 gives 108.
         /// </summary>
         internal static long InputWindowUntil(long simulationTick) {
-            const long final = 8L;
-            if (simulationTick > long.MaxValue - final) {
+            if (simulationTick > long.MaxValue - InputWindowTicks) {
                 return long.MaxValue;
             }
 
-            return simulationTick + final;
+            return simulationTick + InputWindowTicks;
         }
 
         /// <summary>

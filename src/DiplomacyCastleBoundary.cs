@@ -189,12 +189,12 @@ namespace StrongholdEuropeDE.Runtime {
         /// observed tiles, because a stored 0 would give index -1.
         /// </summary>
         private int Root(int index) {
-            int eventual = _parents[index] - 1;
-            while (eventual != index) {
-                int next = _parents[eventual] - 1;
+            int parent = _parents[index] - 1;
+            while (parent != index) {
+                int next = _parents[parent] - 1;
                 _parents[index] = next + 1;
-                index = eventual;
-                eventual = next;
+                index = parent;
+                parent = next;
             }
 
             return index;

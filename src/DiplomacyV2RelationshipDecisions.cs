@@ -87,7 +87,7 @@ namespace StrongholdEuropeDE.Runtime {
                 kind == DiplomacyV2RelationshipDecisionKind.RejectAllianceOffer;
             // Validate reads these fields by position, so reordering or inserting one invalidates
             // every stored contract.
-            int[] v = {
+            int[] fields = {
                 1,
                 local,
                 player,
@@ -109,7 +109,7 @@ namespace StrongholdEuropeDE.Runtime {
                 s.VassalSinceDay,
                 s.VassalReleases
             };
-            return string.Join("|", v.Select(x => x.ToString(CultureInfo.InvariantCulture))) + "|" + Roster(c);
+            return string.Join("|", fields.Select(x => x.ToString(CultureInfo.InvariantCulture))) + "|" + Roster(c);
         }
         internal static bool Stage(RelationState r, CoalitionState c, int local, int player, int day, DiplomacyV2RelationshipDecisionKind kind, string contract) {
             // A decision that is already pending blocks a new one, so it cannot be overwritten.

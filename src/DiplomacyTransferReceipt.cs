@@ -11,9 +11,9 @@ namespace StrongholdEuropeDE.Runtime
             int senderBefore, int recipientBefore, int amount, int senderAfter, int recipientAfter)
         {
             return amount > 0 &&
-                (long)senderAfter == (long)senderBefore - amount &&
+                senderAfter == (long)senderBefore - amount &&
                 recipientAfter >= recipientBefore &&
-                (long)recipientAfter <= (long)recipientBefore + amount;
+                recipientAfter <= (long)recipientBefore + amount;
         }
     }
 }

@@ -57,7 +57,7 @@ namespace StrongholdEuropeDE.Runtime
         {
             long next = state.TributeNextDueDay;
             long interval = state.TributeIntervalDays;
-            long cycles = (Math.Max(0L, (long)day - next) / interval) + 1L;
+            long cycles = (Math.Max(0L, day - next) / interval) + 1L;
             return checked((int)(next + (cycles * interval)));
         }
 

@@ -111,16 +111,16 @@ namespace StrongholdEuropeDE.Runtime
             {
                 return false;
             }
-            if ((decimal)strongMilitary >= (decimal)weakMilitary *
+            if (strongMilitary >= (decimal)weakMilitary *
                 SubjugationRatioPercent / 100m)
             {
                 return true;
             }
-            bool pressure = (decimal)strongMilitary >=
+            bool pressure = strongMilitary >=
                             (decimal)weakMilitary *
                             PressureRatioPercent / 100m;
             bool weakNearDefeat = strongestOnMap > 0 &&
-                                  (decimal)weakMilitary <=
+                                  weakMilitary <=
                                   (decimal)strongestOnMap *
                                   NearDefeatPercentOfStrongest / 100m;
             return pressure && weakNearDefeat;

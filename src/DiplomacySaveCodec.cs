@@ -489,15 +489,15 @@ namespace StrongholdEuropeDE.Runtime
                     throw new InvalidDataException("submission journal requires its V2 envelope");
                 if (transition.Kind == DiplomacyTeamTransitionKind.FormAlliance)
                 {
-                    // Despite its name, this checks that some other coalition stays non-allied. An
-                    // alliance that would leave no hostile coalition is rejected.
-                    var hasAnotherAlliance = state.Relations.Any(candidate => !candidate.Allied && !string.Equals(candidate.CoalitionId, transition.CoalitionId, StringComparison.Ordinal));
+                    // This checks that some other coalition stays non-allied. An alliance that
+                    // would leave no hostile coalition is rejected.
+                    var hostileCoalitionRemains = state.Relations.Any(candidate => !candidate.Allied && !string.Equals(candidate.CoalitionId, transition.CoalitionId, StringComparison.Ordinal));
                     // An alliance is authorized by a pending offer, by goodwill reaching the
                     // coalition's target, or by a completed non-ultimatum demand. A recoverable V2
                     // submission offer also counts.
                     var decisionAuthorized = relation.PendingOffer || relation.Goodwill >= coalition.Target ||
                         (relation.Demand != null && !relation.Demand.IsUltimatum && relation.Demand.Complete);
-                    if (!hasAnotherAlliance || !(decisionAuthorized || v2OfferCanRecover))
+                    if (!hostileCoalitionRemains || !(decisionAuthorized || v2OfferCanRecover))
                         throw new InvalidDataException("pending alliance transition is not authorized");
                 }
                 // Apart from the reasons "tribute_default" and "vassal_rebellion", an AI break

@@ -170,14 +170,14 @@ namespace StrongholdEuropeDE.Runtime
                 SenderPlayer = reader.ReadInt32(), TargetPlayer = reader.ReadInt32(),
                 GameDay = reader.ReadInt32(), RollbackPending = reader.ReadBoolean()
             };
-            int lines = reader.ReadInt32();
+            int lineCount = reader.ReadInt32();
             // Also rejects 0, so a package always carries between 1 and 21 lines. ValidatePackage
             // checks the same bounds before anything is written.
-            if (lines < 1 || lines > MaximumGiftMemories)
+            if (lineCount < 1 || lineCount > MaximumGiftMemories)
             {
                 throw new InvalidDataException("V2 package line count is invalid");
             }
-            for (int index = 0; index < lines; index++)
+            for (int index = 0; index < lineCount; index++)
             {
                 p.Lines.Add(ReadModernTransfer(reader, schemaVersion));
             }
@@ -202,12 +202,12 @@ namespace StrongholdEuropeDE.Runtime
                 // Single throws InvalidOperationException when the coalition is missing or
                 // duplicated. That exception counts as a format failure.
                 CoalitionState coalition = save.Coalitions.Single(c => c.CoalitionId == relation.CoalitionId);
-                bool roster = (state.VassalPlayerId == save.LocalPlayerId ||
+                bool partiesInRoster = (state.VassalPlayerId == save.LocalPlayerId ||
                     coalition.MemberPlayerIds.Contains(state.VassalPlayerId)) &&
                     (state.VassalOverlordPlayerId == save.LocalPlayerId ||
                     coalition.MemberPlayerIds.Contains(state.VassalOverlordPlayerId));
                 if (!relation.Allied || !DiplomacyV2Vassalage.IsActive(state) ||
-                    !DiplomacyV2Tribute.IsActive(state) || !roster)
+                    !DiplomacyV2Tribute.IsActive(state) || !partiesInRoster)
                 {
                     DiplomacyV2Vassalage.ClearWithoutRelease(state);
                     DiplomacyV2Tribute.Clear(state);
@@ -618,14 +618,14 @@ namespace StrongholdEuropeDE.Runtime
                     // this coalition, the demand is made to expire on the break day. For example,
                     // a break on day 90 with a 30-day lifetime gives issued 60 and expires 90.
                     relation.Demand.IsUltimatum = relation.Allied;
-                    bool restored = projection.PendingTeamTransition != null &&
+                    bool aiBreakPending = projection.PendingTeamTransition != null &&
                         projection.PendingTeamTransition.Kind == DiplomacyTeamTransitionKind.AiBreak &&
                         string.Equals(projection.PendingTeamTransition.CoalitionId, relation.CoalitionId, StringComparison.Ordinal);
                     int lifetime = relation.Allied ? rules.UltimatumLifetimeDays : rules.DemandLifetimeDays;
-                    relation.Demand.IssuedDay = restored
+                    relation.Demand.IssuedDay = aiBreakPending
                         ? Math.Max(0, projection.PendingTeamTransition.GameDay - lifetime)
                         : projection.LastProcessedDay;
-                    relation.Demand.ExpiresDay = restored
+                    relation.Demand.ExpiresDay = aiBreakPending
                         ? projection.PendingTeamTransition.GameDay
                         : checked(projection.LastProcessedDay + lifetime);
                 }
@@ -1589,13 +1589,13 @@ namespace StrongholdEuropeDE.Runtime
             }
             state.ImportedFromV1 = reader.ReadBoolean();
             state.MigrationSourceVersion = reader.ReadInt32();
-            int memories = reader.ReadInt32();
-            if (memories < 0 || memories > MaximumGiftMemories)
+            int memoryCount = reader.ReadInt32();
+            if (memoryCount < 0 || memoryCount > MaximumGiftMemories)
             {
                 throw new InvalidDataException("diplomacy V2 gift-memory count is invalid");
             }
-            state.GiftMemory = new List<DiplomacyV2GiftMemory>(memories);
-            for (int i = 0; i < memories; i++)
+            state.GiftMemory = new List<DiplomacyV2GiftMemory>(memoryCount);
+            for (int i = 0; i < memoryCount; i++)
             {
                 state.GiftMemory.Add(new DiplomacyV2GiftMemory
                 {

@@ -941,7 +941,7 @@ namespace StrongholdEuropeDE.Runtime
             // A tribute reassessment is only valid on an active contract for good 15, and only
             // after at least one tribute period was paid or defaulted.
             if (s.TributeReassessmentPending &&
-                (!active || s.TributeGoodId != 15 ||
+                (!active || s.TributeGoodId != DiplomacyV2Tribute.GoldGoodId ||
                  (s.TributePaidCycles == 0 && s.TributeDefaults == 0)))
             {
                 throw new InvalidDataException("V2 tribute reassessment has no completed gold period");
@@ -978,9 +978,9 @@ namespace StrongholdEuropeDE.Runtime
                     !DiplomacyV2Vassalage.TermElapsed(s, s.VassalEqualityRequestedDay)) ||
                 !new[] { 2, 3, 4, 6, 7, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23, 24 }.Contains(s.TributeGoodId) ||
                 s.TributeAmount < 1 || s.TributeAmount > 1000000 ||
-                s.TributeIntervalDays < 5 || s.TributeIntervalDays > 120 ||
+                s.TributeIntervalDays < DiplomacyV2Tribute.MinimumIntervalDays || s.TributeIntervalDays > DiplomacyV2Tribute.MaximumIntervalDays ||
                 s.TributeNextDueDay < 0 || s.TributeNextDueDay > (long)day + s.TributeIntervalDays ||
-                s.TributeMissedCycles < 0 || s.TributeMissedCycles > 2)
+                s.TributeMissedCycles < 0 || s.TributeMissedCycles > DiplomacyV2Tribute.MissedCyclesUntilBreak)
             {
                 throw new InvalidDataException("V2 active vassal contract has invalid parties, dates or terms");
             }
@@ -1392,7 +1392,7 @@ namespace StrongholdEuropeDE.Runtime
                 return;
             }
             byte[] bytes = Encoding.ASCII.GetBytes(value);
-            if (bytes.Length > 512)
+            if (bytes.Length > DiplomacyV2RelationshipDecisions.MaximumContractBytes)
             {
                 throw new InvalidDataException("Relationship contract too long");
             }
@@ -1407,7 +1407,7 @@ namespace StrongholdEuropeDE.Runtime
             {
                 return null;
             }
-            if (length < 1 || length > 512)
+            if (length < 1 || length > DiplomacyV2RelationshipDecisions.MaximumContractBytes)
             {
                 throw new InvalidDataException("Relationship contract length is invalid");
             }

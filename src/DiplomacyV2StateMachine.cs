@@ -1157,11 +1157,11 @@ namespace StrongholdEuropeDE.Runtime
             if (kind == DiplomacyV2BreachKind.TributeDefault)
                 return DiplomacyV2Vassalage.IsActive(state)
                     && DiplomacyV2Tribute.IsActive(state)
-                    && state.TributeMissedCycles >= 2;
+                    && state.TributeMissedCycles >= DiplomacyV2Tribute.MissedCyclesUntilBreak;
             if (kind == DiplomacyV2BreachKind.VassalRebellion)
                 return DiplomacyV2Vassalage.IsActive(state)
                     && DiplomacyV2Vassalage.TermElapsed(state, day)
-                    && state.VassalStrengthEdgeDays >= 5
+                    && state.VassalStrengthEdgeDays >= DiplomacyV2Vassalage.RebellionEdgeDays
                     && DiplomacyV2Vassalage.RejectionBreaksRelation(state,
                         BreachSensitivityOf(state));
             return kind == DiplomacyV2BreachKind.FailedSupportUltimatum
@@ -1256,8 +1256,8 @@ namespace StrongholdEuropeDE.Runtime
             if ((state.PendingVassalOverlordPlayerId != 0 || state.PendingVassalTributeAmount != 0
                 || state.PendingVassalOfferDay != -1)
                 && (state.PendingVassalOverlordPlayerId < 1 || state.PendingVassalOverlordPlayerId > 8
-                || state.PendingVassalTributeAmount < 25
-                || state.PendingVassalTributeAmount > 1000
+                || state.PendingVassalTributeAmount < DiplomacyV2Vassalage.MinimumTributeAmount
+                || state.PendingVassalTributeAmount > DiplomacyV2Vassalage.MaximumTributeAmount
                 || state.PendingVassalOfferDay < 0 || state.PendingVassalOfferDay > lastProcessedDay
                 || !relation.Allied || DiplomacyV2Vassalage.IsActive(state) || HasOutstandingUltimatum(relation)))
                 throw new InvalidOperationException("diplomacy V2 pending fealty offer is invalid");

@@ -604,11 +604,11 @@ namespace StrongholdEuropeDE.Runtime
                     {
                         relation.Goodwill = Math.Max(
                             relation.Goodwill,
-                            (decimal)(coalition.Target * rules.UltimatumRestorePercent) / 100m);
+                            coalition.Target * rules.UltimatumRestorePercent / 100m);
                     }
                     else
                     {
-                        relation.Goodwill = Math.Max(relation.Goodwill, (decimal)coalition.Target);
+                        relation.Goodwill = Math.Max(relation.Goodwill, coalition.Target);
                     }
                 }
                 else
@@ -641,7 +641,7 @@ namespace StrongholdEuropeDE.Runtime
                 {
                     relation.Goodwill = Math.Min(
                         relation.Goodwill,
-                        (decimal)coalition.Target * 0.25m);
+                        coalition.Target * 0.25m);
                     relation.RelationshipBlockedUntilDay = Math.Max(
                         relation.RelationshipBlockedUntilDay,
                         checked(projection.LastProcessedDay + rules.BreakLockDays));

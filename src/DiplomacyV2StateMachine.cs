@@ -202,12 +202,12 @@ namespace StrongholdEuropeDE.Runtime
             // Capacity weighs military at 1.4 and economy at 0.8, treats negatives as 0, and is at
             // least 1 to keep the divisions defined. For example, economy 1000 and military 500
             // give 1500.
-            decimal localCapacity = Math.Max(1m, (decimal)Math.Max(0L, localEconomy) * 0.8m
-                + (decimal)Math.Max(0L, localMilitary) * 1.4m);
-            decimal foreignCapacity = Math.Max(1m, (decimal)Math.Max(0L, foreignEconomy) * 0.8m
-                + (decimal)Math.Max(0L, foreignMilitary) * 1.4m);
-            decimal hostileCapacity = Math.Max(1m, (decimal)Math.Max(0L, hostileEconomy) * 0.8m
-                + (decimal)Math.Max(0L, hostileMilitary) * 1.4m);
+            decimal localCapacity = Math.Max(1m, Math.Max(0L, localEconomy) * 0.8m
+                + Math.Max(0L, localMilitary) * 1.4m);
+            decimal foreignCapacity = Math.Max(1m, Math.Max(0L, foreignEconomy) * 0.8m
+                + Math.Max(0L, foreignMilitary) * 1.4m);
+            decimal hostileCapacity = Math.Max(1m, Math.Max(0L, hostileEconomy) * 0.8m
+                + Math.Max(0L, hostileMilitary) * 1.4m);
             decimal power = localCapacity / foreignCapacity;
             decimal foreignCenter;
             // Bands of the local-to-foreign capacity ratio. A ratio of 1500/750 = 2 lands in the

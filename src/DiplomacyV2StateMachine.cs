@@ -8,14 +8,11 @@ namespace StrongholdEuropeDE.Runtime
     internal static class DiplomacyV2StateMachine
     {
         /// <summary>
-        /// At most 21 goods are remembered per relation. The same value is the quiet period in days
-        /// before gratitude decays and grudge recovers.
+        /// At most 21 goods are remembered per relation.
         /// </summary>
         const int MaximumGiftMemories = 21;
         /// <summary>
-        /// Gift streaks and remaining gift value fade over 14 days. Hostile acts within 14 days add
-        /// to threat, and the value also appears as a day count in bonuses, blocks and breach
-        /// floors.
+        /// Gift streaks and remaining gift value fade over 14 days.
         /// </summary>
         const int GiftMemoryDecayDays = 14;
         /// <summary>
@@ -228,7 +225,7 @@ namespace StrongholdEuropeDE.Runtime
                 / (localCapacity + foreignCapacity), -100m, 100m);
             decimal threat = Clamp100(45m + leverage * 0.42m
                 + state.BreachPoints * 0.30m
-                + (state.LastHostileActDay >= 0 && gameDay - state.LastHostileActDay <= GiftMemoryDecayDays ? 12m : 0m));
+                + (state.LastHostileActDay >= 0 && gameDay - state.LastHostileActDay <= 14 ? 12m : 0m));
             // Share of hostile coalitions that are also the partner's enemies, at most 1. It is 0
             // when there are none.
             decimal breadth = boundedHostileCoalitions <= 0
@@ -931,7 +928,7 @@ namespace StrongholdEuropeDE.Runtime
             RefreshTrustCeiling(state);
             state.LastInteractionDay = gameDay;
             relation.RelationshipBlockedUntilDay = Math.Max(relation.RelationshipBlockedUntilDay,
-                checked(gameDay + Math.Min(42, limitedCount * GiftMemoryDecayDays)));
+                checked(gameDay + Math.Min(42, limitedCount * 14)));
             relation.SpontaneousOfferBlockedUntilDay = Math.Max(
                 relation.SpontaneousOfferBlockedUntilDay, relation.RelationshipBlockedUntilDay);
             MarkNegative(state, DiplomacyV2EventKind.AllianceBetrayalObserved, gameDay,
@@ -1035,7 +1032,7 @@ namespace StrongholdEuropeDE.Runtime
                 // Decay waits until the alliance grace period has passed.
                 if (day > relation.AllianceGraceUntilDay)
                 {
-                    if (day - state.LastSupportDay > MaximumGiftMemories)
+                    if (day - state.LastSupportDay > 21)
                         state.Gratitude = Clamp100(state.Gratitude
                             - Profile(state).GratitudeDecayBasisPoints / 100m);
                     if (day - state.LastInteractionDay > 45)
@@ -1378,7 +1375,7 @@ namespace StrongholdEuropeDE.Runtime
             }
             int giftGap = relation.LastGiftDay < 0 ? int.MaxValue : day - relation.LastGiftDay;
             // A relation that has never received a gift always loses gratitude here.
-            if (giftGap > MaximumGiftMemories)
+            if (giftGap > 21)
             {
                 decimal drop = Profile(state).GratitudeDecayBasisPoints / 100m;
                 state.Gratitude = Clamp100(state.Gratitude - drop);
@@ -1388,7 +1385,7 @@ namespace StrongholdEuropeDE.Runtime
                     - Profile(state).TrustDecayBasisPoints / 100m);
             // Grudge recovers only after 21 days without hostility, and never below the permanent
             // floor.
-            if ((state.LastHostileActDay < 0 || day - state.LastHostileActDay > MaximumGiftMemories)
+            if ((state.LastHostileActDay < 0 || day - state.LastHostileActDay > 21)
                 && state.Grudge > PermanentGrudgeFloor(state))
                 state.Grudge = Clamp100(Math.Max(PermanentGrudgeFloor(state),
                     state.Grudge - Profile(state).GrudgeRecoveryBasisPoints / 100m));
@@ -1660,9 +1657,9 @@ namespace StrongholdEuropeDE.Runtime
             DiplomacyV2Personality profile = Profile(state);
             // The interval never drops below 60 days. For example, a base of 90, reliability 85
             // (+14), a streak of 3 (+12) and dependency 40 (-5) give 111.
-            int reliabilityBonus = state.Reliability >= 80m ? GiftMemoryDecayDays : 0;
+            int reliabilityBonus = state.Reliability >= 80m ? 14 : 0;
             int streakBonus = Math.Min(30, state.FulfilledSupportStreak * 4);
-            int dependencyPenalty = Math.Min(GiftMemoryDecayDays,
+            int dependencyPenalty = Math.Min(14,
                 (int)Math.Floor(state.StrategicDependency / 8m));
             return Math.Max(60, profile.MaintenanceIntervalDays + reliabilityBonus
                 + streakBonus - dependencyPenalty);
@@ -1681,7 +1678,7 @@ namespace StrongholdEuropeDE.Runtime
             // History that restitution cannot erase. One abandonment plus one treacherous attack
             // gives 34 points and a grudge floor of 11.9. The floor is capped at 250.
             return Math.Min(250, state.ManualTreatyEnds * 5
-                + state.TreacherousAttacks * GiftMemoryDecayDays
+                + state.TreacherousAttacks * 14
                 + state.MilitaryIncursions * 10
                 + state.AllianceAbandonments * 20
                 + state.ObservedAllianceAbandonments * 4);

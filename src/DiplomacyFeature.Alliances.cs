@@ -860,7 +860,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void RefreshVanillaDiplomacyUi(object panel)
         {
-            NoteLane(6);
+            NoteLane(LaneUiPanel);
             lock (_gate)
             {
                 if (!_mapActive || _mapDisabled || panel == null)

@@ -19,7 +19,7 @@ namespace StrongholdEuropeDE.Runtime
     {
         public void Apply()
         {
-            NoteLane(8);
+            NoteLane(LaneLifecycle);
             // Apply runs once, after preparation. A second call, or a call before Prepare, throws
             // before any hook or handler is touched.
             if (!_prepared || _applied) throw new InvalidOperationException("Diplomacy must be prepared exactly once before apply");
@@ -287,7 +287,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void LogLaneIdentityOnce()
         {
-            NoteLane(0);
+            NoteLane(LaneFrame);
             ReportLaneMap();
             // The managed frame thread is rewritten on every frame. The stack alignment and native
             // thread id are captured once; -1 means not yet captured.
@@ -353,7 +353,7 @@ namespace StrongholdEuropeDE.Runtime
 
         public void RollbackOwned()
         {
-            NoteLane(8);
+            NoteLane(LaneLifecycle);
             bool proven;
             lock (_gate)
             {
@@ -437,7 +437,7 @@ namespace StrongholdEuropeDE.Runtime
             bool skip;
             try
             {
-                owner.NoteLane(6);
+                owner.NoteLane(LaneUiPanel);
                 skip = owner.PopulateCombinedRoster(__instance, lordData);
             }
             catch (Exception exception)
@@ -544,7 +544,7 @@ namespace StrongholdEuropeDE.Runtime
             if (owner == null || param != "ConfirmGoods") return;
             try
             {
-                owner.NoteLane(6);
+                owner.NoteLane(LaneUiPanel);
                 lock (owner._gate)
                 {
                     if (owner._nativeTransferProbe != null && owner._nativeTransferProbe.AlliedNativeTransfer && !owner._mapDisabled) owner.VerifyNativeTransferProbe();
@@ -558,7 +558,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private bool HandleButton(object panel, string param)
         {
-            NoteLane(6);
+            NoteLane(LaneUiPanel);
             lock (_gate)
             {
                 // v1.8.0: the one V2 goods ledger owns the shared request dialog. It handles
@@ -704,7 +704,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnLoadMap(MapLoadEventArgs e)
         {
-            NoteLane(3);
+            NoteLane(LaneMapLoader);
             // Only the Before phase opens an epoch and schedules bootstrap.
             if (e == null || e.Phase != EventHookPhase.Before) return;
             lock (_gate)
@@ -719,7 +719,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnLoadSave(LoadSaveGameEventArgs e)
         {
-            NoteLane(3);
+            NoteLane(LaneMapLoader);
             if (e == null || e.Phase != EventHookPhase.Before) return;
             lock (_gate)
             {

@@ -73,7 +73,7 @@ namespace StrongholdEuropeDE.Runtime {
         }
 
         void OnStartMap(MapStartEventArgs e) {
-            NoteLane(3);
+            NoteLane(LaneMapLoader);
             if (e == null || e.Phase != EventHookPhase.After) return;
             lock (_gate) {
                 // This flag is consumed exactly once. The next map start with the flag clear opens
@@ -296,7 +296,7 @@ namespace StrongholdEuropeDE.Runtime {
         }
 
         void OnUnloadMap(MapUnloadEventArgs e) {
-            NoteLane(3);
+            NoteLane(LaneMapLoader);
             if (e == null || e.Phase != EventHookPhase.Before) return;
             lock (_gate) {
                 // Also recover a deferred native restore/clear before local
@@ -381,7 +381,7 @@ namespace StrongholdEuropeDE.Runtime {
         // per lane and counts entries from a different thread.
         void NoteLane(int lane){
             // Lanes 0 to 8 match the nine report slots. Other values are ignored.
-            if(lane<0 || lane>=9)return;
+            if(lane<0 || lane>=LaneCount)return;
             int thread=Thread.CurrentThread.ManagedThreadId;
             DiplomacyRuntimeSafety.SaturatingIncrement(ref _laneEntries[lane]);
             // Managed thread ids are positive, so 0 marks a lane whose first thread is not yet
@@ -406,7 +406,7 @@ namespace StrongholdEuropeDE.Runtime {
             if(Interlocked.Exchange(ref _laneReportPending,0)==0)return;
             _laneNextReportTimestamp=now+Stopwatch.Frequency*5L;
             StringBuilder b=new StringBuilder(220);int foreign=0,drifting=0;
-            for(int i=0;i<9;i++){
+            for(int i=0;i<LaneCount;i++){
                 if(_laneEntries[i]==0)continue;
                 if(b.Length>0)b.Append(',');
                 b.Append(LaneNames[i]).Append(':').Append(_laneThread[i].ToString(CultureInfo.InvariantCulture)).Append('/').Append(_laneStackAlign[i].ToString(CultureInfo.InvariantCulture)).Append('/').Append(_laneEntries[i].ToString(CultureInfo.InvariantCulture));
@@ -431,7 +431,7 @@ namespace StrongholdEuropeDE.Runtime {
 
         long ReadSimulationTick() { return Interlocked.Read(ref _simulationTicks); }
         void OnSimulationTick(int ignored) {
-            NoteLane(1);
+            NoteLane(LaneSimulation);
             Interlocked.Increment(ref _simulationTicks);
             _simulationThreadId=Thread.CurrentThread.ManagedThreadId;
             _simulationStackAlign=StackAlignment();
@@ -439,7 +439,7 @@ namespace StrongholdEuropeDE.Runtime {
         }
 
         byte[] SaveData(SaveContext context) {
-            NoteLane(4);
+            NoteLane(LaneSave);
             lock (_gate) {
                 // A disabled map can still save real state while a native transfer or team
                 // recovery is unresolved, but only if every coalition has a relation and the
@@ -486,7 +486,7 @@ namespace StrongholdEuropeDE.Runtime {
             }
         }
         void LoadData(byte[] payload, LoadContext context) {
-            NoteLane(4);
+            NoteLane(LaneSave);
             lock (_gate) {
                 if (context == null || !context.IsSaveFile) return;
                 // The payload is cloned and stamped with its epoch and feature tick. A null

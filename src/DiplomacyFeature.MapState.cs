@@ -269,7 +269,7 @@ namespace StrongholdEuropeDE.Runtime
             _saveSuppressed = false;
             // Counters for all nine lanes are zeroed, and their stack alignments return to -1 like
             // the frame, simulation and detour alignments below.
-            for (int lane = 0; lane < 9; lane++)
+            for (int lane = 0; lane < LaneCount; lane++)
             {
                 Interlocked.Exchange(ref _laneThread[lane], 0);
                 Interlocked.Exchange(ref _laneSecondThread[lane], 0);

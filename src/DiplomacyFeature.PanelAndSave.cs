@@ -171,7 +171,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
     }
     private bool HandleRollover(object sender)
     {
-        NoteLane(6);
+        NoteLane(LaneUiPanel);
         lock (_gate)
         {
             if (!_mapActive || _mapDisabled || sender == null) return false;

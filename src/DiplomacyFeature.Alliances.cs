@@ -214,7 +214,7 @@ namespace StrongholdEuropeDE.Runtime
             // Good id 15 is changed through the gold API with the signed delta, even when the
             // delta is zero. Other goods are removed or added with a positive count, and a zero
             // delta changes nothing.
-            if (goodId == 15)
+            if (goodId == GoldGoodId)
             {
                 GamePlayerManagerAPI.Instance.AddPlayerGold(player, delta);
             }

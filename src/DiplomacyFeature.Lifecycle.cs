@@ -278,10 +278,10 @@ namespace StrongholdEuropeDE.Runtime
             _gateWorstMilliseconds = ms;
             _gateWorstStep = step;
             // At most one log line per instance: the first new worst above 5 ms.
-            if (ms > 5.0 && !_gateWorstLogged)
+            if (ms > CombatGateWaitMilliseconds && !_gateWorstLogged)
             {
                 _gateWorstLogged = true;
-                Log("gate_hold", "status=over_wait|step=" + Safe(step) + "|ms=" + ms.ToString("F1", CultureInfo.InvariantCulture) + "|wait_ms=" + 5.ToString(CultureInfo.InvariantCulture));
+                Log("gate_hold", "status=over_wait|step=" + Safe(step) + "|ms=" + ms.ToString("F1", CultureInfo.InvariantCulture) + "|wait_ms=" + CombatGateWaitMilliseconds.ToString(CultureInfo.InvariantCulture));
             }
         }
 

@@ -677,7 +677,7 @@ namespace StrongholdEuropeDE.Runtime
             }
             // An unconfirmed transfer gets 30 simulation ticks to complete before it is judged.
             // The unchecked subtraction keeps the elapsed count correct across tick wraparound.
-            if (!probe.CompletionObserved && unchecked(ReadSimulationTick() - probe.StartedTick) < 30)
+            if (!probe.CompletionObserved && unchecked(ReadSimulationTick() - probe.StartedTick) < NativeTransferVerificationTicks)
             {
                 return;
             }

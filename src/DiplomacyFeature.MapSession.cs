@@ -405,17 +405,17 @@ namespace StrongholdEuropeDE.Runtime {
             if(Volatile.Read(ref _laneReportPending)==0 || now<_laneNextReportTimestamp)return;
             if(Interlocked.Exchange(ref _laneReportPending,0)==0)return;
             _laneNextReportTimestamp=now+Stopwatch.Frequency*5L;
-            StringBuilder b=new StringBuilder(220);int foreign=0,drifting=0;
+            StringBuilder lanes=new StringBuilder(220);int foreign=0,drifting=0;
             for(int i=0;i<LaneCount;i++){
                 if(_laneEntries[i]==0)continue;
-                if(b.Length>0)b.Append(',');
-                b.Append(LaneNames[i]).Append(':').Append(_laneThread[i].ToString(CultureInfo.InvariantCulture)).Append('/').Append(_laneStackAlign[i].ToString(CultureInfo.InvariantCulture)).Append('/').Append(_laneEntries[i].ToString(CultureInfo.InvariantCulture));
-                if(_laneThreadDrift[i]>0){b.Append("/DRIFT").Append(_laneThreadDrift[i].ToString(CultureInfo.InvariantCulture));drifting++;}
+                if(lanes.Length>0)lanes.Append(',');
+                lanes.Append(LaneNames[i]).Append(':').Append(_laneThread[i].ToString(CultureInfo.InvariantCulture)).Append('/').Append(_laneStackAlign[i].ToString(CultureInfo.InvariantCulture)).Append('/').Append(_laneEntries[i].ToString(CultureInfo.InvariantCulture));
+                if(_laneThreadDrift[i]>0){lanes.Append("/DRIFT").Append(_laneThreadDrift[i].ToString(CultureInfo.InvariantCulture));drifting++;}
                 // This counts recorded lanes whose first thread differs from lane 0's first
                 // thread.
                 if(_laneThread[i]!=_laneThread[0] && _laneThread[0]!=0)foreign++;
             }
-            Log("lane_map","lanes="+b.ToString()+"|format=thread/stack_align/entries|foreign_threads="+foreign.ToString(CultureInfo.InvariantCulture)+"|drifting="+drifting.ToString(CultureInfo.InvariantCulture));
+            Log("lane_map","lanes="+lanes.ToString()+"|format=thread/stack_align/entries|foreign_threads="+foreign.ToString(CultureInfo.InvariantCulture)+"|drifting="+drifting.ToString(CultureInfo.InvariantCulture));
         }
 
         static unsafe int StackAlignment(){

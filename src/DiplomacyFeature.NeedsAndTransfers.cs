@@ -29,31 +29,31 @@ namespace StrongholdEuropeDE.Runtime
                 // A null result means no filter: AddNeed and AddFlatNeed then accept any sendable
                 // good. So a failed probe widens what can be asked for rather than blocking every
                 // need.
-                var annehmbar = ReceivableGoods(player, aic);
-                AddNeed(totals, player, (int)eGoods.Apple, aic.buy_apples_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Cheese, aic.buy_cheese_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Bread, aic.buy_bread_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Wheat, aic.buy_wheat_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Hops, aic.buy_hops_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Wood, aic.trade_wood_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Stone, aic.trade_stone_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Iron, aic.trade_resources_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Flour, aic.trade_flour_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Ale, aic.trade_ale_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Pitch, aic.trade_pitch_at, annehmbar);
-                AddNeed(totals, player, (int)eGoods.Gold, aic.base_gold_reserves, annehmbar);
+                var receivable = ReceivableGoods(player, aic);
+                AddNeed(totals, player, (int)eGoods.Apple, aic.buy_apples_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Cheese, aic.buy_cheese_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Bread, aic.buy_bread_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Wheat, aic.buy_wheat_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Hops, aic.buy_hops_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Wood, aic.trade_wood_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Stone, aic.trade_stone_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Iron, aic.trade_resources_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Flour, aic.trade_flour_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Ale, aic.trade_ale_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Pitch, aic.trade_pitch_at, receivable);
+                AddNeed(totals, player, (int)eGoods.Gold, aic.base_gold_reserves, receivable);
                 // All eight weapon and armour goods share one threshold, the higher of the two AI
                 // values. Each of them is counted as a separate need against that same target.
-                var armorPrice = Math.Max(aic.trade_weapons_at, aic.buy_weapons);
+                var weaponsThreshold = Math.Max(aic.trade_weapons_at, aic.buy_weapons);
                 foreach (var good in new[]
                          {
                              eGoods.Bow, eGoods.Crossbow, eGoods.Spear, eGoods.Pike,
                              eGoods.Mace, eGoods.Sword, eGoods.LeatherArmour, eGoods.Armour
                          })
                 {
-                    AddNeed(totals, player, (int)good, armorPrice, annehmbar);
+                    AddNeed(totals, player, (int)good, weaponsThreshold, receivable);
                 }
-                AddProductionAndRecruitmentNeeds(totals, player, aic, annehmbar);
+                AddProductionAndRecruitmentNeeds(totals, player, aic, receivable);
             }
 
             if (totals.Count == 0)

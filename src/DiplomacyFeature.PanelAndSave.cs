@@ -52,10 +52,10 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         object orders = FindElement(panel, "EuropeDiplomacyOrders");
         object send = FindElement(panel, "EuropeDiplomacySend");
         object request = FindElement(panel, "EuropeDiplomacyRequest");
-        object unlock = FindElement(panel, "EuropeDiplomacyBreak");
+        object breakButton = FindElement(panel, "EuropeDiplomacyBreak");
         // The degraded warning is logged once, as long as the flag stays set.
         if ((slot6 == null || title == null || orders == null || send == null || request == null ||
-             unlock == null || !layoutActive) &&
+             breakButton == null || !layoutActive) &&
             !_uiExtensionWarningLogged)
         {
             _uiExtensionWarningLogged = true;
@@ -118,11 +118,11 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         CoalitionState coalition = _coalitions[coalitionId];
         RelationState relation = _relations[coalitionId];
         bool relationAllied = relation.Allied;
-        bool canUnlock = V2HasBreakableAgreement(relation);
+        bool canBreakAgreement = V2HasBreakableAgreement(relation);
         SetVisibilityIfPresent(orders, relationAllied);
         SetVisibilityIfPresent(send, true);
         SetVisibilityIfPresent(request, true);
-        SetVisibilityIfPresent(unlock, relationAllied || canUnlock);
+        SetVisibilityIfPresent(breakButton, relationAllied || canBreakAgreement);
         // Enemy path: the icon spacing is added only when a demand icon is shown, order and help
         // faces are cleared, and the confirm button is hidden.
         if (!relationAllied)

@@ -501,7 +501,7 @@ namespace StrongholdEuropeDE.Runtime
         {
             return goodId == (int)eGoods.Gold
                 ? Math.Max(0, GamePlayerManagerAPI.Instance.GetPlayerGold(player))
-                : GamePlayerManagerAPI.Instance.GetGoodAmount(player, (eGoods)(short)goodId);
+                : GamePlayerManagerAPI.Instance.GetGoodAmount(player, (eGoods)goodId);
         }
 
         private static bool AddGoodWithExactHookArguments(int player, int goodId, int amount)
@@ -520,7 +520,7 @@ namespace StrongholdEuropeDE.Runtime
                     return;
                 preObserved = true;
             });
-            try { GamePlayerManagerAPI.Instance.TryAddGood(player, (eGoods)(short)goodId, amount); }
+            try { GamePlayerManagerAPI.Instance.TryAddGood(player, (eGoods)goodId, amount); }
             finally { subscription.Dispose(); }
             // A call that the hook did not see with these exact arguments throws instead of
             // reporting success.
@@ -543,7 +543,7 @@ namespace StrongholdEuropeDE.Runtime
                     return;
                 preObserved = true;
             });
-            try { GamePlayerManagerAPI.Instance.RemoveGood(player, (eGoods)(short)goodId, amount, false); }
+            try { GamePlayerManagerAPI.Instance.RemoveGood(player, (eGoods)goodId, amount, false); }
             finally { subscription.Dispose(); }
             if (!preObserved)
                 throw new InvalidOperationException("native remove-good hook did not attest its exact arguments");

@@ -80,7 +80,7 @@ namespace StrongholdEuropeDE.Runtime
                 for (var index = 0; index < SendableGoods.Length; index = checked(index + 1))
                 {
                     var good = SendableGoods[index];
-                    if (good != (int)eGoods.Gold && players.GetGoodAmount(player, (eGoods)(short)good) > 0)
+                    if (good != (int)eGoods.Gold && players.GetGoodAmount(player, (eGoods)good) > 0)
                     {
                         goods.Add(good);
                     }
@@ -204,7 +204,7 @@ namespace StrongholdEuropeDE.Runtime
             // the target.
             var current = goodId == (int)eGoods.Gold
                 ? Math.Max(0, GamePlayerManagerAPI.Instance.GetPlayerGold(player))
-                : Math.Max(0, GamePlayerManagerAPI.Instance.GetGoodAmount(player, (eGoods)(short)goodId));
+                : Math.Max(0, GamePlayerManagerAPI.Instance.GetGoodAmount(player, (eGoods)goodId));
             var deficit = Math.Max(0, desired - current);
             if (deficit <= 0)
             {

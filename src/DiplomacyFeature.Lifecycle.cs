@@ -93,7 +93,7 @@ namespace StrongholdEuropeDE.Runtime
                 // This count grows on every call, even with no active map. ScheduleMapBootstrap
                 // uses it to hold a bootstrap back until at least one later tick.
                 _featureTicks = _featureTicks + 1L;
-                // v0.3.9 round 3: a map boundary that the battle gate had to defer must not
+                // A map boundary that the battle gate had to defer must not
                 // leave the old team's vanilla alliance portraits bound to capture.
                 if (_deferredPortraitRestore && CanPresentDiplomacyUi)
                 {
@@ -101,7 +101,7 @@ namespace StrongholdEuropeDE.Runtime
                     try { RestoreVanillaPortraitLayout(CurrentAlliesPanel()); }
                     catch (Exception ex) { Log("ui", "status=portrait_restore_failed|reason=" + ex.GetType().Name); }
                 }
-                // Round 11: the Continue quit is deferred out of its own button callback
+                // The Continue quit is deferred out of its own button callback
                 // (its DestroyMap cycle invalidates the calling overlay). The saved session
                 // resumes on the next managed frame or harmlessly at the main menu.
                 if (_deferredDisableStage != null)
@@ -165,7 +165,7 @@ namespace StrongholdEuropeDE.Runtime
                     // GateStepBegin resets the step clock. Each GateStep below measures the time
                     // since the previous mark.
                     GateStepBegin();
-                    // v0.5.0: package compensation is the first managed maintenance item.
+                    // Package compensation is the first managed maintenance item.
                     // Startup re-arms the unproven probe before the next transfer can run.
                     if (_inventoryRestorePending)
                     {
@@ -221,7 +221,7 @@ namespace StrongholdEuropeDE.Runtime
             }
         }
 
-        // v0.4.9: touch every game manager once at a cold point before the first
+        // Touch every game manager once at a cold point before the first
         // map session needs it.
         private void WarmUpNativeManagers()
         {
@@ -255,7 +255,7 @@ namespace StrongholdEuropeDE.Runtime
             Log("warmup", "status=done|managers=" + fresh.ToString(CultureInfo.InvariantCulture) + "/" + names.Length.ToString(CultureInfo.InvariantCulture));
         }
 
-        // v3.8.0: lane-gate diagnostics. The first step that sets a new worst time
+        // Lane-gate diagnostics. The first step that sets a new worst time
         // above five milliseconds is logged once.
         private void GateStepBegin()
         {
@@ -316,7 +316,7 @@ namespace StrongholdEuropeDE.Runtime
             int faults = Volatile.Read(ref _combatSnapshotFaults);
             if (skips != _combatGateSkipsLogged || blocks != _combatSnapshotBlocksLogged || faults != _combatSnapshotFaultsLogged)
             {
-                // v0.4.6/v0.4.7 round 22: log the skip growth at most once per five
+                // Log the skip growth at most once per five
                 // seconds on the frequent map lane instead of every frame.
                 if (_gateWatch.ElapsedMilliseconds - _combatGateSkipLogAt >= 5000L)
                 {
@@ -366,7 +366,7 @@ namespace StrongholdEuropeDE.Runtime
                 }
             
             
-                // v0.3.3: a mixed native ownership or alliance-membership state means the rollback was
+                // A mixed native ownership or alliance-membership state means the rollback was
                 // already retained deliberately. Keep the command hooks too, instead of removing the
                 // only remaining public vanilla route back to the owner.
                 proven = !_rollbackGuardActive && _nativeTransferProbe == null && _pendingPackage == null && !_disabledTeamRecoveryPending;
@@ -561,7 +561,7 @@ namespace StrongholdEuropeDE.Runtime
             NoteLane(LaneUiPanel);
             lock (_gate)
             {
-                // v1.8.0: the one V2 goods ledger owns the shared request dialog. It handles
+                // The one V2 goods ledger owns the shared request dialog. It handles
                 // its increment buttons and Confirm before old TransferVM/alliance branches.
                 bool goodsCommandHandled;
                 // The goods request dialog is checked before the active-map test. Its out value
@@ -640,7 +640,7 @@ namespace StrongholdEuropeDE.Runtime
                 // A value of zero or less means no player is selected, and every player-specific
                 // branch below is skipped.
                 int player = SelectedPlayer(panel);
-                // v0.5.0: vassal acceptance is modal and owns NO/YES. Suppress the hidden
+                // Vassal acceptance is modal and owns NO/YES. Suppress the hidden
                 // native alliance buttons so a no answer cannot request alliance with the lord.
                 if (TryHandleV2AllianceUiCommand(panel, param)) return true;
                 // While the overview is shown, per-player actions are swallowed.
@@ -652,7 +652,7 @@ namespace StrongholdEuropeDE.Runtime
                 {
                     string coalition;
                     RelationState relation;
-                    // v1.8.9: demand labels own the adjacent action; Confirm never depends
+                    // Demand labels own the adjacent action; Confirm never depends
                     // on which rollover text arrived last and native resources never mutate.
                     if (_playerCoalition.TryGetValue(player, out coalition) && _relations.TryGetValue(coalition, out relation) && relation.Demand != null)
                     {
@@ -757,7 +757,7 @@ namespace StrongholdEuropeDE.Runtime
             }
             try
             {
-                // v0.4.2: resumed sessions stay paused until a human observes a safe
+                // Resumed sessions stay paused until a human observes a safe
                 // state and resumes play.
                 if (IsPlayableMapRuntimeReady()) PauseRestoredSession();
             }

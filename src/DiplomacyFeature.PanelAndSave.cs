@@ -623,9 +623,9 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
             ? saved.NativeDayAnchor
             : ScriptExtenderNativeBridge.CurrentDay();
 
-        // Migration E reconciliation: inventory WAL decisions and the save's
+        // Reconciliation: inventory WAL decisions and the save's
         // native snapshot plus pending transfer come from one atomic file.
-        // Do not let a stale native deque run before Migration E decides.
+        // Do not let a stale native deque run before reconciliation decides.
         _pendingTeamTransition = CopyPendingTeamTransition(saved.PendingTeamTransition);
         // The session generation and map fingerprint are recorded only when a team journal exists;
         // otherwise they are cleared.

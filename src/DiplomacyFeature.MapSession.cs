@@ -149,7 +149,7 @@ namespace StrongholdEuropeDE.Runtime {
                 _nativeEnemyTransferSupported = null;
                 try {
                     bool networked = GameNetworkAPI.IsNetworkedEnvironment();
-                    bool localHost = true; int other = -1; int activePlayers = -1;
+                    bool localHost = true; int otherHumans = -1; int activePlayers = -1;
                     if(networked){
                         localHost = GameNetworkAPI.IsLocalHost();
                         activePlayers = GameNetworkAPI.GetNumActivePlayers();
@@ -157,12 +157,12 @@ namespace StrongholdEuropeDE.Runtime {
                         if(snapshotPlayers != null){
                             // When not networked, or when no player snapshot is available, this
                             // count stays at -1.
-                            other = 0;
+                            otherHumans = 0;
                             foreach(var member in snapshotPlayers){
                                 // These are remote present humans, not local AI lords.
                                 if(member != null && !member.kicked
                                     && !member.skirmishAI && !member.isSelf
-                                    && member.steamID > 1000UL) other++;
+                                    && member.steamID > 1000UL) otherHumans++;
                             }
                         }
                     }
@@ -175,16 +175,16 @@ namespace StrongholdEuropeDE.Runtime {
                     bool mapScopePlausible = skirmishPath != 1
                         && skirmishPath != 2 && coopTrail == 0;
                     Log("session_scope","status="
-                        + RuntimeSessionScopeDecision.Status(networked,localHost,other)
+                        + RuntimeSessionScopeDecision.Status(networked,localHost,otherHumans)
                         + "|networked=" + (networked ? "true" : "false")
                         + "|local_host=" + (localHost ? "true" : "false")
                         + "|active_players=" + activePlayers.ToString(CultureInfo.InvariantCulture)
-                        + "|other_humans=" + other.ToString(CultureInfo.InvariantCulture)
+                        + "|other_humans=" + otherHumans.ToString(CultureInfo.InvariantCulture)
                         + "|skirmish_path=" + skirmishPath.ToString(CultureInfo.InvariantCulture)
                         + "|coop_trail=" + coopTrail.ToString(CultureInfo.InvariantCulture)
                         + "|trigger=" + Safe(trigger));
                     if(!mapScopePlausible || !RuntimeSessionScopeDecision.AllowsDiplomacyMap(
-                        networked, localHost, other,
+                        networked, localHost, otherHumans,
                         GameData.Instance != null,
                         GameData.Instance != null && GameData.Instance.lastGameState != null,
                         GameData.Instance != null && GameData.Instance.multiplayerMap,

@@ -583,8 +583,7 @@ namespace StrongholdEuropeDE.Runtime
                     // Unboxing casts: both fields must hold int values.
                     int resource = (int)_selectedGoodsField.GetValue(panel);
                     int amount = (int)_selectedGoodsAmountField.GetValue(panel);
-                    int target = _pendingGoodsTarget;
-                    QueueGoodsCommand(panel, target, resource, amount, null);
+                    QueueGoodsCommand(panel, _pendingGoodsTarget, resource, amount, null);
                     return true;
                 }
                 // Without a pending target, a valid Confirm falls through the later checks and

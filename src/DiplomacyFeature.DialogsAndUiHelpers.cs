@@ -374,7 +374,7 @@ namespace StrongholdEuropeDE.Runtime
         }
         private void CompleteDiplomacyDialog(DiplomacyDialog dialog, bool accepted)
         {
-            NoteLane(7);
+            NoteLane(LaneUiDialog);
             lock (_gate)
             {
                 // A native close can arrive after map teardown. Only the exact

@@ -432,7 +432,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnV2TribeMoveOrder(TribeIssueOrderMoveHereEventArgs e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             // Only the Before phase can skip the original move function.
             if (e is null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before) return;
             // If the gate is busy, the order passes unchanged. The finally below releases the gate

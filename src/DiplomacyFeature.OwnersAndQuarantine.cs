@@ -27,7 +27,7 @@ namespace StrongholdEuropeDE.Runtime
     {
         private void OnDiplomacyAiAttackEvaluation(PlayerAIEvaluateAttackOrder e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null)
             {
                 return;
@@ -125,7 +125,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnDiplomacyReceivedGoods(PlayerAIRequestReceivedGoodsEventArg e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null || e.Phase != EventHookPhase.After)
             {
                 return;

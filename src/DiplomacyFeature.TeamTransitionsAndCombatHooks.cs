@@ -451,7 +451,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnDiplomacyTribeOrder(SHCDESE.EventAPI.Tribes.TribeIssueOrderWithTargetEventArgs e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before) return;
             try
             {
@@ -498,7 +498,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnDiplomacyProjectileSpawn(SHCDESE.EventAPI.Projectiles.ProjectileSpawnEventArgs e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before) return;
             if (!TryEnterCombatGate()) { ApplyContendedCombatProtection(e); return; }
             try
@@ -564,7 +564,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnDiplomacySpawnFire(SHCDESE.EventAPI.Projectiles.SpawnFireEventArgs e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before) return;
             if (!TryEnterCombatGate()) { ApplyContendedCombatProtection(e); return; }
             try
@@ -615,7 +615,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnDiplomacyMeleeDamage(SHCDESE.EventAPI.Units.UnitTakeDamageByMeleeEventArgs e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before) return;
             NoteDetourLane("melee_damage");
             if (!TryEnterCombatGate()) { ApplyContendedCombatProtection(e); return; }
@@ -649,7 +649,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnDiplomacyProjectileDamage(SHCDESE.EventAPI.Units.UnitTakeDamageByProjectileEventArgs e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before) return;
             if (!TryEnterCombatGate()) { ApplyContendedCombatProtection(e); return; }
             try
@@ -682,7 +682,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnDiplomacyBuildingDamage(SHCDESE.EventAPI.Buildings.BuildingTileTakeDamageEventArgs e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null || e.Phase != SHCDESE.EventAPI.EventHookPhase.Before) return;
             if (!TryEnterCombatGate()) { ApplyContendedCombatProtection(e); return; }
             try
@@ -715,7 +715,7 @@ namespace StrongholdEuropeDE.Runtime
 
         private void OnDiplomacyAiDefendEvaluation(SHCDESE.EventAPI.Player.PlayerAIEvaluateDefendOrder e)
         {
-            NoteLane(2);
+            NoteLane(LaneNative);
             if (e == null) return;
             // The After phase only records the native decision. The Before phase may force a
             // defend order.

@@ -182,7 +182,7 @@ namespace StrongholdEuropeDE.Runtime
         /// Waits at most 5 ms for the gate so a native hook never stalls on it. A miss is counted,
         /// and the caller gets false.
         /// </summary>
-        private bool TryEnterCombatGate() { if (Monitor.TryEnter(_gate, 5)) return true; Interlocked.Increment(ref _combatGateSkips); return false; }
+        private bool TryEnterCombatGate() { if (Monitor.TryEnter(_gate, CombatGateWaitMilliseconds)) return true; Interlocked.Increment(ref _combatGateSkips); return false; }
 
         private bool ContendedCombatMustBeBlocked(Func<CombatProtectionSnapshot, bool> evaluate)
         {
@@ -209,7 +209,7 @@ namespace StrongholdEuropeDE.Runtime
                 // scaled by 8 into world tiles, e.g. (10, 20) becomes (80, 160). On overflow,
                 // checked throws, and the catch above blocks the order.
                 return (e.AICommand == TribeAICommand.MoveToAndAttack || e.AICommand == TribeAICommand.GuardPosition)
-                    && checked(ContendedProtectedAssetNear(snapshot, source, e.TargetValue1 * 8, e.TargetValue2 * 8, GroundFireProjectileRiskRadiusWorld));
+                    && checked(ContendedProtectedAssetNear(snapshot, source, e.TargetValue1 * WorldPositionsPerLocalTile, e.TargetValue2 * WorldPositionsPerLocalTile, GroundFireProjectileRiskRadiusWorld));
             })) return;
             e.SkipOriginalFunction = true;
             e.ReturnValue = 0L;
@@ -292,13 +292,13 @@ namespace StrongholdEuropeDE.Runtime
             }
             // The clamped world range is turned into 8-tile cell indices, e.g. x = 100 with radius
             // 20 covers 80..120, which is cells 10..15.
-            int minX = Math.Max(0, worldX - radiusSafe) / 8, maxX = Math.Min(width - 1, worldX + radiusSafe) / 8;
-            int minY = Math.Max(0, worldY - radiusSafe) / 8, maxY = Math.Min(width - 1, worldY + radiusSafe) / 8;
+            int minX = Math.Max(0, worldX - radiusSafe) / WorldPositionsPerLocalTile, maxX = Math.Min(width - 1, worldX + radiusSafe) / WorldPositionsPerLocalTile;
+            int minY = Math.Max(0, worldY - radiusSafe) / WorldPositionsPerLocalTile, maxY = Math.Min(width - 1, worldY + radiusSafe) / WorldPositionsPerLocalTile;
             for (int ty = minX; ty <= maxX; ty++) for (int tx = minY; tx <= maxY; tx++)
             {
                 if (!snapshot.Protects(source, TileOwner(ty, tx))) continue;
                 // Each cell spans 8 world tiles, from its origin to origin + 7.
-                long left = (long)ty * 8, bottom = (long)tx * 8, right = left + 7, top = bottom + 7;
+                long left = (long)ty * WorldPositionsPerLocalTile, bottom = (long)tx * WorldPositionsPerLocalTile, right = left + 7, top = bottom + 7;
                 // Gap from the point to the nearest cell edge on each axis. It is 0 when the point
                 // lies inside the cell, so the squared-distance test measures the closest point.
                 long gapX = worldX < left ? left - worldX : worldX > right ? worldX - right : 0;

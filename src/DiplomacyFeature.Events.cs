@@ -400,7 +400,7 @@ namespace StrongholdEuropeDE.Runtime
                     // Zone centers are in world coordinates, and this converts them back to the
                     // tile coordinates the move command takes.
                     if (tribes.IssueMoveHereCommand(
-                            pair.Key, pair.Value.Home.X / 8, pair.Value.Home.Y / 8, false, 1,
+                            pair.Key, pair.Value.Home.X / WorldPositionsPerLocalTile, pair.Value.Home.Y / WorldPositionsPerLocalTile, false, 1,
                             TribeMoveType.Run))
                     {
                         _v2TribeRecallTicks[pair.Key] = ReadSimulationTick();

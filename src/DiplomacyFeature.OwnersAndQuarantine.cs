@@ -159,7 +159,7 @@ namespace StrongholdEuropeDE.Runtime
             // sees 30 more ticks than have passed (tick 1000 is stored as 970). The checked
             // subtraction throws OverflowException outside the inner try; the finally still
             // releases the gate.
-            probe.StartedTick = checked(ReadSimulationTick() - 30L);
+            probe.StartedTick = checked(ReadSimulationTick() - NativeTransferVerificationTicks);
             try
             {
                 int senderAfter;
@@ -308,7 +308,7 @@ namespace StrongholdEuropeDE.Runtime
                 worldTileY < 0 || worldTileY >= worldSize) { return 0; }
             // World coordinates run from 0 to 6399, with 8 world units per tile. For example,
             // (100, 63) maps to tile (12, 7).
-            return TileOwner(worldTileX / 8, worldTileY / 8);
+            return TileOwner(worldTileX / WorldPositionsPerLocalTile, worldTileY / WorldPositionsPerLocalTile);
         }
 
         private int TileOwnerById(int tileId)
@@ -333,7 +333,7 @@ namespace StrongholdEuropeDE.Runtime
         private static int FireRiskRadius(int spreadRadius)
         {
             var boundedSpread = Math.Max(0L, spreadRadius);
-            var conservative = boundedSpread + 8L;
+            var conservative = boundedSpread + FireUnitFootprintPaddingWorld;
             var maxRadius = 6400L;
             return (int)Math.Min(conservative, maxRadius);
         }
@@ -409,10 +409,10 @@ namespace StrongholdEuropeDE.Runtime
             var radiusSquared = (long)boundedRadius * boundedRadius;
             // Tile bounding box of the circle, clamped to the map. For x 100 with radius 13 it
             // covers tiles 87/8=10 through 113/8=14.
-            var minTileX = Math.Max(0, worldTileX - boundedRadius) / 8;
-            var maxTileX = Math.Min(worldSize - 1, worldTileX + boundedRadius) / 8;
-            var minTileY = Math.Max(0, worldTileY - boundedRadius) / 8;
-            var maxTileY = Math.Min(worldSize - 1, worldTileY + boundedRadius) / 8;
+            var minTileX = Math.Max(0, worldTileX - boundedRadius) / WorldPositionsPerLocalTile;
+            var maxTileX = Math.Min(worldSize - 1, worldTileX + boundedRadius) / WorldPositionsPerLocalTile;
+            var minTileY = Math.Max(0, worldTileY - boundedRadius) / WorldPositionsPerLocalTile;
+            var maxTileY = Math.Min(worldSize - 1, worldTileY + boundedRadius) / WorldPositionsPerLocalTile;
             for (var tileY = minTileY; tileY <= maxTileY; tileY++)
             {
                 for (var tileX = minTileX; tileX <= maxTileX; tileX++)
@@ -422,10 +422,10 @@ namespace StrongholdEuropeDE.Runtime
                         ? NativePlayersAreAllied(sourcePlayer, owner)
                         : PartitionAllies(targetPartition, sourcePlayer, owner);
                     if (!allied) { continue; }
-                    var tileMinX = (long)tileX * 8;
-                    var tileMaxX = tileMinX + 8L - 1L;
-                    var tileMinY = (long)tileY * 8;
-                    var tileMaxY = tileMinY + 8L - 1L;
+                    var tileMinX = (long)tileX * WorldPositionsPerLocalTile;
+                    var tileMaxX = tileMinX + WorldPositionsPerLocalTile - 1L;
+                    var tileMinY = (long)tileY * WorldPositionsPerLocalTile;
+                    var tileMaxY = tileMinY + WorldPositionsPerLocalTile - 1L;
                     // Distance from the aim point to the nearest edge of the 8x8 tile, 0 when the
                     // point lies inside. A tile counts if any part of it falls within the radius.
                     var dx = worldTileX < tileMinX ? tileMinX - worldTileX :

@@ -74,10 +74,10 @@ namespace StrongholdEuropeDE.Runtime {
             // Tile ownership uses a grid of 8x8 world tiles, so the clamped search square is
             // divided by 8. Example: worldTileX 100 with radius 20 scans tile columns 80/8=10
             // through 120/8=15.
-            int minTileX = Math.Max(0, worldTileX - radius) / 8;
-            int maxTileX = Math.Min(worldTileSize - 1, worldTileX + radius) / 8;
-            int minTileY = Math.Max(0, worldTileY - radius) / 8;
-            int maxTileY = Math.Min(worldTileSize - 1, worldTileY + radius) / 8;
+            int minTileX = Math.Max(0, worldTileX - radius) / WorldPositionsPerLocalTile;
+            int maxTileX = Math.Min(worldTileSize - 1, worldTileX + radius) / WorldPositionsPerLocalTile;
+            int minTileY = Math.Max(0, worldTileY - radius) / WorldPositionsPerLocalTile;
+            int maxTileY = Math.Min(worldTileSize - 1, worldTileY + radius) / WorldPositionsPerLocalTile;
             for (int tileY = minTileY; tileY <= maxTileY; tileY++) for (int tileX = minTileX; tileX <= maxTileX; tileX++) {
                 int owner = TileOwner(tileX, tileY);
                 bool ownerIsLocalBloc = V2IsLocalDiplomaticBlocPlayer(owner);
@@ -88,7 +88,7 @@ namespace StrongholdEuropeDE.Runtime {
                 if (!_playerCoalition.TryGetValue(relationPlayer, out coalitionId) || !_relations.TryGetValue(coalitionId, out relationship) || relationship.Allied || relationship.V2 == null) continue;
                 bool protectsPlayers = V2TreatyProtectsPlayers(sourcePlayer, owner);
                 if (requireActiveTreaty && !protectsPlayers) continue;
-                long left = tileX * 8L, right = left + 7, top = tileY * 8L, bottom = top + 7;
+                long left = (long)tileX * WorldPositionsPerLocalTile, right = left + 7, top = (long)tileY * WorldPositionsPerLocalTile, bottom = top + 7;
                 // The distance is measured from the target to the nearest point of the 8x8 block,
                 // and is 0 on an axis where the target lies inside it. Example: tile column 15
                 // spans 120..127, so target x 100 gives distanceX 20, which still passes a radius

@@ -33,8 +33,6 @@ namespace StrongholdEuropeDE.Runtime
             DiplomacyV2RelationState v2 = relation.V2;
             int amount = quotedAmount > 0 ? quotedAmount
                                           : V2TributeQuoteForPlayer(vassalPlayer);
-            // The interval 20 is written out here separately from the 20 passed to Arrange below.
-            // Change both together or the log will misreport the schedule.
             Log(
                 "vassalage",
                 "coalition=" + coalition.CoalitionId +
@@ -43,7 +41,7 @@ namespace StrongholdEuropeDE.Runtime
                 "|overlord=" + overlordPlayer.ToString(CultureInfo.InvariantCulture) +
                 "|tribute_gold=" + amount.ToString(CultureInfo.InvariantCulture) +
                 "|interval=" +
-                20.ToString(
+                DiplomacyV2Tribute.DefaultIntervalDays.ToString(
                     CultureInfo.InvariantCulture) +
                 "|reason=" + Safe(reason));
             if (!DiplomacyV2Vassalage.Establish(
@@ -63,9 +61,9 @@ namespace StrongholdEuropeDE.Runtime
             // vassalage stays active here without a tribute schedule.
             if (!DiplomacyV2Tribute.Arrange(
                     v2,
-                    15,
+                    DiplomacyV2Tribute.GoldGoodId,
                     amount,
-                    20,
+                    DiplomacyV2Tribute.DefaultIntervalDays,
                     day))
             {
                 DiplomacyV2Vassalage.ClearWithoutRelease(v2);
@@ -346,11 +344,11 @@ namespace StrongholdEuropeDE.Runtime
                 // Clamped at 4 so the count stops growing. Faults 1 to 3 are logged, and later
                 // ones stay silent until a clean day resets the count.
                 faults = Math.Min(
-                    4,
+                    V2VassalageFaultLimit + 1,
                     faults + 1);
                 _v2VassalageFaultsByCoalition[coalition.CoalitionId] =
                     faults;
-                if (faults <= 3)
+                if (faults <= V2VassalageFaultLimit)
                 {
                     Log(
                         "vassalage",
@@ -411,7 +409,7 @@ namespace StrongholdEuropeDE.Runtime
                         "Response period: {0} game days while this decision is visible."),
                     DiplomacyV2Vassalage.EqualityRequestOpen(relation.V2)
                         ? relation.V2.VassalEqualityResponseDaysRemaining
-                        : 10),
+                        : DiplomacyV2Vassalage.EqualityRequestGraceDays),
                 delegate
                 {
                     lock (_gate)
@@ -592,7 +590,7 @@ namespace StrongholdEuropeDE.Runtime
                     v2, realizedTreachery).ToString(
                     CultureInfo.InvariantCulture) +
                 "|threshold=" +
-                40.ToString(
+                DiplomacyV2Vassalage.RebellionBreakThreshold.ToString(
                     CultureInfo.InvariantCulture) +
                 "|breaks=" + BoolText(breaks));
             if (!breaks)
@@ -604,7 +602,7 @@ namespace StrongholdEuropeDE.Runtime
                             "Ihr habt den Antrag abgewiesen. Die Lehnspflicht bleibt bestehen; " +
                                 "ein neuer Gleichstellungsantrag ist frühestens in {0} Tagen möglich.",
                             "You refused the request. Fealty continues; another request for equal standing is possible in {0} days at the earliest."),
-                        20));
+                        DiplomacyV2Vassalage.EqualityRequestCooldownDays));
                 return;
             }
             BreakCoalition(

@@ -26,7 +26,7 @@ namespace StrongholdEuropeDE.Runtime
             long economy = Math.Max(0, player.GetPlayerGold(_localPlayer));
             foreach (int id in SendableGoods)
             {
-                if (id == 15) continue;
+                if (id == GoldGoodId) continue;
                 int amount = Math.Max(0, player.GetGoodAmount(_localPlayer, (eGoods)unchecked((short)id)));
                 economy = SaturatingAdd(economy, SaturatingMultiply(amount, _frozenPrices[id]));
             }
@@ -214,8 +214,8 @@ namespace StrongholdEuropeDE.Runtime
                             + "|status=counted|units=" + activeUnits.ToString(CultureInfo.InvariantCulture)
                             + "|strength=" + activeStrength.ToString(CultureInfo.InvariantCulture)
                             + "|zones=" + zones.Count.ToString(CultureInfo.InvariantCulture)
-                            + "|need_units=" + 8.ToString(CultureInfo.InvariantCulture)
-                            + "|need_value=" + 250.ToString(CultureInfo.InvariantCulture)
+                            + "|need_units=" + DiplomacyV2CombatRules.SubstantialForceMinimumUnits.ToString(CultureInfo.InvariantCulture)
+                            + "|need_value=" + DiplomacyV2CombatRules.SubstantialForceMinimumValue.ToString(CultureInfo.InvariantCulture)
                             + "|force=" + localForce.Count.ToString(CultureInfo.InvariantCulture)
                             + "|within_18=" + closeUnits[0].ToString(CultureInfo.InvariantCulture)
                             + "|within_36=" + closeUnits[1].ToString(CultureInfo.InvariantCulture)
@@ -235,7 +235,7 @@ namespace StrongholdEuropeDE.Runtime
                         + "|status=broken|actor=player_incursion"
                         + "|units=" + activeUnits.ToString(CultureInfo.InvariantCulture)
                         + "|military=" + activeStrength.ToString(CultureInfo.InvariantCulture)
-                        + "|fallback_radius_local=" + 18.ToString(CultureInfo.InvariantCulture)
+                        + "|fallback_radius_local=" + DiplomacyV2CombatRules.IntimateZoneRadiusLocalTiles.ToString(CultureInfo.InvariantCulture)
                         + "|boundary=connected_castle_envelope|center=keep_door");
                 }
             }
@@ -396,7 +396,7 @@ namespace StrongholdEuropeDE.Runtime
                     // next scan.
                     if (_v2TribeRecallTicks.TryGetValue(pair.Key, out long lastRecall)
                         && !DiplomacyV2CombatRules.ScanDue(lastRecall, ReadSimulationTick(),
-                            128)) continue;
+                            DiplomacyV2CombatRules.TreatyRecallIntervalTicks)) continue;
                     // Zone centers are in world coordinates, and this converts them back to the
                     // tile coordinates the move command takes.
                     if (tribes.IssueMoveHereCommand(
@@ -482,7 +482,7 @@ namespace StrongholdEuropeDE.Runtime
             // no center can be derived.
             if (!GameTileManagerAPI.Instance.IsTileInsideMapBounds(door.X, door.Y)
                 || !DiplomacyV2CombatRules.TryKeepCenter(door.X, door.Y,
-                    800, out int x, out int y))
+                    DiplomacyCastleBoundaryBuilder.Width, out int x, out int y))
                 return false;
             center = new V2WorldForceUnit { X = x, Y = y, MilitaryValue = 0 };
             return true;

@@ -146,7 +146,7 @@ namespace StrongholdEuropeDE.Runtime
             bool current = outcome != null && _mapActive && !_mapDisabled &&
                 outcome.Generation == _sessionGeneration &&
                 string.Equals(outcome.Fingerprint, _mapFingerprint, StringComparison.Ordinal) &&
-                outcome.VisibleDaysRemaining > 0 && day >= outcome.Day && (long)day - outcome.Day < 14;
+                outcome.VisibleDaysRemaining > 0 && day >= outcome.Day && (long)day - outcome.Day < V2GoodsOutcomeMaximumAgeDays;
             // Cancelled-order notices stand on their own. Demand-expiry notices hide once the
             // coalition has a new demand.
             if (!current || outcome.CancelledOrder) return current;

@@ -117,7 +117,7 @@ namespace StrongholdEuropeDE.Runtime
                 GameUnitManagerAPI units = GameUnitManagerAPI.Instance;
                 GameTribeManagerAPI tribes = GameTribeManagerAPI.Instance;
                 Dictionary<int, V2TribeRecall> tribeRecall = new Dictionary<int, V2TribeRecall>();
-                // Ticket 0050: enumerate units in a deterministic order, and only this
+                // Enumerate units in a deterministic order, and only this
                 // decision thread reads world positions -- OnTribeMove reads cached zones.
                 foreach (int unitId in units.GetAllAliveUnits().OrderBy(id => id))
                 {

@@ -119,10 +119,10 @@ namespace StrongholdEuropeDE.Runtime
                     DiplomacyPendingTeamTransition pending = _pendingTeamTransition;
                     if (pending != null)
                     {
-                        bool expected = HostileCoalitionRemains(pending.ExpectedPartition);
-                        bool target = HostileCoalitionRemains(pending.TargetPartition);
-                        if (!expected && !target) return true;
-                        Log("team_transaction", "status=premature_victory_suppressed|partition=pending_expected_and_target|expected_hostile=" + BoolText(expected) + "|target_hostile=" + BoolText(target));
+                        bool expectedHostile = HostileCoalitionRemains(pending.ExpectedPartition);
+                        bool targetHostile = HostileCoalitionRemains(pending.TargetPartition);
+                        if (!expectedHostile && !targetHostile) return true;
+                        Log("team_transaction", "status=premature_victory_suppressed|partition=pending_expected_and_target|expected_hostile=" + BoolText(expectedHostile) + "|target_hostile=" + BoolText(targetHostile));
                         return false;
                     }
                     // Precedence is the guard partition, then the verification partition, then the
@@ -294,11 +294,11 @@ namespace StrongholdEuropeDE.Runtime
             // 20 covers 80..120, which is cells 10..15.
             int minX = Math.Max(0, worldX - radiusSafe) / WorldPositionsPerLocalTile, maxX = Math.Min(width - 1, worldX + radiusSafe) / WorldPositionsPerLocalTile;
             int minY = Math.Max(0, worldY - radiusSafe) / WorldPositionsPerLocalTile, maxY = Math.Min(width - 1, worldY + radiusSafe) / WorldPositionsPerLocalTile;
-            for (int ty = minX; ty <= maxX; ty++) for (int tx = minY; tx <= maxY; tx++)
+            for (int tileX = minX; tileX <= maxX; tileX++) for (int tileY = minY; tileY <= maxY; tileY++)
             {
-                if (!snapshot.Protects(source, TileOwner(ty, tx))) continue;
+                if (!snapshot.Protects(source, TileOwner(tileX, tileY))) continue;
                 // Each cell spans 8 world tiles, from its origin to origin + 7.
-                long left = (long)ty * WorldPositionsPerLocalTile, bottom = (long)tx * WorldPositionsPerLocalTile, right = left + 7, top = bottom + 7;
+                long left = (long)tileX * WorldPositionsPerLocalTile, bottom = (long)tileY * WorldPositionsPerLocalTile, right = left + 7, top = bottom + 7;
                 // Gap from the point to the nearest cell edge on each axis. It is 0 when the point
                 // lies inside the cell, so the squared-distance test measures the closest point.
                 long gapX = worldX < left ? left - worldX : worldX > right ? worldX - right : 0;
@@ -355,9 +355,9 @@ namespace StrongholdEuropeDE.Runtime
             {
                 // Live teams must equal either the expected partition (not yet applied) or the
                 // target partition (already applied). Anything else aborts before any change.
-                bool liveTargetComplete = LivePartitionMatches(transition.ExpectedPartition);
-                bool liveReplayComplete = !liveTargetComplete && LivePartitionMatches(transition.TargetPartition);
-                if (!liveTargetComplete && !liveReplayComplete)
+                bool liveMatchesExpected = LivePartitionMatches(transition.ExpectedPartition);
+                bool liveReplayComplete = !liveMatchesExpected && LivePartitionMatches(transition.TargetPartition);
+                if (!liveMatchesExpected && !liveReplayComplete)
                     throw new InvalidOperationException("native team partition changed before diplomacy commit");
                 // The stable save section is tied to the expected partition and always ended in
                 // the finally block.

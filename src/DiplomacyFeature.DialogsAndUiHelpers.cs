@@ -76,9 +76,9 @@ namespace StrongholdEuropeDE.Runtime
         {
             object view = CrusaderDE.MainViewModel.Instance;
             if (view == null) { return null; }
-            var panel = view.GetType().GetField("HUDAlliesPanel", BindingFlags.Public | BindingFlags.Instance);
-            if (panel == null) { throw new MissingFieldException(view.GetType().FullName, "HUDAlliesPanel"); }
-            return panel.GetValue(view);
+            var field = view.GetType().GetField("HUDAlliesPanel", BindingFlags.Public | BindingFlags.Instance);
+            if (field == null) { throw new MissingFieldException(view.GetType().FullName, "HUDAlliesPanel"); }
+            return field.GetValue(view);
         }
 
         private static object GetAlliesGoodsIcon(int goodId)
@@ -317,10 +317,10 @@ namespace StrongholdEuropeDE.Runtime
                 DiplomacyDialog active = _dialogQueue.Active;
                 if (active != null)
                 {
-                    bool alreadyOpen;
+                    bool stillCurrent;
                     // A throwing StillValid aborts this turn and leaves the queue as it is.
-                    try { alreadyOpen = IsCurrentDialog(active); } catch { return; }
-                    if (!alreadyOpen)
+                    try { stillCurrent = IsCurrentDialog(active); } catch { return; }
+                    if (!stillCurrent)
                     {
                         // A confirmation that is showing but not owned by this dialog blocks
                         // progress. The stale active dialog is completed only after its own popup
@@ -619,9 +619,9 @@ namespace StrongholdEuropeDE.Runtime
             RelationState firstRelation; RelationState secondRelation;
             // A side counts as friendly if it is the local player or its coalition's relation is
             // Allied. Protection needs both sides friendly.
-            bool firstAlive = first == _localPlayer || (firstCoalition != null && _relations.TryGetValue(firstCoalition, out firstRelation) && firstRelation.Allied);
-            bool secondAlive = second == _localPlayer || (secondCoalition != null && _relations.TryGetValue(secondCoalition, out secondRelation) && secondRelation.Allied);
-            return firstAlive && secondAlive;
+            bool firstFriendly = first == _localPlayer || (firstCoalition != null && _relations.TryGetValue(firstCoalition, out firstRelation) && firstRelation.Allied);
+            bool secondFriendly = second == _localPlayer || (secondCoalition != null && _relations.TryGetValue(secondCoalition, out secondRelation) && secondRelation.Allied);
+            return firstFriendly && secondFriendly;
         }
     }
 }

@@ -570,11 +570,11 @@ namespace StrongholdEuropeDE.Runtime
             List<V2MilitaryPosition>positions=new List<V2MilitaryPosition>();
             Dictionary<int,int>teams=new Dictionary<int,int>();
             // Only players 1..8 get a team entry.
-            foreach(int p in _roster)if(p>0&&p<=8)teams[p]=_teamPort.GetTeam(p);
+            foreach(int player in _roster)if(player>0&&player<=8)teams[player]=_teamPort.GetTeam(player);
             GameUnitManagerAPI units=GameUnitManagerAPI.Instance;
             // Units whose owner is outside 1..8 are ignored, and only units worth more than zero
             // record a position.
-            foreach(int u in units.GetAllAliveUnits()){if(!units.IsValidId(u))continue;int owner=units.GetOwner(u);if(owner<=0||owner>8)continue;eChimps t=units.GetType(u);if(t==eChimps.Lord||!IsCombatUnit(t))continue;long value;map.TryGetValue(owner,out value);long unitValue=V2MilitaryValue(units,u,t);map[owner]=SaturatingAdd(value,unitValue);if(unitValue>0L){UnmanagedVector2<ushort>at=units.GetCurrentWorldTilePosition(u);
+            foreach(int unitId in units.GetAllAliveUnits()){if(!units.IsValidId(unitId))continue;int owner=units.GetOwner(unitId);if(owner<=0||owner>8)continue;eChimps type=units.GetType(unitId);if(type==eChimps.Lord||!IsCombatUnit(type))continue;long value;map.TryGetValue(owner,out value);long unitValue=V2MilitaryValue(units,unitId,type);map[owner]=SaturatingAdd(value,unitValue);if(unitValue>0L){UnmanagedVector2<ushort>at=units.GetCurrentWorldTilePosition(unitId);
                     positions.Add(new V2MilitaryPosition{
                         Owner=owner,
                         X=at.X,

@@ -277,7 +277,7 @@ namespace StrongholdEuropeDE.Runtime
             }
             // The number of alliances ended becomes the weight each observer records. Ending 2
             // alliances records 2 with every living, non-allied coalition.
-            int observers = previouslyAllied.Count;
+            int endedAlliances = previouslyAllied.Count;
             foreach (CoalitionState other in _coalitions.Values.OrderBy(value => value.CoalitionId, StringComparer.Ordinal))
             {
                 if (previouslyAllied.Contains(other.CoalitionId)) continue;
@@ -286,7 +286,7 @@ namespace StrongholdEuropeDE.Runtime
                     _relations[other.CoalitionId],
                     transition.GameDay,
                     other.Target,
-                    observers);
+                    endedAlliances);
             }
             ShowMessage(Text(
                 "Alle Bündnisse wurden aufgehoben. Die übrigen Fürsten misstrauen Euch nun stärker.",
@@ -401,25 +401,25 @@ namespace StrongholdEuropeDE.Runtime
             try
             {
                 Dictionary<int, int> before = CurrentSavedPartition();
-                Dictionary<int, int> current = new Dictionary<int, int>(before);
+                Dictionary<int, int> after = new Dictionary<int, int>(before);
                 // The after partition reverts only assignments this feature still holds live. For
                 // example, if player 3 was originally on team 3 and assigned team 1, and is live
                 // on 1, the after partition has 3. If the live team is already 2, player 3 stays
                 // on 2.
                 foreach (KeyValuePair<int, int> assigned in _ownedAssignedTeams)
                 {
-                    int beforeTeam;
+                    int originalTeam;
                     int liveTeam;
-                    if (_ownedOriginalTeams.TryGetValue(assigned.Key, out beforeTeam) &&
+                    if (_ownedOriginalTeams.TryGetValue(assigned.Key, out originalTeam) &&
                         before.TryGetValue(assigned.Key, out liveTeam) &&
                         liveTeam == assigned.Value)
-                        current[assigned.Key] = beforeTeam;
+                        after[assigned.Key] = originalTeam;
                 }
                 _rollbackGuardBeforePartition = before;
-                _rollbackGuardAfterPartition = current;
+                _rollbackGuardAfterPartition = after;
                 PublishCombatProtectionSnapshot();
                 snapshotFailure = null;
-                return current;
+                return after;
             }
             catch (Exception exception)
             {

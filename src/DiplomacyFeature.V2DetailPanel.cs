@@ -318,10 +318,10 @@ namespace StrongholdEuropeDE.Runtime {
             // refreshed at all. If any container is missing, the normal path runs even though the
             // flag is set.
             if (_v2OverviewVisible) {
-                object opened = FindElement(panel, "CrusaderDiplomacyV2OverviewPanel");
+                object overviewPanel = FindElement(panel, "CrusaderDiplomacyV2OverviewPanel");
                 object details = FindElement(panel, "CrusaderDiplomacyV2Panel");
                 object native = FindElement(panel, "CrusaderDiplomacyNativeDetail");
-                if (opened != null && details != null && native != null) { SetVisibility(native, false); SetVisibility(details, true); RefreshV2OverviewPanel(panel); return; }
+                if (overviewPanel != null && details != null && native != null) { SetVisibility(native, false); SetVisibility(details, true); RefreshV2OverviewPanel(panel); return; }
             }
             // One stock snapshot feeds both the enable check and the tooltip, so the two agree. A
             // null snapshot reads as stores still updating.

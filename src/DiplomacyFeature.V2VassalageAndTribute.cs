@@ -211,8 +211,8 @@ namespace StrongholdEuropeDE.Runtime
             string status,
             string coalitionId,
             int consulted,
-            int requesterA,
-            int requesterB)
+            int requester,
+            int intendedTarget)
         {
             // Once the budget is spent, orders are still counted in seen, forced and mismatched
             // but no longer logged.
@@ -225,9 +225,9 @@ namespace StrongholdEuropeDE.Runtime
                 "|coalition=" + Safe(coalitionId) +
                 "|consulted=" + consulted.ToString(CultureInfo.InvariantCulture) +
                 "|source=" +
-                requesterA.ToString(CultureInfo.InvariantCulture) +
+                requester.ToString(CultureInfo.InvariantCulture) +
                 "|context=" +
-                requesterB.ToString(CultureInfo.InvariantCulture) +
+                intendedTarget.ToString(CultureInfo.InvariantCulture) +
                 "|local=" +
                 _localPlayer.ToString(CultureInfo.InvariantCulture) +
                 "|seen=" +

@@ -526,7 +526,7 @@ namespace StrongholdEuropeDE.Runtime
             // Split the value into whole hundreds and a remainder so value * percent is never
             // formed in one step. For 250 at 35 percent this is 2 * 35 = 70 plus (50 * 35) / 100 =
             // 17, giving 87; the fractional part is truncated.
-            long wholePercent = ((long)(value / 100L)) * percent;
+            long wholePercent = (value / 100L) * percent;
             long fraction = ((value % 100L) * percent) / 100L;
             return SaturatingAdd(wholePercent, fraction);
         }

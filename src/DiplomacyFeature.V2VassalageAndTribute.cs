@@ -1039,11 +1039,10 @@ namespace StrongholdEuropeDE.Runtime
             // that no active treaty protects.
             if (source != _localPlayer || target <= 0 || source == target ||
                 V2TreatyProtectsPlayers(source, target)) return;
-            int targetPlayer = target;
             string coalitionId;
             RelationState relation;
             CoalitionState coalition;
-            if (!_playerCoalition.TryGetValue(targetPlayer, out coalitionId) ||
+            if (!_playerCoalition.TryGetValue(target, out coalitionId) ||
                 !_relations.TryGetValue(coalitionId, out relation) ||
                 !_coalitions.TryGetValue(coalitionId, out coalition) ||
                 relation.Allied || relation.V2 == null) return;

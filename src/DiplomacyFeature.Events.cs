@@ -103,7 +103,7 @@ namespace StrongholdEuropeDE.Runtime
                 {
                     // Counted above but blocked by the degraded cooldown: leave a trace that
                     // the standoff is waiting out a backoff, not silently enforcing.
-                    if (_v2StandoffLogLines < V2VassalOrderLogBudget)
+                    if (_v2StandoffLogLines < LogLineBudget)
                     {
                         _v2StandoffLogLines++;
                         Log("treaty_standoff", "status=retry_scheduled|faults=" +
@@ -411,7 +411,7 @@ namespace StrongholdEuropeDE.Runtime
                 // only the moves blocked since the previous one.
                 int blocked = _v2StandoffMovesBlocked;
                 _v2StandoffMovesBlocked = 0;
-                if ((cleared > 0 || recalled > 0 || blocked > 0) && _v2StandoffLogLines < V2VassalOrderLogBudget)
+                if ((cleared > 0 || recalled > 0 || blocked > 0) && _v2StandoffLogLines < LogLineBudget)
                 {
                     _v2StandoffLogLines++;
                     Log("treaty_standoff", "status=enforced|ai_targets_cleared="

@@ -262,10 +262,10 @@ namespace StrongholdEuropeDE.Runtime
         {
             if (coalition == null || _mapDisabled) return;
             string key = coalition.CoalitionId + "\n" + tag + "\n" + stem;
-            // The queue holds at most V2ProbeCooldownTicks entries, and anything past that is
+            // The queue holds at most 64 entries, and anything past that is
             // dropped. A key already queued is ignored, so the same coalition, tag and stem is
             // never queued twice. The key is removed when the entry leaves the queue.
-            if (_deferredSpeech.Count >= V2ProbeCooldownTicks || !_deferredSpeechKeys.Add(key)) return;
+            if (_deferredSpeech.Count >= 64 || !_deferredSpeechKeys.Add(key)) return;
             _deferredSpeech.Enqueue(new DeferredDiplomacySpeech { Key = key, CoalitionId = coalition.CoalitionId,
                 MediaTag = tag, FileStem = stem, Generation = _sessionGeneration, Fingerprint = _mapFingerprint });
         }

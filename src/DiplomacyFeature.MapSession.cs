@@ -64,7 +64,7 @@ namespace StrongholdEuropeDE.Runtime {
             _inventoryRestorePending = false;
             _transferBookkeepingInProgress = false;
             _lastObservedNativeDay = -1L;
-            _uiRefreshInProgress = false; _uiStepBudget = V2VassalOrderLogBudget; _uiCycleLogged = false; _rareStepBudget = 200; _v2OverviewVisible = false; _v2MilitaryByPlayer=null; _v2MilitaryByPlayerDay=-1; _v2VassalOrdersSeen=0; _v2VassalOrdersForced=0; _v2VassalOrdersMismatched=0; _v2VassalOrderLogLines=0; _v2VassalOrderFaults=0;
+            _uiRefreshInProgress = false; _uiStepBudget = LogLineBudget; _uiCycleLogged = false; _rareStepBudget = 200; _v2OverviewVisible = false; _v2MilitaryByPlayer=null; _v2MilitaryByPlayerDay=-1; _v2VassalOrdersSeen=0; _v2VassalOrdersForced=0; _v2VassalOrdersMismatched=0; _v2VassalOrderLogLines=0; _v2VassalOrderFaults=0;
             _nativeEnemyTransferSupported = null;
             ClearMapState();
             Log("activation","status=native_epoch_started|epoch="
@@ -144,7 +144,7 @@ namespace StrongholdEuropeDE.Runtime {
                 _inventoryRestorePending = false;
                 _transferBookkeepingInProgress = false;
                 _lastObservedNativeDay = -1L;
-                _uiRefreshInProgress=false; _uiStepBudget=V2VassalOrderLogBudget; _uiCycleLogged=false; _rareStepBudget=200; _v2OverviewVisible=false; _v2MilitaryByPlayer=null; _v2MilitaryByPlayerDay=-1; _v2VassalOrdersSeen=0; _v2VassalOrdersForced=0; _v2VassalOrdersMismatched=0; _v2VassalOrderLogLines=0; _v2VassalOrderFaults=0;
+                _uiRefreshInProgress=false; _uiStepBudget=LogLineBudget; _uiCycleLogged=false; _rareStepBudget=200; _v2OverviewVisible=false; _v2MilitaryByPlayer=null; _v2MilitaryByPlayerDay=-1; _v2VassalOrdersSeen=0; _v2VassalOrdersForced=0; _v2VassalOrdersMismatched=0; _v2VassalOrderLogLines=0; _v2VassalOrderFaults=0;
                 _mapActive = false; _mapDisabled = false;
                 _nativeEnemyTransferSupported = null;
                 try {

@@ -216,7 +216,7 @@ namespace StrongholdEuropeDE.Runtime
         {
             // Once the budget is spent, orders are still counted in seen, forced and mismatched
             // but no longer logged.
-            if (_v2VassalOrderLogLines >= V2VassalOrderLogBudget) return;
+            if (_v2VassalOrderLogLines >= LogLineBudget) return;
             ++_v2VassalOrderLogLines;
             Log(
                 "vassal_order",

@@ -261,7 +261,7 @@ namespace StrongholdEuropeDE.Runtime
             new Dictionary<string, int>(StringComparer.Ordinal);
         internal const string VassalRebellionReason = "vassal_rebellion";
         internal const string TributeDefaultReason = "tribute_default";
-        private const int V2VassalOrderLogBudget = 40;
+        private const int LogLineBudget = 40;
         private int _v2VassalOrdersSeen;
         private int _v2VassalOrdersForced;
         private int _v2VassalOrdersMismatched;

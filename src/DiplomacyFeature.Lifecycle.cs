@@ -733,7 +733,7 @@ namespace StrongholdEuropeDE.Runtime
                 }
                 // A Save payload that was staged on the same game frame as this
                 // very Load is consumed by that Load handler below; discarding it
-                // here (the pre-2.2.8 behaviour) erased the exact new-map envelope
+                // here would erase the exact new-map envelope
                 // the restore gate compares against. Older stale payloads are
                 // discarded as before.
                 if (_pendingSavePayload != null && _pendingSaveEpoch != _mapEpoch)

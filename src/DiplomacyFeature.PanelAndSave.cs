@@ -650,7 +650,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         if (_nativeTransferProbe == null && _pendingPackage == null)
             _inventoryRecoveryBaseState = null;
         if (teamTargetApplied) ProcessPendingTeamTransition("save_journal");
-        // Recompute native-grid letter colours and BF2 friendly-fire policy
+        // Recompute native-grid letter colours and friendly-fire policy
         // from actual saved team membership, not live relation fields.
         RebuildSavedTeamOwnership();
         Log("saving", "status=restored|day=" + _lastProcessedDay.ToString(CultureInfo.InvariantCulture) +

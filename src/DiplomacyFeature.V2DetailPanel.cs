@@ -17,7 +17,7 @@ namespace StrongholdEuropeDE.Runtime {
             if (sourcePlayer != _localPlayer || SHCDESE.API.GameUnitManagerAPI.Instance == null) return;
             const int worldTileSize = 6400;
             if (!_roster.Contains(sourcePlayer) || worldTileX < 0 || worldTileX >= worldTileSize || worldTileY < 0 || worldTileY >= worldTileSize) return;
-            if (!DiplomacyV2CombatRules.ScanDue(_v2LastHostileAttributionTick, ReadSimulationTick(), V2IncursionScanIntervalTicks)) return;
+            if (!DiplomacyV2CombatRules.ScanDue(_v2LastHostileAttributionTick, ReadSimulationTick(), DiplomacyV2CombatRules.HostileAttributionIntervalTicks)) return;
             // The tick is stamped before scanning, so a scan that finds no counterpart still uses
             // up the interval. Further acts inside the interval are not attributed at all.
             _v2LastHostileAttributionTick = ReadSimulationTick();

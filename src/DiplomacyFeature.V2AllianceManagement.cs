@@ -97,8 +97,8 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 				{
 					int num2 = diplomacyCastleBoundaryBuilder.NativeCursor++;
 					// Tiles are read row by row: index 801 gives x = 1, y = 1.
-					int num3 = num2 % 800;
-					int num4 = num2 / 800;
+					int num3 = num2 % DiplomacyCastleBoundaryBuilder.Width;
+					int num4 = num2 / DiplomacyCastleBoundaryBuilder.Width;
 					if (!gameTileManagerAPI.IsTileInsideMapBounds(num3, num4))
 					{
 						continue;
@@ -296,7 +296,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 		SetV2AllianceText(panel, "CrusaderDiplomacyV2AllianceDutyHeader", Text("Pflichten und Befehle", "Obligations and orders"));
 		// There are seven fixed row slots, one for each player other than the local one. Rows past
 		// the member count are hidden.
-		for (int i = 0; i < 7; i++)
+		for (int i = 0; i < V2OverviewRowCount; i++)
 		{
 			string arg = (i + 1).ToString(CultureInfo.InvariantCulture);
 			object obj = V2AllianceUiElement(panel, "CrusaderDiplomacyV2AllianceMember" + arg);

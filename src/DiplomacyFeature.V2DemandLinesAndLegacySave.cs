@@ -418,7 +418,7 @@ namespace StrongholdEuropeDE.Runtime
 
 		private byte[] SaveV2LegacyData(SaveContext context)
 		{
-			NoteLane(4);
+			NoteLane(LaneSave);
 			lock (_gate) {
 				if (context == null || !context.IsSaveFile) {
 					return null;
@@ -491,7 +491,7 @@ namespace StrongholdEuropeDE.Runtime
 		/// </summary>
 		private void LoadV2LegacyData(byte[] payload, LoadContext context)
 		{
-			NoteLane(4);
+			NoteLane(LaneSave);
 			lock (_gate) {
 				if (context == null || !context.IsSaveFile) {
 					return;
@@ -734,7 +734,7 @@ namespace StrongholdEuropeDE.Runtime
 			{
 				return true;
 			}
-			owner.NoteLane(6);
+			owner.NoteLane(LaneUiPanel);
 			var order = new V2AllyOrder {
 				Opcode = __1,
 				Consulted = __2,

@@ -86,7 +86,7 @@ namespace StrongholdEuropeDE.Runtime
                             AuthorizeV2AllyAttack(order);
                         // Withdraw orders are never tracked in flight. Their reply is published
                         // straight after the action instead of waiting for a native decision.
-                        if (order.Opcode != GoodsTransferRollbackGiveUp)
+                        if (order.Opcode != 10)
                             Volatile.Write(ref _v2AllyInFlight[caller], order);
                         // Set only for the duration of the native call. The finally clears it even
                         // when the call throws.
@@ -94,7 +94,7 @@ namespace StrongholdEuropeDE.Runtime
                         int result = EngineInterface.GameAction(Enums.GameActionCommand.AI_Order,
                             order.Opcode, order.Consulted, order.Target);
                         // A withdrawal is answered by the action's own result.
-                        if (order.Opcode == GoodsTransferRollbackGiveUp)
+                        if (order.Opcode == 10)
                         {
                             order.Accepted = result != 0;
                             PublishV2AllyOrderReply(order);
@@ -145,7 +145,7 @@ namespace StrongholdEuropeDE.Runtime
                     "consulted=" + caller.ToString(CultureInfo.InvariantCulture) +
                     "|target=" + reply.Target.ToString(CultureInfo.InvariantCulture) +
                     "|requester=" + reply.Requester.ToString(CultureInfo.InvariantCulture) +
-                    "|kind=" + (reply.Opcode == 11 ? "defend" : reply.Opcode == GoodsTransferRollbackGiveUp ? "withdraw" : "attack") +
+                    "|kind=" + (reply.Opcode == 11 ? "defend" : reply.Opcode == 10 ? "withdraw" : "attack") +
                     "|origin=" + (reply.NativeDecision ? "native_evaluation" : "managed_dispatch") +
                     "|day=" + reply.DispatchedDay.ToString(CultureInfo.InvariantCulture) +
                     "|status=" + (reply.Accepted.HasValue

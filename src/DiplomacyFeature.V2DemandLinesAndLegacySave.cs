@@ -709,7 +709,7 @@ namespace StrongholdEuropeDE.Runtime
 
 		/// <summary>
 		/// Harmony prefix on the native ally command. It queues game_order_ally calls for consulted
-		/// players 1 to 8 (opcodes 1 to 6, GoodsTransferRollbackGiveUp or 11) and skips the native
+		/// players 1 to 8 (opcodes 1 to 6, 10 or 11) and skips the native
 		/// call with result 0. While _v2DispatchingAllyOrder is set, calls pass through so a
 		/// dispatch is not captured again.
 		/// </summary>
@@ -730,7 +730,7 @@ namespace StrongholdEuropeDE.Runtime
 				Volatile.Read(ref owner._mapDisabled) ||
 				__2 < 1 || __2 > 8 ||
 				((__1 < 1 || __1 > 6) &&
-					__1 != GoodsTransferRollbackGiveUp && __1 != 11))
+					__1 != 10 && __1 != 11))
 			{
 				return true;
 			}
@@ -776,7 +776,7 @@ namespace StrongholdEuropeDE.Runtime
 				// An ended order shows as no longer active whatever its Accepted value.
 				string state = remembered.EndedDay >= 0
 					? Text("nicht mehr aktiv", "no longer active")
-					: remembered.Opcode == GoodsTransferRollbackGiveUp &&
+					: remembered.Opcode == 10 &&
 						remembered.Accepted == true
 						? Text("zurückgenommen", "withdrawn")
 						: remembered.Accepted == true
@@ -828,7 +828,7 @@ namespace StrongholdEuropeDE.Runtime
 
 		private string V2AllyOrderDescription(V2AllyOrder order)
 		{
-			if (order.Opcode == GoodsTransferRollbackGiveUp) {
+			if (order.Opcode == 10) {
 				return string.Format(CultureInfo.InvariantCulture,
 					Text("{0}: Rücknahme", "{0}: Withdrawal"),
 					V2PlayerName(order.Consulted));
@@ -917,7 +917,7 @@ namespace StrongholdEuropeDE.Runtime
 		{
 			var order = _v2AllyOrderStatus[player];
 			if (!V2AllyOrderIsCurrent(order, player) || order.Accepted != true ||
-				order.Opcode == GoodsTransferRollbackGiveUp || order.EndedDay >= 0)
+				order.Opcode == 10 || order.EndedDay >= 0)
 			{
 				return;
 			}

@@ -68,9 +68,9 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 			}
 			using (nativeSection)
 			{
-				GameTileManagerAPI gameTileManagerAPI = GameTileManagerAPI.Instance;
-				DiplomacyCastleBoundaryBuilder diplomacyCastleBoundaryBuilder = _v2CastleBuilder;
-				if (diplomacyCastleBoundaryBuilder == null)
+				GameTileManagerAPI tiles = GameTileManagerAPI.Instance;
+				DiplomacyCastleBoundaryBuilder builder = _v2CastleBuilder;
+				if (builder == null)
 				{
 					// There are nine slots indexed by player id 1..8, and slot 0 is unused. A keep
 					// door outside the map leaves its slot null.
@@ -78,53 +78,53 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 					foreach (int rosterPlayer in _roster)
 					{
 						UnmanagedVector2<int> keepDoor = GamePlayerManagerAPI.Instance.GetPlayerKeepDoorPosition(rosterPlayer);
-						if (gameTileManagerAPI.IsTileInsideMapBounds(keepDoor.X, keepDoor.Y))
+						if (tiles.IsTileInsideMapBounds(keepDoor.X, keepDoor.Y))
 						{
 							keepDoors[rosterPlayer] = new DiplomacyCastleBoundary.Point(keepDoor.X, keepDoor.Y);
 						}
 					}
-					diplomacyCastleBoundaryBuilder = new DiplomacyCastleBoundaryBuilder(keepDoors);
-					_v2CastleBuilder = diplomacyCastleBoundaryBuilder;
+					builder = new DiplomacyCastleBoundaryBuilder(keepDoors);
+					_v2CastleBuilder = builder;
 					// The refresh flag is cleared only once a new builder exists. A request that
 					// arrives during this scan therefore triggers another scan afterwards.
 					Interlocked.Exchange(ref _v2CastleRefreshRequested, 0);
 				}
-				GameBuildingManagerAPI instance = GameBuildingManagerAPI.Instance;
+				GameBuildingManagerAPI buildings = GameBuildingManagerAPI.Instance;
 				// At most 4096 tiles are read per tick. A full pass of 640000 tiles takes 157
 				// ticks (640000 / 4096 = 156.25).
-				int num = Math.Min(640000, diplomacyCastleBoundaryBuilder.NativeCursor + 4096);
-				while (diplomacyCastleBoundaryBuilder.NativeCursor < num)
+				int stop = Math.Min(640000, builder.NativeCursor + 4096);
+				while (builder.NativeCursor < stop)
 				{
-					int num2 = diplomacyCastleBoundaryBuilder.NativeCursor++;
+					int index = builder.NativeCursor++;
 					// Tiles are read row by row: index 801 gives x = 1, y = 1.
-					int num3 = num2 % DiplomacyCastleBoundaryBuilder.Width;
-					int num4 = num2 / DiplomacyCastleBoundaryBuilder.Width;
-					if (!gameTileManagerAPI.IsTileInsideMapBounds(num3, num4))
+					int x = index % DiplomacyCastleBoundaryBuilder.Width;
+					int y = index / DiplomacyCastleBoundaryBuilder.Width;
+					if (!tiles.IsTileInsideMapBounds(x, y))
 					{
 						continue;
 					}
-					int tileId = gameTileManagerAPI.GetTileId(num3, num4);
-					if (!gameTileManagerAPI.IsValidTileId(tileId))
+					int tileId = tiles.GetTileId(x, y);
+					if (!tiles.IsValidTileId(tileId))
 					{
 						continue;
 					}
-					int num5 = 0;
-					int tileBuildingId = gameTileManagerAPI.GetTileBuildingId(tileId);
+					int owner = 0;
+					int tileBuildingId = tiles.GetTileBuildingId(tileId);
 					GameBuilding* building = null;
 					// A live castle structure decides the owner first. Otherwise the tile owner
 					// counts only when flag bit 0x100 is set and 0x2 is clear.
-					if (tileBuildingId > 0 && instance.IsValidId(tileBuildingId) && instance.TryGetBuildingById(tileBuildingId, ref building) && building != null && building->r_AliveState == AliveState.Alive && V2IsCastleStructure(building->r_BuildingType))
+					if (tileBuildingId > 0 && buildings.IsValidId(tileBuildingId) && buildings.TryGetBuildingById(tileBuildingId, ref building) && building != null && building->r_AliveState == AliveState.Alive && V2IsCastleStructure(building->r_BuildingType))
 					{
-						num5 = building->r_PlayerIdOwner;
+						owner = building->r_PlayerIdOwner;
 					}
-					else if (((int)gameTileManagerAPI.GetTilePropertyFlag(tileId) & 0x102) == 256)
+					else if (((int)tiles.GetTilePropertyFlag(tileId) & 0x102) == 256)
 					{
-						num5 = gameTileManagerAPI.GetTilePlayerOwnerId(tileId);
+						owner = tiles.GetTilePlayerOwnerId(tileId);
 					}
 					// Only owners 1..8 are recorded. A value of 0 means the tile adds nothing.
-					if (num5 >= 1 && num5 <= 8)
+					if (owner >= 1 && owner <= 8)
 					{
-						diplomacyCastleBoundaryBuilder.Observe(num3, num4, num5);
+						builder.Observe(x, y, owner);
 					}
 				}
 			}
@@ -172,10 +172,10 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 	{
 		// Skirmish players use their computer name and others use the platform name. A missing
 		// game state or a blank name falls back to "Unknown ruler".
-		string text = ((lastGameState == null) ? null : (lastGameState.is_skirmish_player(player) ? OnScreenText.getComputerName((int)lastGameState.computer_register[player], (int)lastGameState.computer_names[player]) : Platform_Multiplayer.Instance.getPlayerName(player, fCopyPlayer: false)));
-		if (!string.IsNullOrWhiteSpace(text))
+		string name = ((lastGameState == null) ? null : (lastGameState.is_skirmish_player(player) ? OnScreenText.getComputerName((int)lastGameState.computer_register[player], (int)lastGameState.computer_names[player]) : Platform_Multiplayer.Instance.getPlayerName(player, fCopyPlayer: false)));
+		if (!string.IsNullOrWhiteSpace(name))
 		{
-			return text.Trim();
+			return name.Trim();
 		}
 		return Text("Unbekannter Herrscher", "Unknown ruler");
 	}
@@ -188,7 +188,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 	{
 		coalition = null;
 		relation = null;
-		if (player == _localPlayer || player < 1 || player > 8 || !_mapActive || _mapDisabled || !IsAlivePlayer(player) || !_playerCoalition.TryGetValue(player, out var value) || !_coalitions.TryGetValue(value, out coalition) || !_relations.TryGetValue(value, out relation) || !relation.Allied || relation.V2 == null)
+		if (player == _localPlayer || player < 1 || player > 8 || !_mapActive || _mapDisabled || !IsAlivePlayer(player) || !_playerCoalition.TryGetValue(player, out var coalitionId) || !_coalitions.TryGetValue(coalitionId, out coalition) || !_relations.TryGetValue(coalitionId, out relation) || !relation.Allied || relation.V2 == null)
 		{
 			return false;
 		}
@@ -205,15 +205,15 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 		{
 			return false;
 		}
-		int num = _visiblePlayers.IndexOf(player);
-		if (num < 0)
+		int index = _visiblePlayers.IndexOf(player);
+		if (index < 0)
 		{
 			return false;
 		}
 		_v2AllianceSelectedPlayer = player;
 		_v2AllianceUiGeneration = _sessionGeneration;
-		_selectedVisibleIndex = num;
-		_currentAllyField.SetValue(panel, num);
+		_selectedVisibleIndex = index;
+		_currentAllyField.SetValue(panel, index);
 		_updateAlliesTarget.Invoke(panel, null);
 		return true;
 	}
@@ -258,39 +258,39 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 	/// </summary>
 	private object V2AllianceUiElement(object panel, string name)
 	{
-		object obj = FindElement(panel, name);
-		if (obj == null)
+		object element = FindElement(panel, name);
+		if (element == null)
 		{
 			throw new MissingMemberException("Alliance view control is missing: " + name);
 		}
-		return obj;
+		return element;
 	}
 
 	private void SetV2AllianceText(object panel, string name, string text)
 	{
-		object obj = V2AllianceUiElement(panel, name);
-		SetProperty(obj, "Text", text);
-		SetProperty(obj, "ToolTip", text);
+		object element = V2AllianceUiElement(panel, name);
+		SetProperty(element, "Text", text);
+		SetProperty(element, "ToolTip", text);
 	}
 
 	private void RefreshV2AllianceManagementCore(object panel)
 	{
 		// Members are distinct and sorted by player id, so the rows keep a stable order between
 		// refreshes.
-		int[] array = (from p in _coalitions.Values.SelectMany((CoalitionState c) => c.MemberPlayerIds).Distinct()
+		int[] members = (from p in _coalitions.Values.SelectMany((CoalitionState c) => c.MemberPlayerIds).Distinct()
 				orderby p
 				select p).Where((int p) => TryV2AllianceMember(p, out var _, out var _))
 			.ToArray();
 		// A new session or a selection that has left the alliance falls back to the first member.
 		// With no members this gives 0, which no lookup accepts.
-		if (_v2AllianceUiGeneration != _sessionGeneration || !array.Contains(_v2AllianceSelectedPlayer))
+		if (_v2AllianceUiGeneration != _sessionGeneration || !members.Contains(_v2AllianceSelectedPlayer))
 		{
-			_v2AllianceSelectedPlayer = array.FirstOrDefault();
+			_v2AllianceSelectedPlayer = members.FirstOrDefault();
 			_v2AllianceUiGeneration = _sessionGeneration;
 		}
 		int day = Math.Max(0, _lastProcessedDay);
 		SetV2AllianceText(panel, "CrusaderDiplomacyV2Ruler", Text("Euer Bündnis", "Your alliance"));
-		SetV2AllianceText(panel, "CrusaderDiplomacyV2OverviewTitle", string.Format(CultureInfo.InvariantCulture, Text("Verbündete: {0} · Vasallen: {1}", "Allies: {0} · Vassals: {1}"), array.Length, array.Count((int p) => TryV2AllianceMember(p, out var _, out var relation) && V2IsFealtyCounterpart(relation.V2, p) && DiplomacyV2Vassalage.OverlordOf(relation.V2) == _localPlayer)));
+		SetV2AllianceText(panel, "CrusaderDiplomacyV2OverviewTitle", string.Format(CultureInfo.InvariantCulture, Text("Verbündete: {0} · Vasallen: {1}", "Allies: {0} · Vassals: {1}"), members.Length, members.Count((int p) => TryV2AllianceMember(p, out var _, out var relation) && V2IsFealtyCounterpart(relation.V2, p) && DiplomacyV2Vassalage.OverlordOf(relation.V2) == _localPlayer)));
 		SetV2AllianceText(panel, "CrusaderDiplomacyV2OverviewHeader", Text("Herrscher", "Ruler"));
 		SetV2AllianceText(panel, "CrusaderDiplomacyV2AllianceRoleHeader", Text("Rolle", "Role"));
 		SetV2AllianceText(panel, "CrusaderDiplomacyV2AllianceDutyHeader", Text("Pflichten und Befehle", "Obligations and orders"));
@@ -298,99 +298,98 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 		// the member count are hidden.
 		for (int i = 0; i < V2OverviewRowCount; i++)
 		{
-			string arg = (i + 1).ToString(CultureInfo.InvariantCulture);
-			object obj = V2AllianceUiElement(panel, "CrusaderDiplomacyV2AllianceMember" + arg);
-			bool flag = i < array.Length;
-			SetVisibilityIfPresent(V2AllianceUiElement(panel, "CrusaderDiplomacyV2AllianceRow" + arg), flag);
-			if (flag)
+			string row = (i + 1).ToString(CultureInfo.InvariantCulture);
+			object memberButton = V2AllianceUiElement(panel, "CrusaderDiplomacyV2AllianceMember" + row);
+			bool hasMember = i < members.Length;
+			SetVisibilityIfPresent(V2AllianceUiElement(panel, "CrusaderDiplomacyV2AllianceRow" + row), hasMember);
+			if (hasMember)
 			{
-				int num = array[i];
-				if (TryV2AllianceMember(num, out var _, out var relation2))
+				int member = members[i];
+				if (TryV2AllianceMember(member, out var _, out var memberRelation))
 				{
-					string text = (V2IsFealtyCounterpart(relation2.V2, num) ? V2VassalRoleText(relation2.V2) : Text("Verbündeter", "Ally"));
-					string text2 = V2AllianceObligation(relation2, day, num);
-					string text3 = V2AllyOrderStatusText(num);
-					if (!string.IsNullOrEmpty(text3))
+					string role = (V2IsFealtyCounterpart(memberRelation.V2, member) ? V2VassalRoleText(memberRelation.V2) : Text("Verbündeter", "Ally"));
+					string duty = V2AllianceObligation(memberRelation, day, member);
+					string orderStatus = V2AllyOrderStatusText(member);
+					if (!string.IsNullOrEmpty(orderStatus))
 					{
-						text2 = text3 + " · " + text2;
+						duty = orderStatus + " · " + duty;
 					}
-					if (obj != null)
+					if (memberButton != null)
 					{
-						SetProperty(obj, "IsEnabled", true);
-						SetProperty(obj, "IsChecked", num == _v2AllianceSelectedPlayer);
+						SetProperty(memberButton, "IsEnabled", true);
+						SetProperty(memberButton, "IsChecked", member == _v2AllianceSelectedPlayer);
 						// The session generation is part of the command, so a click carried over
 						// from an earlier session is ignored.
-						SetProperty(obj, "CommandParameter", "Diplomacy:AllianceSelect:" + num.ToString(CultureInfo.InvariantCulture) + ":" + _sessionGeneration.ToString(CultureInfo.InvariantCulture));
-						SetProperty(obj, "ToolTip", V2PlayerName(num) + " · " + text + " · " + text2);
+						SetProperty(memberButton, "CommandParameter", "Diplomacy:AllianceSelect:" + member.ToString(CultureInfo.InvariantCulture) + ":" + _sessionGeneration.ToString(CultureInfo.InvariantCulture));
+						SetProperty(memberButton, "ToolTip", V2PlayerName(member) + " · " + role + " · " + duty);
 					}
-					SetV2AllianceText(panel, "CrusaderDiplomacyV2OverviewRow" + arg, V2PlayerName(num));
-					SetV2AllianceText(panel, "CrusaderDiplomacyV2AllianceRole" + arg, text);
-					SetV2AllianceText(panel, "CrusaderDiplomacyV2AllianceDuty" + arg, text2);
+					SetV2AllianceText(panel, "CrusaderDiplomacyV2OverviewRow" + row, V2PlayerName(member));
+					SetV2AllianceText(panel, "CrusaderDiplomacyV2AllianceRole" + row, role);
+					SetV2AllianceText(panel, "CrusaderDiplomacyV2AllianceDuty" + row, duty);
 					// Only skirmish orders 1 and 2 have an icon. Any other value clears the icon.
-					int skirmishOrder = GameData.Instance.lastGameState.skirmish_order[num];
-					object obj2 = V2AllianceUiElement(panel, "CrusaderDiplomacyV2AllianceOrder" + arg);
-					string name = "Source";
-					object value;
+					int skirmishOrder = GameData.Instance.lastGameState.skirmish_order[member];
+					object orderElement = V2AllianceUiElement(panel, "CrusaderDiplomacyV2AllianceOrder" + row);
+					object icon;
 					switch (skirmishOrder)
 					{
 					default:
-						value = null;
+						icon = null;
 						break;
 					case 2:
-						value = GetAlliesGoodsIcon(-4);
+						icon = GetAlliesGoodsIcon(-4);
 						break;
 					case 1:
-						value = GetAlliesGoodsIcon(-3);
+						icon = GetAlliesGoodsIcon(-3);
 						break;
 					}
-					SetProperty(obj2, name, value);
+					SetProperty(orderElement, "Source", icon);
 				}
 			}
 		}
-		// relation3 is only used where num2 is true.
-		bool num2 = TryV2AllianceMember(_v2AllianceSelectedPlayer, out var _, out var relation3);
-		System.Collections.Generic.Dictionary<int, int> dictionary = (num2 ? V2DemandStockSnapshot(relation3.Demand) : null);
-		bool flag2 = num2 && V2CanFulfilDemand(relation3.Demand, dictionary);
+		// selectedRelation is only used where hasSelection is true.
+		bool hasSelection = TryV2AllianceMember(_v2AllianceSelectedPlayer, out var _, out var selectedRelation);
+		System.Collections.Generic.Dictionary<int, int> stock = (hasSelection ? V2DemandStockSnapshot(selectedRelation.Demand) : null);
+		bool canFulfil = hasSelection && V2CanFulfilDemand(selectedRelation.Demand, stock);
 		// While a goods command is pending, its status replaces the footer, and outcome and order
 		// notes are not added.
-		string text4 = ((!HasPendingGoodsCommand) ? (num2 ? (V2PlayerName(_v2AllianceSelectedPlayer) + " · " + V2AllianceObligation(relation3, day, _v2AllianceSelectedPlayer)) : Text("Noch keine Verbündeten. Waffenruhe und Handel begründen kein Bündnis.", "No allies yet. A truce or trade pact does not establish an alliance.")) : PendingGoodsCommandStatusText());
+		string footer = ((!HasPendingGoodsCommand) ? (hasSelection ? (V2PlayerName(_v2AllianceSelectedPlayer) + " · " + V2AllianceObligation(selectedRelation, day, _v2AllianceSelectedPlayer)) : Text("Noch keine Verbündeten. Waffenruhe und Handel begründen kein Bündnis.", "No allies yet. A truce or trade pact does not establish an alliance.")) : PendingGoodsCommandStatusText());
 		if (!HasPendingGoodsCommand)
 		{
-			MainViewModel instance = MainViewModel.Instance;
+			MainViewModel viewModel = MainViewModel.Instance;
 			// An outcome or order status counts as shown only while both the overview and the
 			// vanilla allies view are on screen.
-			bool visible = _v2OverviewVisible && instance != null && instance.AlliesPanelVisible && instance.Allies_MainViewVis;
-			string text5 = V2ShownGoodsOutcome(num2 ? _v2AllianceSelectedPlayer : 0, visible);
-			if (!string.IsNullOrEmpty(text5))
+			bool visible = _v2OverviewVisible && viewModel != null && viewModel.AlliesPanelVisible && viewModel.Allies_MainViewVis;
+			string outcome = V2ShownGoodsOutcome(hasSelection ? _v2AllianceSelectedPlayer : 0, visible);
+			if (!string.IsNullOrEmpty(outcome))
 			{
-				text4 = text5 + " · " + text4;
+				footer = outcome + " · " + footer;
 			}
-			else if (num2)
+			else if (hasSelection)
 			{
 				if (visible)
 				{
 					NoteV2AllyOrderStatusShown(_v2AllianceSelectedPlayer);
 				}
-				string text6 = V2AllyOrderStatusText(_v2AllianceSelectedPlayer);
-				if (!string.IsNullOrEmpty(text6))
+				string selectedOrderStatus = V2AllyOrderStatusText(_v2AllianceSelectedPlayer);
+				if (!string.IsNullOrEmpty(selectedOrderStatus))
 				{
-					text4 = text6 + " · " + text4;
+					footer = selectedOrderStatus + " · " + footer;
 				}
 			}
 		}
-		if (num2 && V2IsFealtyCounterpart(relation3.V2, _v2AllianceSelectedPlayer))
+		if (hasSelection && V2IsFealtyCounterpart(selectedRelation.V2, _v2AllianceSelectedPlayer))
 		{
-			text4 = text4 + " · " + V2TributeLedgerText(relation3.V2);
+			footer = footer + " · " + V2TributeLedgerText(selectedRelation.V2);
 		}
-		SetV2AllianceText(panel, "CrusaderDiplomacyV2OverviewFooter", text4);
-		object obj3 = V2AllianceUiElement(panel, "CrusaderDiplomacyV2OverviewFooter");
-		if (obj3 != null)
+		SetV2AllianceText(panel, "CrusaderDiplomacyV2OverviewFooter", footer);
+		object footerElement = V2AllianceUiElement(panel, "CrusaderDiplomacyV2OverviewFooter");
+		if (footerElement != null)
 		{
-			SetProperty(obj3, "ToolTip", text4);
+			SetProperty(footerElement, "ToolTip", footer);
 		}
 		// The two arrays are parallel by index. Slots 1 and 4 are relabelled for fealty below.
-		string[] array2 = new string[7] { "Send", "RequestGoods", "Fulfill", "Orders", "Fealty", "Break", "Decline" };
-		string[] array3 = new string[7]
+		string[] actions = new string[7] { "Send", "RequestGoods", "Fulfill", "Orders", "Fealty", "Break", "Decline" };
+		string[] labels = new string[7]
 		{
 			Text("Güter senden", "Send goods"),
 			Text("Güter erbitten", "Request goods"),
@@ -400,41 +399,41 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 			Text("Bündnis lösen", "End alliance"),
 			Text("Forderung ablehnen", "Decline demand")
 		};
-		if (num2 && V2IsFealtyCounterpart(relation3.V2, _v2AllianceSelectedPlayer))
+		if (hasSelection && V2IsFealtyCounterpart(selectedRelation.V2, _v2AllianceSelectedPlayer))
 		{
-			bool flag3 = DiplomacyV2Vassalage.OverlordOf(relation3.V2) == _localPlayer;
-			array3[1] = (flag3 ? Text("Güter anfordern", "Request supplies") : array3[1]);
-			array3[4] = (flag3 ? Text("Vasallen freilassen", "Release vassal") : Text("Gleichstellung fordern", "Request equal standing"));
+			bool isOverlord = DiplomacyV2Vassalage.OverlordOf(selectedRelation.V2) == _localPlayer;
+			labels[1] = (isOverlord ? Text("Güter anfordern", "Request supplies") : labels[1]);
+			labels[4] = (isOverlord ? Text("Vasallen freilassen", "Release vassal") : Text("Gleichstellung fordern", "Request equal standing"));
 		}
-		for (int j = 0; j < array2.Length; j++)
+		for (int j = 0; j < actions.Length; j++)
 		{
-			object obj4 = V2AllianceUiElement(panel, "CrusaderDiplomacyV2Alliance" + array2[j]);
-			object obj5 = V2AllianceUiElement(panel, "CrusaderDiplomacyV2Alliance" + array2[j] + "Label");
+			object button = V2AllianceUiElement(panel, "CrusaderDiplomacyV2Alliance" + actions[j]);
+			object label = V2AllianceUiElement(panel, "CrusaderDiplomacyV2Alliance" + actions[j] + "Label");
 			// Every action needs a valid selection and no pending goods command. Fealty also needs
 			// no pending vassal action, and a vassal may use it only when equality may be
 			// requested.
-			bool flag4 = (num2 && !HasPendingGoodsCommand && (array2[j] != "Fulfill" || flag2) && (array2[j] != "RequestGoods" || V2CanRequestGoodsFrom(_v2AllianceSelectedPlayer)) && (!(array2[j] == "Fealty") || (!DiplomacyV2VassalActions.HasPending(relation3.V2) && (DiplomacyV2Vassalage.VassalOf(relation3.V2) != _localPlayer || DiplomacyV2Vassalage.CanRequestEquality(relation3.V2, day)))));
-			if (array2[j] == "Decline")
+			bool enabled = (hasSelection && !HasPendingGoodsCommand && (actions[j] != "Fulfill" || canFulfil) && (actions[j] != "RequestGoods" || V2CanRequestGoodsFrom(_v2AllianceSelectedPlayer)) && (!(actions[j] == "Fealty") || (!DiplomacyV2VassalActions.HasPending(selectedRelation.V2) && (DiplomacyV2Vassalage.VassalOf(selectedRelation.V2) != _localPlayer || DiplomacyV2Vassalage.CanRequestEquality(selectedRelation.V2, day)))));
+			if (actions[j] == "Decline")
 			{
 				// Decline has its own rule and ignores the checks above.
-				flag4 = num2 && !HasPendingGoodsCommand && relation3.Demand != null;
+				enabled = hasSelection && !HasPendingGoodsCommand && selectedRelation.Demand != null;
 			}
 			// Fealty is shown only to a fealty counterpart and Decline only when a demand exists.
 			// Other actions are always visible.
-			bool flag5 = (array2[j] != "Fealty" || (num2 && V2IsFealtyCounterpart(relation3.V2, _v2AllianceSelectedPlayer))) && (array2[j] != "Decline" || (num2 && relation3.Demand != null));
-			SetVisibilityIfPresent(obj4, flag5);
-			SetVisibilityIfPresent(obj5, flag5);
-			if (obj4 != null)
+			bool shown = (actions[j] != "Fealty" || (hasSelection && V2IsFealtyCounterpart(selectedRelation.V2, _v2AllianceSelectedPlayer))) && (actions[j] != "Decline" || (hasSelection && selectedRelation.Demand != null));
+			SetVisibilityIfPresent(button, shown);
+			SetVisibilityIfPresent(label, shown);
+			if (button != null)
 			{
-				SetProperty(obj4, "IsEnabled", flag4);
-				SetProperty(obj4, "ToolTip", num2 && array2[j] == "Fulfill" && relation3.Demand != null ? V2DemandText(relation3.Demand) : (num2 && array2[j] == "RequestGoods" && !V2CanRequestGoodsFrom(_v2AllianceSelectedPlayer) ? Text("Als Vasall könnt Ihr keine Güter fordern.", "As a vassal, you cannot request goods.") : (num2 && array2[j] == "Fealty" ? V2VassalPrimaryHint(relation3.V2) : array3[j])));
-				SetProperty(obj4, "CommandParameter", "Diplomacy:AllianceAction:" + array2[j] + ":" + _v2AllianceSelectedPlayer.ToString(CultureInfo.InvariantCulture) + ":" + _sessionGeneration.ToString(CultureInfo.InvariantCulture));
+				SetProperty(button, "IsEnabled", enabled);
+				SetProperty(button, "ToolTip", hasSelection && actions[j] == "Fulfill" && selectedRelation.Demand != null ? V2DemandText(selectedRelation.Demand) : (hasSelection && actions[j] == "RequestGoods" && !V2CanRequestGoodsFrom(_v2AllianceSelectedPlayer) ? Text("Als Vasall könnt Ihr keine Güter fordern.", "As a vassal, you cannot request goods.") : (hasSelection && actions[j] == "Fealty" ? V2VassalPrimaryHint(selectedRelation.V2) : labels[j])));
+				SetProperty(button, "CommandParameter", "Diplomacy:AllianceAction:" + actions[j] + ":" + _v2AllianceSelectedPlayer.ToString(CultureInfo.InvariantCulture) + ":" + _sessionGeneration.ToString(CultureInfo.InvariantCulture));
 			}
-			if (obj5 != null)
+			if (label != null)
 			{
-				SetProperty(obj5, "Text", array3[j]);
+				SetProperty(label, "Text", labels[j]);
 				// Disabled labels are dimmed to 0.48 opacity.
-				SetNumericProperty(obj5, "Opacity", flag4 ? 1.0 : 0.48);
+				SetNumericProperty(label, "Opacity", enabled ? 1.0 : 0.48);
 			}
 		}
 	}
@@ -461,26 +460,26 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 
 	private string V2AllianceObligation(RelationState relation, int day, int player)
 	{
-		DiplomacyV2RelationState diplomacyV2RelationState = relation.V2;
-		List<string> list = new List<string>();
+		DiplomacyV2RelationState state = relation.V2;
+		List<string> parts = new List<string>();
 		if (relation.Demand != null)
 		{
-			list.Add(V2DemandText(relation.Demand));
+			parts.Add(V2DemandText(relation.Demand));
 		}
-		if (V2IsFealtyCounterpart(diplomacyV2RelationState, player) && DiplomacyV2Tribute.IsActive(diplomacyV2RelationState))
+		if (V2IsFealtyCounterpart(state, player) && DiplomacyV2Tribute.IsActive(state))
 		{
 			// The local player pays when they are the vassal and receives otherwise. A due tribute
 			// shows the grace days left, and one not yet due shows the days until it is due.
-			string item = ((DiplomacyV2Vassalage.VassalOf(diplomacyV2RelationState) != _localPlayer) ? Text("Ihr erhaltet", "You receive") : Text("Ihr zahlt", "You pay")) + " " + diplomacyV2RelationState.TributeAmount.ToString(CultureInfo.InvariantCulture) + " " + GoodName(diplomacyV2RelationState.TributeGoodId, diplomacyV2RelationState.TributeAmount) + " · " + ((!DiplomacyV2Tribute.IsDue(diplomacyV2RelationState, day)) ? V2DurationText(DiplomacyV2Tribute.DaysUntilDue(diplomacyV2RelationState, day)) : V2GraceText(DiplomacyV2Tribute.DaysUntilGraceDeadline(diplomacyV2RelationState, day)));
-			list.Add(item);
+			string tribute = ((DiplomacyV2Vassalage.VassalOf(state) != _localPlayer) ? Text("Ihr erhaltet", "You receive") : Text("Ihr zahlt", "You pay")) + " " + state.TributeAmount.ToString(CultureInfo.InvariantCulture) + " " + GoodName(state.TributeGoodId, state.TributeAmount) + " · " + ((!DiplomacyV2Tribute.IsDue(state, day)) ? V2DurationText(DiplomacyV2Tribute.DaysUntilDue(state, day)) : V2GraceText(DiplomacyV2Tribute.DaysUntilGraceDeadline(state, day)));
+			parts.Add(tribute);
 		}
-		if (diplomacyV2RelationState.RestitutionOutstandingValue > 0m)
+		if (state.RestitutionOutstandingValue > 0m)
 		{
-			list.Add(Text("Wiedergutmachung offen", "restitution due"));
+			parts.Add(Text("Wiedergutmachung offen", "restitution due"));
 		}
-		if (list.Count != 0)
+		if (parts.Count != 0)
 		{
-			return string.Join(" · ", list);
+			return string.Join(" · ", parts);
 		}
 		return Text("Keine offene Pflicht", "No obligation due");
 	}
@@ -496,15 +495,15 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 
 	private void V2HandleDeclineDemand(object panel, int player)
 	{
-		if (TryV2AllianceMember(player, out var coalition, out var relation2) && relation2.Demand != null)
+		if (TryV2AllianceMember(player, out var coalition, out var relation) && relation.Demand != null)
 		{
-			V2DeclineDemandNow(coalition, relation2, player);
+			V2DeclineDemandNow(coalition, relation, player);
 		}
 	}
 
 	private void V2HandleDeclineDemandForPlayer(int player)
 	{
-		if (_playerCoalition.TryGetValue(player, out var value) && _relations.TryGetValue(value, out var relation) && _coalitions.TryGetValue(value, out var coalition) && relation.V2 != null && relation.Demand != null)
+		if (_playerCoalition.TryGetValue(player, out var coalitionId) && _relations.TryGetValue(coalitionId, out var relation) && _coalitions.TryGetValue(coalitionId, out var coalition) && relation.V2 != null && relation.Demand != null)
 		{
 			V2DeclineDemandNow(coalition, relation, player);
 		}
@@ -512,13 +511,13 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 
 	private void V2DeclineDemandNow(CoalitionState coalition, RelationState relation, int player)
 	{
-		int num = Math.Max(0, _lastProcessedDay);
-		bool num2 = DiplomacyV2StateMachine.DemandIsUltimatum(relation);
+		int day = Math.Max(0, _lastProcessedDay);
+		bool ultimatum = DiplomacyV2StateMachine.DemandIsUltimatum(relation);
 		// The coalition target is raised to at least 1.
-		int num3 = Math.Max(1, coalition.Target);
-		if (DiplomacyV2StateMachine.DeclineDemand(relation, num, num3))
+		int target = Math.Max(1, coalition.Target);
+		if (DiplomacyV2StateMachine.DeclineDemand(relation, day, target))
 		{
-			Log("demand", "coalition=" + coalition.CoalitionId + "|status=declined|player=" + player.ToString(CultureInfo.InvariantCulture) + "|ultimatum=" + BoolText(num2));
+			Log("demand", "coalition=" + coalition.CoalitionId + "|status=declined|player=" + player.ToString(CultureInfo.InvariantCulture) + "|ultimatum=" + BoolText(ultimatum));
 			CancelPendingGoodsCommand("demand_declined");
 			ShowMessage(V2PlayerName(player) + ": " + Text("Die Forderung wurde zurückgewiesen.", "The demand has been rejected."));
 		}
@@ -538,29 +537,29 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 		{
 			return true;
 		}
-		string[] array = command.Split(':');
+		string[] parts = command.Split(':');
 		// Select has the form Diplomacy:AllianceSelect:player:generation and Action has the form
 		// Diplomacy:AllianceAction:name:player:generation. In both, the player is second to last
 		// and the generation is last.
-		bool flag = array.Length == 4 && array[1] == "AllianceSelect";
-		bool flag2 = array.Length == 5 && array[1] == "AllianceAction";
-		if (!flag && !flag2)
+		bool isSelect = parts.Length == 4 && parts[1] == "AllianceSelect";
+		bool isAction = parts.Length == 5 && parts[1] == "AllianceAction";
+		if (!isSelect && !isAction)
 		{
 			return true;
 		}
 		// NumberStyles.None rejects signs and whitespace. A wrong generation drops the command.
-		if (!int.TryParse(array[array.Length - 2], NumberStyles.None, CultureInfo.InvariantCulture, out var result) || !long.TryParse(array[array.Length - 1], NumberStyles.None, CultureInfo.InvariantCulture, out var result2) || result2 != _sessionGeneration)
+		if (!int.TryParse(parts[parts.Length - 2], NumberStyles.None, CultureInfo.InvariantCulture, out var player) || !long.TryParse(parts[parts.Length - 1], NumberStyles.None, CultureInfo.InvariantCulture, out var generation) || generation != _sessionGeneration)
 		{
 			return true;
 		}
-		if (!TryV2AllianceMember(result, out var coalition, out var relation))
+		if (!TryV2AllianceMember(player, out var coalition, out var relation))
 		{
 			return true;
 		}
-		if (flag)
+		if (isSelect)
 		{
 			CancelPendingGoodsCommand("alliance_selection");
-			if (!V2SelectAllianceMember(panel, result))
+			if (!V2SelectAllianceMember(panel, player))
 			{
 				return true;
 			}
@@ -568,62 +567,62 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 			return true;
 		}
 		// Actions apply only to the currently selected row.
-		if (result != _v2AllianceSelectedPlayer)
+		if (player != _v2AllianceSelectedPlayer)
 		{
 			return true;
 		}
-		string a = array[2];
-		if (a == "Fulfill")
+		string action = parts[2];
+		if (action == "Fulfill")
 		{
 			if (relation.Demand != null)
 			{
-				QueueGoodsCommand(panel, result, 0, 0, relation.Demand);
+				QueueGoodsCommand(panel, player, 0, 0, relation.Demand);
 			}
 		}
-		else if (a == "Decline")
+		else if (action == "Decline")
 		{
-			V2HandleDeclineDemand(panel, result);
+			V2HandleDeclineDemand(panel, player);
 		}
-		else if (a == "Fealty")
+		else if (action == "Fealty")
 		{
-			V2HandleFealtyAction(result);
+			V2HandleFealtyAction(player);
 		}
-		else if (a == "Break")
+		else if (action == "Break")
 		{
-			ConfirmPlayerBreakOne(result);
+			ConfirmPlayerBreakOne(player);
 		}
 		else
 		{
-			if (a == "RequestGoods")
+			if (action == "RequestGoods")
 			{
-				if (!V2CanRequestGoodsFrom(result))
+				if (!V2CanRequestGoodsFrom(player))
 				{
 					return true;
 				}
-				BeginV2GoodsRequest(panel, result, returnToOverview: true);
+				BeginV2GoodsRequest(panel, player, returnToOverview: true);
 				return true;
 			}
 			// An unknown action name only redraws the view.
-			if (!(a == "Send") && !(a == "Orders"))
+			if (!(action == "Send") && !(action == "Orders"))
 			{
 				RefreshV2AllianceManagement(panel);
 				return true;
 			}
 			// Send and Orders hand over to the vanilla panel. The ally is selected there, the
 			// overview is closed, and the vanilla button handler runs.
-			int num = _visiblePlayers.IndexOf(result);
-			if (num < 0)
+			int index = _visiblePlayers.IndexOf(player);
+			if (index < 0)
 			{
 				return true;
 			}
 			CancelPendingGoodsCommand("alliance_action");
 			_pendingGoodsTarget = 0;
-			_selectedVisibleIndex = num;
-			_currentAllyField.SetValue(panel, num);
+			_selectedVisibleIndex = index;
+			_currentAllyField.SetValue(panel, index);
 			_v2OverviewVisible = false;
 			_updateAlliesTarget.Invoke(panel, null);
 			RefreshVanillaDiplomacyUi(panel);
-			_buttonTarget.Invoke(panel, new object[1] { a });
+			_buttonTarget.Invoke(panel, new object[1] { action });
 			return true;
 		}
 		RefreshV2AllianceManagement(panel);
@@ -642,26 +641,26 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 		QueueV2FealtyCommand(CurrentAlliesPanel(), player, delegate
 		{
 			V2HandleFealtyActionNow(player);
-		}, null, () => _playerCoalition.TryGetValue(player, out var value) && value == coalitionId && _relations.TryGetValue(coalitionId, out var value2) && V2FealtyActionStamp(value2) == stamp);
+		}, null, () => _playerCoalition.TryGetValue(player, out var currentCoalitionId) && currentCoalitionId == coalitionId && _relations.TryGetValue(coalitionId, out var currentRelation) && V2FealtyActionStamp(currentRelation) == stamp);
 	}
 
 	private static string V2FealtyActionStamp(RelationState relation)
 	{
-		DiplomacyV2RelationState diplomacyV2RelationState = relation.V2;
-		if (diplomacyV2RelationState == null)
+		DiplomacyV2RelationState state = relation.V2;
+		if (state == null)
 		{
 			// Without V2 state the stamp is empty, so it matches only another relation that also
 			// has no V2 state.
 			return string.Empty;
 		}
-		return string.Join(":", relation.Allied.ToString(), diplomacyV2RelationState.Agreement.ToString(), diplomacyV2RelationState.VassalRole.ToString(), DiplomacyV2Vassalage.VassalOf(diplomacyV2RelationState).ToString(CultureInfo.InvariantCulture), DiplomacyV2Vassalage.OverlordOf(diplomacyV2RelationState).ToString(CultureInfo.InvariantCulture), diplomacyV2RelationState.SubmissionOfferPlayerId.ToString(CultureInfo.InvariantCulture), diplomacyV2RelationState.SubmissionOfferCreatedDay.ToString(CultureInfo.InvariantCulture), diplomacyV2RelationState.SubmissionOfferOrigin.ToString(), diplomacyV2RelationState.SubmissionOfferAccepted.ToString(), diplomacyV2RelationState.SubmissionOfferTributeAmount.ToString(CultureInfo.InvariantCulture));
+		return string.Join(":", relation.Allied.ToString(), state.Agreement.ToString(), state.VassalRole.ToString(), DiplomacyV2Vassalage.VassalOf(state).ToString(CultureInfo.InvariantCulture), DiplomacyV2Vassalage.OverlordOf(state).ToString(CultureInfo.InvariantCulture), state.SubmissionOfferPlayerId.ToString(CultureInfo.InvariantCulture), state.SubmissionOfferCreatedDay.ToString(CultureInfo.InvariantCulture), state.SubmissionOfferOrigin.ToString(), state.SubmissionOfferAccepted.ToString(), state.SubmissionOfferTributeAmount.ToString(CultureInfo.InvariantCulture));
 	}
 
 	private void V2HandleFealtyActionNow(int player)
 	{
 		RequireNativeDiplomacySection();
 		// When TryHandleV2VassalPrimary handles the action, nothing further is done.
-		if (!IsAlivePlayer(_localPlayer) || !IsAlivePlayer(player) || TryHandleV2VassalPrimary(player) || !_playerCoalition.TryGetValue(player, out var value) || !_relations.TryGetValue(value, out var relation) || !_coalitions.TryGetValue(value, out var coalition) || relation.V2 == null)
+		if (!IsAlivePlayer(_localPlayer) || !IsAlivePlayer(player) || TryHandleV2VassalPrimary(player) || !_playerCoalition.TryGetValue(player, out var coalitionId) || !_relations.TryGetValue(coalitionId, out var relation) || !_coalitions.TryGetValue(coalitionId, out var coalition) || relation.V2 == null)
 		{
 			return;
 		}
@@ -670,44 +669,44 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 			ShowMessage(V2PlayerName(player) + " · " + string.Format(CultureInfo.InvariantCulture, Text("Dieser Bündnispartner ist an diesem Lehnsverhältnis nicht beteiligt. Vasall: {0}; Lehnsherr: {1}.", "This ally is not a party to this fealty. Vassal: {0}; overlord: {1}."), V2PlayerName(DiplomacyV2Vassalage.VassalOf(relation.V2)), V2PlayerName(DiplomacyV2Vassalage.OverlordOf(relation.V2))));
 			return;
 		}
-		int num = Math.Max(0, _lastProcessedDay);
+		int day = Math.Max(0, _lastProcessedDay);
 		if (DiplomacyV2Submission.HasOffer(relation.V2))
 		{
-			if (ReviewV2SubmissionOffer(coalition, relation, num))
+			if (ReviewV2SubmissionOffer(coalition, relation, day))
 			{
 				AskV2SubmissionOffer(coalition, relation);
 			}
 			return;
 		}
-		TryV2LordIdentity(player, out var localStanding);
-		int standing = 0;
-		// With localStanding 0 the pressure check is skipped and standing stays 0.
-		if (localStanding != 0 && !TryV2SubmissionPressureBand(player, localStanding, num, out standing))
+		TryV2LordIdentity(player, out var lord);
+		int pressureBand = 0;
+		// With lord 0 the pressure check is skipped and pressureBand stays 0.
+		if (lord != 0 && !TryV2SubmissionPressureBand(player, lord, day, out pressureBand))
 		{
 			ShowMessage(V2PlayerName(player) + ": " + Text("Die militärische Lage wird noch geprüft.", "The military situation is still being assessed."));
 			return;
 		}
-		DiplomacyV2SubmissionAssessment diplomacyV2SubmissionAssessment = DiplomacyV2Submission.Assess(relation, num, localStanding, coalition.MemberPlayerIds.Length, CanJoinAlliance(value), standing, DiplomacyV2SubmissionOfferOrigin.PlayerDemand);
-		if (diplomacyV2SubmissionAssessment.Availability == DiplomacyV2SubmissionAvailability.OfferPending)
+		DiplomacyV2SubmissionAssessment assessment = DiplomacyV2Submission.Assess(relation, day, lord, coalition.MemberPlayerIds.Length, CanJoinAlliance(coalitionId), pressureBand, DiplomacyV2SubmissionOfferOrigin.PlayerDemand);
+		if (assessment.Availability == DiplomacyV2SubmissionAvailability.OfferPending)
 		{
 			AskV2SubmissionOffer(coalition, relation);
 			return;
 		}
-		if (!diplomacyV2SubmissionAssessment.CanAttempt)
+		if (!assessment.CanAttempt)
 		{
-			ShowMessage(V2PlayerName(player) + ": " + V2FealtyAvailabilityText(diplomacyV2SubmissionAssessment.Availability, relation, num));
+			ShowMessage(V2PlayerName(player) + ": " + V2FealtyAvailabilityText(assessment.Availability, relation, day));
 			return;
 		}
-		DiplomacyV2SubmissionAttemptResult diplomacyV2SubmissionAttemptResult = DiplomacyV2Submission.TryAttempt(relation, player, localStanding, V2TributeQuoteForPlayer(player), num, _mapFingerprint, DiplomacyV2SubmissionOfferOrigin.PlayerDemand, standing);
-		if (diplomacyV2SubmissionAttemptResult == DiplomacyV2SubmissionAttemptResult.Offered)
+		DiplomacyV2SubmissionAttemptResult attempt = DiplomacyV2Submission.TryAttempt(relation, player, lord, V2TributeQuoteForPlayer(player), day, _mapFingerprint, DiplomacyV2SubmissionOfferOrigin.PlayerDemand, pressureBand);
+		if (attempt == DiplomacyV2SubmissionAttemptResult.Offered)
 		{
 			PresentV2NewSubmissionOffer(coalition, relation);
 		}
-		else if (diplomacyV2SubmissionAttemptResult == DiplomacyV2SubmissionAttemptResult.Refused)
+		else if (attempt == DiplomacyV2SubmissionAttemptResult.Refused)
 		{
-			Log("vassalage", "coalition=" + value + "|status=submission_demand_refused|lord=" + localStanding.ToString(CultureInfo.InvariantCulture));
+			Log("vassalage", "coalition=" + coalitionId + "|status=submission_demand_refused|lord=" + lord.ToString(CultureInfo.InvariantCulture));
 			// The wait shown is the next demand day minus today.
-			ShowMessage(V2PlayerName(player) + ": " + Text("Forderung abgelehnt.", "Demand refused.") + " " + Text("Eine erneute Forderung ist möglich — ", "You may demand submission again — ") + V2DurationText(relation.V2.SubmissionNextDemandDay - num));
+			ShowMessage(V2PlayerName(player) + ": " + Text("Forderung abgelehnt.", "Demand refused.") + " " + Text("Eine erneute Forderung ist möglich — ", "You may demand submission again — ") + V2DurationText(relation.V2.SubmissionNextDemandDay - day));
 		}
 	}
 }

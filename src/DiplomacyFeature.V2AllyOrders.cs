@@ -23,46 +23,46 @@ namespace StrongholdEuropeDE.Runtime
         /// </summary>
         void PumpV2AllyOrders()
         {
-            for (var caller = 1; caller <= 8; caller++)
+            for (var consulted = 1; consulted <= 8; consulted++)
             {
-                var inFlight = Volatile.Read(ref _v2AllyInFlight[caller]);
+                var inFlight = Volatile.Read(ref _v2AllyInFlight[consulted]);
                 if (inFlight != null)
                 {
                     // An in-flight order from an older session, an older map epoch or a closed map
                     // is dropped without any reply.
-                    if (!V2AllyOrderIsCurrent(inFlight, caller) || !_mapActive || _mapDisabled)
+                    if (!V2AllyOrderIsCurrent(inFlight, consulted) || !_mapActive || _mapDisabled)
                     {
-                        Interlocked.CompareExchange(ref _v2AllyInFlight[caller], null, inFlight);
+                        Interlocked.CompareExchange(ref _v2AllyInFlight[consulted], null, inFlight);
                         continue;
                     }
-                    // While an order waits for its reply window, no new order for this caller is
+                    // While an order waits for its reply window, no new order for this ally is
                     // dispatched.
                     if (ReadSimulationTick() - inFlight.DispatchedTick < V2AllyReplyWaitTicks) continue;
                     // The wait has run out. If nothing has replied, the order itself is published
                     // as the reply. Its Accepted is left untouched, so it is logged as whatever it
                     // already holds.
-                    Interlocked.CompareExchange(ref _v2AllyInFlight[caller], null, inFlight);
-                    if (Volatile.Read(ref _v2AllyReplies[caller]) == null)
+                    Interlocked.CompareExchange(ref _v2AllyInFlight[consulted], null, inFlight);
+                    if (Volatile.Read(ref _v2AllyReplies[consulted]) == null)
                         PublishV2AllyOrderReply(inFlight);
                 }
-                var order = Volatile.Read(ref _v2AllyOrders[caller]);
+                var order = Volatile.Read(ref _v2AllyOrders[consulted]);
                 if (order == null) continue;
                 if (!_mapActive || _mapDisabled || order.Generation != _sessionGeneration ||
                     order.Epoch != _mapEpoch || order.Requester != _localPlayer)
                 {
-                    Interlocked.CompareExchange(ref _v2AllyOrders[caller], null, order);
+                    Interlocked.CompareExchange(ref _v2AllyOrders[consulted], null, order);
                     continue;
                 }
                 // The order stays queued and is retried on a later pump.
                 if (_pendingTeamTransition != null || _inventoryRestorePending) continue;
-                // Break, not continue: if the native section is busy, no later caller could enter
+                // Break, not continue: if the native section is busy, no later ally could enter
                 // it either. The reply pass below still runs.
                 if (!TryEnterNativeInventorySection(out var section)) break;
                 using (section)
                 {
                     // Claims the order inside the section. If another thread cleared or replaced
                     // the slot first, this order is no longer ours.
-                    if (!ReferenceEquals(Interlocked.CompareExchange(ref _v2AllyOrders[caller], null, order), order))
+                    if (!ReferenceEquals(Interlocked.CompareExchange(ref _v2AllyOrders[consulted], null, order), order))
                         continue;
                     order.DispatchedDay = Math.Max(0, _lastProcessedDay);
                     // DispatchedTick is what the reply-wait check above measures against.
@@ -87,7 +87,7 @@ namespace StrongholdEuropeDE.Runtime
                         // Withdraw orders are never tracked in flight. Their reply is published
                         // straight after the action instead of waiting for a native decision.
                         if (order.Opcode != 10)
-                            Volatile.Write(ref _v2AllyInFlight[caller], order);
+                            Volatile.Write(ref _v2AllyInFlight[consulted], order);
                         // Set only for the duration of the native call. The finally clears it even
                         // when the call throws.
                         _v2DispatchingAllyOrder = order;
@@ -105,7 +105,7 @@ namespace StrongholdEuropeDE.Runtime
                         // Null Accepted is logged as "unconfirmed". Removing the order from
                         // in-flight stops it from also producing a timeout reply later.
                         order.Accepted = null;
-                        Interlocked.CompareExchange(ref _v2AllyInFlight[caller], null, order);
+                        Interlocked.CompareExchange(ref _v2AllyInFlight[consulted], null, order);
                         PublishV2AllyOrderReply(order);
                         V2NoteVassalOrderFault("dispatch", ex);
                     }
@@ -118,31 +118,31 @@ namespace StrongholdEuropeDE.Runtime
 
             // Without UI, replies stay in their slots until a later pump can present them.
             if (!CanPresentDiplomacyUi) return;
-            for (var caller = 1; caller <= 8; caller++)
+            for (var consulted = 1; consulted <= 8; consulted++)
             {
-                var reply = Interlocked.Exchange(ref _v2AllyReplies[caller], null);
+                var reply = Interlocked.Exchange(ref _v2AllyReplies[consulted], null);
                 if (reply == null)
                 {
-                    ObserveV2AllyOrderStatus(caller);
+                    ObserveV2AllyOrderStatus(consulted);
                     continue;
                 }
                 // The reply has already been taken out of its slot, so a stale one is simply
                 // discarded.
-                if (!V2AllyOrderIsCurrent(reply, caller) || !_mapActive || _mapDisabled) continue;
-                if (reply.NativeDecision && !IsCoalitionAllied(caller)) continue;
-                var pendingOrder = Volatile.Read(ref _v2AllyInFlight[caller]);
+                if (!V2AllyOrderIsCurrent(reply, consulted) || !_mapActive || _mapDisabled) continue;
+                if (reply.NativeDecision && !IsCoalitionAllied(consulted)) continue;
+                var pendingOrder = Volatile.Read(ref _v2AllyInFlight[consulted]);
                 // == binds left to right: pending and reply must both be defence, or both
                 // non-defence. For non-defence the targets must also match. A matching native
                 // decision resolves the in-flight order early.
                 if (pendingOrder != null && reply.NativeDecision && pendingOrder.Opcode == 11 ==
                     (reply.Opcode == 11) && (reply.Opcode == 11 || pendingOrder.Target == reply.Target))
                 {
-                    Interlocked.CompareExchange(ref _v2AllyInFlight[caller], null, pendingOrder);
+                    Interlocked.CompareExchange(ref _v2AllyInFlight[consulted], null, pendingOrder);
                 }
-                _v2AllyOrderStatus[caller] = reply;
-                ObserveV2AllyOrderStatus(caller);
+                _v2AllyOrderStatus[consulted] = reply;
+                ObserveV2AllyOrderStatus(consulted);
                 Log("ally_order",
-                    "consulted=" + caller.ToString(CultureInfo.InvariantCulture) +
+                    "consulted=" + consulted.ToString(CultureInfo.InvariantCulture) +
                     "|target=" + reply.Target.ToString(CultureInfo.InvariantCulture) +
                     "|requester=" + reply.Requester.ToString(CultureInfo.InvariantCulture) +
                     "|kind=" + (reply.Opcode == 11 ? "defend" : reply.Opcode == 10 ? "withdraw" : "attack") +
@@ -152,9 +152,9 @@ namespace StrongholdEuropeDE.Runtime
                         ? (reply.Accepted.Value ? "accepted" : "declined")
                         : "unconfirmed"));
                 // Only replies with a known outcome are voiced. A newer reply replaces an unplayed
-                // voice for the same caller.
+                // voice for the same ally.
                 if (reply.SupplyVoice && reply.Accepted.HasValue)
-                    _v2AllyVoices[caller] = reply;
+                    _v2AllyVoices[consulted] = reply;
             }
             for (var consulted = 1; consulted <= 8; consulted++)
             {
@@ -174,7 +174,7 @@ namespace StrongholdEuropeDE.Runtime
         bool PlayV2AllyOrderReply(V2AllyOrder reply)
         {
             var defence = reply.Opcode == 11;
-            var lazyKey = reply.Accepted == true
+            var speechKey = reply.Accepted == true
                 ? (defence ? "SK_WILL_SEND_TROOPS" : "SK_WILL_ATTACK_ENEMY")
                 : (defence ? "SK_CANT_HELP" : "SK_CANT_ATTACK");
             var standardSuffix = reply.Accepted == true
@@ -196,7 +196,7 @@ namespace StrongholdEuropeDE.Runtime
             // example, accepted defence gives "fx\\speech\\<prefix>_helpsent_01.wav", and "all" is
             // the prefix for ids outside the table.
             var speech = lord >= 30 && lord <= 37
-                ? "*" + reply.Consulted.ToString(CultureInfo.InvariantCulture) + "*" + lazyKey
+                ? "*" + reply.Consulted.ToString(CultureInfo.InvariantCulture) + "*" + speechKey
                 : "fx\\speech\\" +
                   (lord >= 0 && lord < StandardLordSpeechPrefixes.Length
                       ? StandardLordSpeechPrefixes[lord]

@@ -224,7 +224,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
             return false;
         }
         // A failed pressure reading leaves the offer open but does not record it as verified.
-        if (!TryV2SubmissionPressureBand(player, lord, day, out var pressureDays))
+        if (!TryV2SubmissionPressureBand(player, lord, day, out var pressureBand))
         {
             return false;
         }
@@ -365,17 +365,17 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
             return;
         }
 
-        int computedPressureDays = 0;
-        // An ineligible coalition still reaches ObservePressure with zero pressure days. A failed
+        int pressureBand = 0;
+        // An ineligible coalition still reaches ObservePressure with pressure band 0. A failed
         // reading for an eligible one leaves the day uncompared, so it is retried.
         if (structurallyEligible && !TryV2SubmissionPressureBand(lordPlayer, lordId, day,
-            out computedPressureDays))
+            out pressureBand))
         {
             return;
         }
 
         bool pressureAccrued = DiplomacyV2Submission.ObservePressure(
-            state, day, lordId, computedPressureDays, structurallyEligible);
+            state, day, lordId, pressureBand, structurallyEligible);
         // While an offer is open, the day only ages or improves that offer; no new attempt is
         // made.
         if (hadOffer)
@@ -414,10 +414,10 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 
         // The quote reads native inventories, which is allowed here only because this runs under
         // the caller's lease.
-        var guard = DiplomacyV2Submission.TryAttempt(relation, lordPlayer, lordId,
+        var attempt = DiplomacyV2Submission.TryAttempt(relation, lordPlayer, lordId,
             V2TributeQuoteForPlayer(lordPlayer), day, _mapFingerprint,
-            DiplomacyV2SubmissionOfferOrigin.AiOffer, computedPressureDays);
-        if (guard != DiplomacyV2SubmissionAttemptResult.Offered)
+            DiplomacyV2SubmissionOfferOrigin.AiOffer, pressureBand);
+        if (attempt != DiplomacyV2SubmissionAttemptResult.Offered)
         {
             return;
         }
@@ -772,11 +772,11 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
                 // is cleared, so a failure in any branch restores the state from before this step.
                 // The fault is counted per coalition instead of being rethrown. A dead party or an
                 // equality claim that is no longer allowed clears the action without a memento.
-                DiplomacyManagedStateMemento? memento = null; try { if (!IsAlivePlayer(state.PendingVassalActionVassalPlayerId) || !IsAlivePlayer(state.PendingVassalActionOverlordPlayerId)) { DiplomacyV2VassalActions.Clear(state); continue; } var kind = state.PendingVassalAction; var day = Math.Max(0, _lastProcessedDay); if (kind == DiplomacyV2VassalActionKind.ClaimEquality && !DiplomacyV2Vassalage.CanRequestEquality(state, day)) { DiplomacyV2VassalActions.Clear(state); continue; } memento = CaptureManagedStateMemento(); var survivor = state.PendingVassalActionVassalPlayerId; var overlord = state.PendingVassalActionOverlordPlayerId; var amount = state.PendingVassalActionQuoteAmount; DiplomacyV2VassalActions.Clear(state);
-                if (kind == DiplomacyV2VassalActionKind.AcceptSubjugation) EstablishV2Vassalage(_coalitions[id], relation, survivor, overlord, day, "alliance_local_vassal", amount);
+                DiplomacyManagedStateMemento? memento = null; try { if (!IsAlivePlayer(state.PendingVassalActionVassalPlayerId) || !IsAlivePlayer(state.PendingVassalActionOverlordPlayerId)) { DiplomacyV2VassalActions.Clear(state); continue; } var kind = state.PendingVassalAction; var day = Math.Max(0, _lastProcessedDay); if (kind == DiplomacyV2VassalActionKind.ClaimEquality && !DiplomacyV2Vassalage.CanRequestEquality(state, day)) { DiplomacyV2VassalActions.Clear(state); continue; } memento = CaptureManagedStateMemento(); var vassal = state.PendingVassalActionVassalPlayerId; var overlord = state.PendingVassalActionOverlordPlayerId; var amount = state.PendingVassalActionQuoteAmount; DiplomacyV2VassalActions.Clear(state);
+                if (kind == DiplomacyV2VassalActionKind.AcceptSubjugation) EstablishV2Vassalage(_coalitions[id], relation, vassal, overlord, day, "alliance_local_vassal", amount);
                 else if (kind == DiplomacyV2VassalActionKind.RefuseSubjugation) { ClearV2PendingSubjugation(state); Log("vassalage", $"coalition={id}|status=subjugation_declined"); ShowMessage(Text("Ihr habt die Lehnstreue verweigert. Es bleibt ein gewöhnliches Bündnis.", "You refused fealty. It stays an ordinary alliance.")); }
                 else if (DiplomacyV2VassalActions.IsEquality(kind)) ExecuteV2EqualityDecision(_coalitions[id], relation, day, kind == DiplomacyV2VassalActionKind.GrantEquality);
-                else ExecuteV2VassalRelease(id, relation, kind == DiplomacyV2VassalActionKind.ClaimEquality, survivor == _localPlayer ? overlord : survivor, day);
+                else ExecuteV2VassalRelease(id, relation, kind == DiplomacyV2VassalActionKind.ClaimEquality, vassal == _localPlayer ? overlord : vassal, day);
                 } catch (Exception exception) { if (memento is not null) RestoreManagedStateMemento(memento); NoteV2TributeTechnicalFailure(id, "vassal_action_" + exception.GetType().Name); } finally { PublishCombatProtectionSnapshot(); }
             }
             // A started team transition ends the pass so the remaining actions run after it

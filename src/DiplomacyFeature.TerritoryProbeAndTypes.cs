@@ -243,7 +243,7 @@ namespace StrongholdEuropeDE.Runtime
         private void LogV2Probe(string fields)
         {
             // At most 120 lines until the next reset. Further lines are dropped without notice.
-            if (this._v2ProbeLogLines >= 120)
+            if (this._v2ProbeLogLines >= V2ProbeMaxLogLines)
             {
                 return;
             }

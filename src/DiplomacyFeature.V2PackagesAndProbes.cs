@@ -229,7 +229,7 @@ namespace StrongholdEuropeDE.Runtime
                         CultureInfo.InvariantCulture) +
                     Text(" Tage Lehnstreue und ",
                     " days of fealty and ") +
-                    5.ToString(
+                    DiplomacyV2Vassalage.RebellionEdgeDays.ToString(
                         CultureInfo.InvariantCulture) +
                     Text(" Tage in Folge militärisch überlegen.",
                     " consecutive days of military superiority.");
@@ -717,7 +717,7 @@ namespace StrongholdEuropeDE.Runtime
                 // map without AI). Stand by rather than degrade: the covenant
                 // simply resolves that stage later or never applies.
                 _v2ProbeStage = V2ProbeStage.Idle;
-                _v2ProbeNextStageTick = ReadSimulationTick() + 64L;
+                _v2ProbeNextStageTick = ReadSimulationTick() + V2ProbeCooldownTicks;
                 return;
             }
             _v2ProbeSubject = subject;
@@ -742,7 +742,7 @@ namespace StrongholdEuropeDE.Runtime
                 // After three refused writes the stage is skipped. Below that,
                 // _v2ProbePendingStage is left unchanged, so the same stage is tried again after
                 // the 64-tick backoff.
-                if (_v2ProbeStageAttempts >= 3)
+                if (_v2ProbeStageAttempts >= V2ProbeMaxStageAttempts)
                 {
                     LogV2Probe(
                         "stage=" + V2ProbeStageName(stage) +
@@ -754,7 +754,7 @@ namespace StrongholdEuropeDE.Runtime
                     _v2ProbeStageAttempts = 0;
                 }
                 _v2ProbeStage = V2ProbeStage.Idle;
-                _v2ProbeNextStageTick = ReadSimulationTick() + 64L;
+                _v2ProbeNextStageTick = ReadSimulationTick() + V2ProbeCooldownTicks;
                 return;
             }
             // The started line records the original values that RestoreV2ProbeSubject writes back.
@@ -825,7 +825,7 @@ namespace StrongholdEuropeDE.Runtime
             {
                 // The redirect stage records no samples. Its counters are logged when its 192-tick
                 // window closes.
-                if (elapsed >= 192L)
+                if (elapsed >= V2ProbeWindowTicks)
                     FinishV2ProbeStage();
                 return;
             }
@@ -880,7 +880,7 @@ namespace StrongholdEuropeDE.Runtime
             }
             // Every write stage runs for a 192-tick window; the written values are restored in
             // FinishV2ProbeStage.
-            if (elapsed >= 192L)
+            if (elapsed >= V2ProbeWindowTicks)
                 FinishV2ProbeStage();
         }
 
@@ -919,7 +919,7 @@ namespace StrongholdEuropeDE.Runtime
             _v2ProbeSeries = null;
             _v2ProbePendingStage = NextV2ProbeStage(stage);
             _v2ProbeStage = V2ProbeStage.Idle;
-            _v2ProbeNextStageTick = ReadSimulationTick() + 64L;
+            _v2ProbeNextStageTick = ReadSimulationTick() + V2ProbeCooldownTicks;
             if (_v2ProbePendingStage == V2ProbeStage.Done)
                 LogV2Probe("stage=all|status=complete");
         }

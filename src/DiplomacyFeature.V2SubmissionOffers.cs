@@ -84,7 +84,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         long value = Math.Max(0, manager.GetPlayerGold(vassalPlayer));
         foreach (var good in SendableGoods)
         {
-            if (good == 15)
+            if (good == GoldGoodId)
             {
                 continue;
             }
@@ -479,7 +479,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         var state = relation.V2!;
         // Offers made under any pressure rule version other than 1 are never shown.
         if (!DiplomacyV2Submission.HasOffer(state) || state.SubmissionOfferAccepted ||
-            state.SubmissionAcceptancePending || state.SubmissionPressureRuleVersion != 1 ||
+            state.SubmissionAcceptancePending || state.SubmissionPressureRuleVersion != DiplomacyV2Submission.CurrentPressureRuleVersion ||
             !_v2SubmissionVerifiedQuotes.TryGetValue(coalition.CoalitionId, out var verifiedDay) ||
             verifiedDay != state.SubmissionOfferCreatedDay)
         {
@@ -584,11 +584,11 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         }
         var vassal = state.SubmissionOfferPlayerId;
         var amount = state.SubmissionOfferTributeAmount;
-        // The 15 and 20 here must match V2FealtyTerms, which tells the player the tribute good and
+        // The good and interval here must match V2FealtyTerms, which tells the player the tribute good and
         // the 20 days before the first payment. If either step fails, an exception is thrown and
         // nothing below runs.
         if (!DiplomacyV2Vassalage.Establish(relation, vassal, _localPlayer, _localPlayer, day) ||
-            !DiplomacyV2Tribute.Arrange(state, 15, amount, 20, day))
+            !DiplomacyV2Tribute.Arrange(state, GoldGoodId, amount, DiplomacyV2Tribute.DefaultIntervalDays, day))
         {
             throw new InvalidOperationException("accepted submission could not establish its quoted contract");
         }
@@ -631,7 +631,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         return string.Format(CultureInfo.InvariantCulture,
             Text("Tribut: {0} {1} in {2} Tagen; danach je Zeitraum an die Wirtschaft angepasst.",
                 "Tribute: {0} {1} in {2} days; adjusted to the economy each following period."),
-            amount, GoodName(15, amount), 20);
+            amount, GoodName(GoldGoodId, amount), DiplomacyV2Tribute.DefaultIntervalDays);
     }
 
     private string V2TributeReminder(DiplomacyV2RelationState state, bool localPays) =>
@@ -639,7 +639,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
             Text("Tribut bald fällig: {0} {1} in {2} Tagen ({3}).",
                 "Tribute due soon: {0} {1} in {2} days ({3})."),
             state.TributeAmount, GoodName(state.TributeGoodId, state.TributeAmount),
-            3,
+            DiplomacyV2Tribute.WarningLeadDays,
             localPays ? Text("Ihr zahlt", "You pay") : Text("Ihr erhaltet", "You receive"));
 
     private string V2TributeGraceText(DiplomacyV2RelationState state, int day) =>

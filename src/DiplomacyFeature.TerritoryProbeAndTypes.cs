@@ -29,54 +29,54 @@ namespace StrongholdEuropeDE.Runtime
         /// </summary>
         private unsafe DiplomacyFeature.V2ProbeSubject SelectV2ProbeSubject()
         {
-            GameTribeManagerAPI instance = GameTribeManagerAPI.Instance;
-            GameUnitManagerAPI instance2 = GameUnitManagerAPI.Instance;
-            if (instance == null || instance2 == null)
+            GameTribeManagerAPI tribes = GameTribeManagerAPI.Instance;
+            GameUnitManagerAPI units = GameUnitManagerAPI.Instance;
+            if (tribes == null || units == null)
             {
                 return null;
             }
-            List<int> list = new List<int>();
-            instance.GetAllTribes(list, new AliveState?(AliveState.Alive), new PlayerRelationship?(PlayerRelationship.Hostile), new int?(1));
-            list.Sort();
-            DiplomacyFeature.V2ProbeSubject v2ProbeSubject = null;
-            foreach (int num in list)
+            List<int> tribeIds = new List<int>();
+            tribes.GetAllTribes(tribeIds, new AliveState?(AliveState.Alive), new PlayerRelationship?(PlayerRelationship.Hostile), new int?(1));
+            tribeIds.Sort();
+            DiplomacyFeature.V2ProbeSubject fallback = null;
+            foreach (int tribeId in tribeIds)
             {
-                int num2 = this.TribeOwner(num);
-                bool flag;
-                // flag is false past this check, so the zone lookup below is always made from that
+                int owner = this.TribeOwner(tribeId);
+                bool localBloc;
+                // localBloc is false past this check, so the zone lookup below is always made from that
                 // side.
-                if (num2 > 0 && this.V2TryGetTreatySide(num2, out flag) && !flag)
+                if (owner > 0 && this.V2TryGetTreatySide(owner, out localBloc) && !localBloc)
                 {
-                    int leaderUnitId = instance.GetLeaderUnitId(num);
-                    GameTribe* ptr;
-                    if (leaderUnitId > 0 && instance2.IsValidId(leaderUnitId) && DiplomacyFeature.IsCombatUnit(instance2.GetType(leaderUnitId)) && instance.TryGetTribeById(num, out ptr) && ptr != null)
+                    int leaderUnitId = tribes.GetLeaderUnitId(tribeId);
+                    GameTribe* tribeRecord;
+                    if (leaderUnitId > 0 && units.IsValidId(leaderUnitId) && DiplomacyFeature.IsCombatUnit(units.GetType(leaderUnitId)) && tribes.TryGetTribeById(tribeId, out tribeRecord) && tribeRecord != null)
                     {
                         // The original stance, attack-nearest setting and attack target are read
                         // here, before the probe writes anything to the tribe.
-                        DiplomacyFeature.V2ProbeSubject v2ProbeSubject2 = new DiplomacyFeature.V2ProbeSubject
+                        DiplomacyFeature.V2ProbeSubject candidate = new DiplomacyFeature.V2ProbeSubject
                         {
-                            TribeId = num,
-                            Owner = num2,
-                            OriginalStance = instance.GetStance(num),
-                            OriginalAttackNearest = instance.GetAttackNearestUnit(num),
-                            OriginalTargetUnitId = ptr->r_AttackTargetUnitId,
-                            OriginalTargetOwner = ptr->r_AttackTargetOwnerPlayerId
+                            TribeId = tribeId,
+                            Owner = owner,
+                            OriginalStance = tribes.GetStance(tribeId),
+                            OriginalAttackNearest = tribes.GetAttackNearestUnit(tribeId),
+                            OriginalTargetUnitId = tribeRecord->r_AttackTargetUnitId,
+                            OriginalTargetOwner = tribeRecord->r_AttackTargetOwnerPlayerId
                         };
-                        UnmanagedVector2<ushort> currentWorldTilePosition = instance2.GetCurrentWorldTilePosition(leaderUnitId);
-                        if (this.V2FindOpposingTreatyZone(flag, (int)currentWorldTilePosition.X, (int)currentWorldTilePosition.Y) != null)
+                        UnmanagedVector2<ushort> currentWorldTilePosition = units.GetCurrentWorldTilePosition(leaderUnitId);
+                        if (this.V2FindOpposingTreatyZone(localBloc, (int)currentWorldTilePosition.X, (int)currentWorldTilePosition.Y) != null)
                         {
                             // A candidate inside an opposing zone wins at once. Others only fill
                             // the fallback slot, and only the first one does.
-                            return v2ProbeSubject2;
+                            return candidate;
                         }
-                        if (v2ProbeSubject == null)
+                        if (fallback == null)
                         {
-                            v2ProbeSubject = v2ProbeSubject2;
+                            fallback = candidate;
                         }
                     }
                 }
             }
-            return v2ProbeSubject;
+            return fallback;
         }
 
         private void ProbeV2Territory()
@@ -88,63 +88,63 @@ namespace StrongholdEuropeDE.Runtime
             // Set before the availability check, so a failed scan is not retried until
             // ResetV2ProbeState clears it.
             this._v2ProbeTerritoryLogged = true;
-            GameTileManagerAPI instance = GameTileManagerAPI.Instance;
+            GameTileManagerAPI tiles = GameTileManagerAPI.Instance;
             int tilemapSize = GameMap.tilemapSize;
-            if (instance == null || tilemapSize <= 0)
+            if (tiles == null || tilemapSize <= 0)
             {
                 this.LogV2Probe("stage=territory|status=unavailable");
                 return;
             }
-            bool flag = this.V2ProbeAivReady();
-            Dictionary<int, int> dictionary = new Dictionary<int, int>();
-            Dictionary<int, int> dictionary2 = new Dictionary<int, int>();
-            Dictionary<int, int[]> dictionary3 = new Dictionary<int, int[]>();
-            int num = 0;
+            bool aivReady = this.V2ProbeAivReady();
+            Dictionary<int, int> wallTiles = new Dictionary<int, int>();
+            Dictionary<int, int> aivTiles = new Dictionary<int, int>();
+            Dictionary<int, int[]> wallBounds = new Dictionary<int, int[]>();
+            int sampled = 0;
             // Every second tile on both axes is sampled. For example, a 400 map gives 200 × 200 =
             // 40,000 positions, and only those with a tile id of 0 or more count toward "sampled".
             for (int i = 0; i < tilemapSize; i += 2)
             {
                 for (int j = 0; j < tilemapSize; j += 2)
                 {
-                    int tileId = instance.GetTileId(j, i);
+                    int tileId = tiles.GetTileId(j, i);
                     if (tileId >= 0)
                     {
-                        num++;
-                        int tilePlayerOwnerId = instance.GetTilePlayerOwnerId(tileId);
+                        sampled++;
+                        int tilePlayerOwnerId = tiles.GetTilePlayerOwnerId(tileId);
                         // Only owners 1 to 8 are tallied. Tiles with owner 0 or out-of-range
                         // values add to the sample count only.
                         if (tilePlayerOwnerId > 0 && tilePlayerOwnerId <= 8)
                         {
-                            int num2;
-                            dictionary.TryGetValue(tilePlayerOwnerId, out num2);
-                            dictionary[tilePlayerOwnerId] = num2 + 1;
-                            int[] array;
+                            int wallCount;
+                            wallTiles.TryGetValue(tilePlayerOwnerId, out wallCount);
+                            wallTiles[tilePlayerOwnerId] = wallCount + 1;
+                            int[] bounds;
                             // Bounds are kept as [minX, minY, maxX, maxY], seeded from the first
                             // owned tile. Since only even coordinates are sampled, every bound is
                             // even.
-                            if (!dictionary3.TryGetValue(tilePlayerOwnerId, out array))
+                            if (!wallBounds.TryGetValue(tilePlayerOwnerId, out bounds))
                             {
-                                array = new int[]
+                                bounds = new int[]
                                 {
                                     j, i, j, i
                                 };
-                                dictionary3[tilePlayerOwnerId] = array;
+                                wallBounds[tilePlayerOwnerId] = bounds;
                             }
-                            array[0] = Math.Min(array[0], j);
-                            array[1] = Math.Min(array[1], i);
-                            array[2] = Math.Max(array[2], j);
-                            array[3] = Math.Max(array[3], i);
+                            bounds[0] = Math.Min(bounds[0], j);
+                            bounds[1] = Math.Min(bounds[1], i);
+                            bounds[2] = Math.Max(bounds[2], j);
+                            bounds[3] = Math.Max(bounds[3], i);
                         }
-                        if (flag)
+                        if (aivReady)
                         {
-                            int num3 = this.V2ProbeAivMask(tileId);
+                            int aivMask = this.V2ProbeAivMask(tileId);
                             for (int k = 0; k < 8; k++)
                             {
-                                if ((num3 & 1 << k) != 0)
+                                if ((aivMask & 1 << k) != 0)
                                 {
-                                    int num4;
-                                    dictionary2.TryGetValue(k + 1, out num4);
-                                    dictionary2[k + 1] = num4 + 1;
+                                    int aivCount;
+                                    aivTiles.TryGetValue(k + 1, out aivCount);
+                                    aivTiles[k + 1] = aivCount + 1;
                                 }
                             }
                         }
@@ -156,35 +156,35 @@ namespace StrongholdEuropeDE.Runtime
                 "stage=territory|status=scanned|map=",
                 tilemapSize.ToString(CultureInfo.InvariantCulture),
                 "|sampled=",
-                num.ToString(CultureInfo.InvariantCulture),
+                sampled.ToString(CultureInfo.InvariantCulture),
                 "|aiv_api=",
-                DiplomacyFeature.BoolText(flag)
+                DiplomacyFeature.BoolText(aivReady)
             }));
             // One line per roster player in ascending order. A player with no sampled tiles logs 0
             // and "none".
-            foreach (int num5 in from value in this._roster
+            foreach (int player in from value in this._roster
             orderby value
             select value)
             {
-                int num6;
-                dictionary.TryGetValue(num5, out num6);
-                int num7;
-                dictionary2.TryGetValue(num5, out num7);
-                int[] array2;
+                int wallTileCount;
+                wallTiles.TryGetValue(player, out wallTileCount);
+                int aivTileCount;
+                aivTiles.TryGetValue(player, out aivTileCount);
+                int[] playerBounds;
                 // Format is "minX,minY..maxX,maxY", for example "10,20..58,96".
-                string str = dictionary3.TryGetValue(num5, out array2) ? (array2[0].ToString(CultureInfo.InvariantCulture) + "," + array2[1].ToString(CultureInfo.InvariantCulture) + ".." + array2[2].ToString(CultureInfo.InvariantCulture) + "," + array2[3].ToString(CultureInfo.InvariantCulture)) : "none";
+                string boundsText = wallBounds.TryGetValue(player, out playerBounds) ? (playerBounds[0].ToString(CultureInfo.InvariantCulture) + "," + playerBounds[1].ToString(CultureInfo.InvariantCulture) + ".." + playerBounds[2].ToString(CultureInfo.InvariantCulture) + "," + playerBounds[3].ToString(CultureInfo.InvariantCulture)) : "none";
                 this.LogV2Probe(string.Concat(new string[]
                 {
                     "stage=territory|player=",
-                    num5.ToString(CultureInfo.InvariantCulture),
+                    player.ToString(CultureInfo.InvariantCulture),
                     "|wall_tiles=",
-                    num6.ToString(CultureInfo.InvariantCulture),
+                    wallTileCount.ToString(CultureInfo.InvariantCulture),
                     "|wall_bounds=",
-                    str,
+                    boundsText,
                     "|aiv_tiles=",
-                    num7.ToString(CultureInfo.InvariantCulture),
+                    aivTileCount.ToString(CultureInfo.InvariantCulture),
                     "|alive=",
-                    DiplomacyFeature.BoolText(DiplomacyFeature.IsAlivePlayer(num5))
+                    DiplomacyFeature.BoolText(DiplomacyFeature.IsAlivePlayer(player))
                 }));
             }
         }
@@ -221,13 +221,13 @@ namespace StrongholdEuropeDE.Runtime
         {
             try
             {
-                object obj = DiplomacyFeature._v2ProbeAivMethod.Invoke(GameTileManagerAPI.Instance, new object[]
+                object mask = DiplomacyFeature._v2ProbeAivMethod.Invoke(GameTileManagerAPI.Instance, new object[]
                 {
                     tileId
                 });
                 // The boxed enum is converted through its underlying type, so any enum width gives
                 // an int bit mask.
-                return (obj == null) ? 0 : Convert.ToInt32(Convert.ChangeType(obj, Enum.GetUnderlyingType(obj.GetType()), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                return (mask == null) ? 0 : Convert.ToInt32(Convert.ChangeType(mask, Enum.GetUnderlyingType(mask.GetType()), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {

@@ -151,7 +151,7 @@ namespace StrongholdEuropeDE.Runtime
             int overlord = current.V2.VassalOverlordPlayerId;
             int sinceDay = current.V2.VassalSinceDay;
             int releases = current.V2.VassalReleases;
-            string population = V2PlayerName(selectedPlayer) + " · " +
+            string title = V2PlayerName(selectedPlayer) + " · " +
                 (localVassal ? Text("Gleichstellung fordern",
                     "Request equal standing") :
                     Text("Vasallen freilassen", "Release vassal"));
@@ -173,7 +173,7 @@ namespace StrongholdEuropeDE.Runtime
             };
             Action declined = () => { };
             ShowConfirmation(
-                population,
+                title,
                 confirmed,
                 declined,
                 localVassal

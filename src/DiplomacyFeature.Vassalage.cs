@@ -76,8 +76,8 @@ namespace StrongholdEuropeDE.Runtime {
                 if(entry.Owner==player||(team>0&&_v2MilitaryTeams.TryGetValue(entry.Owner,out enemyTeam)&&enemyTeam==team))enemyValue=SaturatingAdd(enemyValue,entry.Value);
             }
             // A player missing from the totals contributes 0.
-            long playerValue,enemy;totals.TryGetValue(_localPlayer,out playerValue);totals.TryGetValue(player,out enemy);
-            band=DiplomacyV2Submission.PressureBand(lord,playerValue,enemy,localCount,localValue,enemyValue);
+            long localTotal,targetTotal;totals.TryGetValue(_localPlayer,out localTotal);totals.TryGetValue(player,out targetTotal);
+            band=DiplomacyV2Submission.PressureBand(lord,localTotal,targetTotal,localCount,localValue,enemyValue);
             return true;
         }
         private void NormalizeV2VassalDemands(){
@@ -177,8 +177,8 @@ namespace StrongholdEuropeDE.Runtime {
             return false;
         }
         private bool V2GoodsRequestCurrent(V2GoodsRequest request){
-            try{string tier;CrusaderDE.MainViewModel vm=CrusaderDE.MainViewModel.Instance;
-                return _mapActive&&!_mapDisabled&&!_mapBootstrapPending&&request.Generation==_sessionGeneration&&request.Epoch==_mapEpoch&&string.Equals(request.Fingerprint,_mapFingerprint,StringComparison.Ordinal)&&request.LocalPlayer==_localPlayer&&!request.Lifetime.Cancelled&&request.Panel==CurrentAlliesPanel()&&!_v2OverviewVisible&&SelectedPlayer(request.Panel)==request.Target&&_playerCoalition.TryGetValue(request.Target,out tier)&&tier==request.Coalition&&IsCoalitionAllied(request.Target)&&V2CanRequestGoodsFrom(request.Target)&&vm!=null&&vm.Allies_GoodsViewVis&&vm.Allies_RequestGoodsViewVis&&!vm.Allies_SendGoodsViewVis;
+            try{string coalition;CrusaderDE.MainViewModel vm=CrusaderDE.MainViewModel.Instance;
+                return _mapActive&&!_mapDisabled&&!_mapBootstrapPending&&request.Generation==_sessionGeneration&&request.Epoch==_mapEpoch&&string.Equals(request.Fingerprint,_mapFingerprint,StringComparison.Ordinal)&&request.LocalPlayer==_localPlayer&&!request.Lifetime.Cancelled&&request.Panel==CurrentAlliesPanel()&&!_v2OverviewVisible&&SelectedPlayer(request.Panel)==request.Target&&_playerCoalition.TryGetValue(request.Target,out coalition)&&coalition==request.Coalition&&IsCoalitionAllied(request.Target)&&V2CanRequestGoodsFrom(request.Target)&&vm!=null&&vm.Allies_GoodsViewVis&&vm.Allies_RequestGoodsViewVis&&!vm.Allies_SendGoodsViewVis;
             }catch(Exception ex){DegradeUiRefresh("goods_request_selection",request.Panel,ex);return false;}
         }
         private void PumpV2GoodsRequests(){

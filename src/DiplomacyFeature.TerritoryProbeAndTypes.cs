@@ -63,7 +63,7 @@ namespace StrongholdEuropeDE.Runtime
                             OriginalTargetOwner = tribeRecord->r_AttackTargetOwnerPlayerId
                         };
                         UnmanagedVector2<ushort> currentWorldTilePosition = units.GetCurrentWorldTilePosition(leaderUnitId);
-                        if (this.V2FindOpposingTreatyZone(localBloc, (int)currentWorldTilePosition.X, (int)currentWorldTilePosition.Y) != null)
+                        if (this.V2FindOpposingTreatyZone(localBloc, currentWorldTilePosition.X, currentWorldTilePosition.Y) != null)
                         {
                             // A candidate inside an opposing zone wins at once. Others only fill
                             // the fallback slot, and only the first one does.

@@ -429,10 +429,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         var state = relation.V2!;
         _v2SubmissionVerifiedQuotes[coalition.CoalitionId] =
             state.SubmissionOfferCreatedDay;
-        var player = state.SubmissionOfferPlayerId;
-        var lordId = state.SubmissionOfferLordId;
-        var createdDay = state.SubmissionOfferCreatedDay;
-        Log("vassalage", $"coalition={coalition.CoalitionId}|status=submission_offered|player={player.ToString(CultureInfo.InvariantCulture)}|lord={lordId.ToString(CultureInfo.InvariantCulture)}|day={createdDay.ToString(CultureInfo.InvariantCulture)}|origin={state.SubmissionOfferOrigin.ToString()}");
+        Log("vassalage", $"coalition={coalition.CoalitionId}|status=submission_offered|player={state.SubmissionOfferPlayerId.ToString(CultureInfo.InvariantCulture)}|lord={state.SubmissionOfferLordId.ToString(CultureInfo.InvariantCulture)}|day={state.SubmissionOfferCreatedDay.ToString(CultureInfo.InvariantCulture)}|origin={state.SubmissionOfferOrigin.ToString()}");
         AskV2SubmissionOffer(coalition, relation);
     }
 

@@ -192,7 +192,7 @@ namespace StrongholdEuropeDE.Runtime
                 ref _v2VassalOrderFaults);
             // The counter saturates, and only the first three faults are logged. The empty catch
             // keeps a failing log call from throwing out of the order hook.
-            if (_v2VassalOrderFaults > 3) return;
+            if (_v2VassalOrderFaults > V2VassalOrderFaultLogLimit) return;
             try
             {
                 Log(

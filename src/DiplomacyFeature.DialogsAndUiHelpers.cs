@@ -489,7 +489,7 @@ namespace StrongholdEuropeDE.Runtime
         {
             // Logging never throws. The sequence number is incremented atomically, so entries stay
             // ordered across threads.
-            try { _info("SEDE_RUNTIME_V2|lane=diplomacy_v2|event=" + eventName + "|" + fields + "|seq=" + System.Threading.Interlocked.Increment(ref _logSequence).ToString(System.Globalization.CultureInfo.InvariantCulture)); }
+            try { _info(RuntimeLogPrefix + "|event=" + eventName + "|" + fields + "|seq=" + System.Threading.Interlocked.Increment(ref _logSequence).ToString(System.Globalization.CultureInfo.InvariantCulture)); }
             catch { }
         }
         private static string PartitionText(IReadOnlyDictionary<int, int> partition)

@@ -545,11 +545,11 @@ namespace StrongholdEuropeDE.Runtime
             // Treaty and vassal snapshots are always published. Combat protection falls back to
             // the empty snapshot whenever the guard is not operational.
             if (!CombatGuardOperational()) { System.Threading.Volatile.Write(ref _combatProtectionSnapshot, CombatProtectionSnapshot.Empty); return; }
-            int roster = 0;
+            int rosterMask = 0;
             // The array is sized 9 so player ids 1 to 8 index it directly; index 0 is unused. For
             // players 1 and 3 the roster mask is binary 1010, which is 10.
             int[] masks = new int[8 + 1];
-            foreach (int player in _roster) { if (player >= 1 && player <= 8) { roster |= 1 << player; } }
+            foreach (int player in _roster) { if (player >= 1 && player <= 8) { rosterMask |= 1 << player; } }
             try
             {
                 IDisposable section;
@@ -562,7 +562,7 @@ namespace StrongholdEuropeDE.Runtime
                         for (int second = first + 1; second <= 8; second++)
                         {
                             // Pairs are considered only when both players are on the roster.
-                            if ((roster & (1 << first)) == 0 || (roster & (1 << second)) == 0) { continue; }
+                            if ((rosterMask & (1 << first)) == 0 || (rosterMask & (1 << second)) == 0) { continue; }
                             // Without a native read, the pair is judged from the previous snapshot
                             // and local state instead.
                             bool nativeAllied = nativeAvailable
@@ -586,12 +586,12 @@ namespace StrongholdEuropeDE.Runtime
             catch
             {
                 // Failing safe never guesses hostility from an unavailable read.
-                for (int player = 1; player <= 8; player++) { masks[player] = roster & ~(1 << player); }
+                for (int player = 1; player <= 8; player++) { masks[player] = rosterMask & ~(1 << player); }
                 System.Threading.Interlocked.Increment(ref _combatSnapshotFaults);
             }
             // The snapshot is built fully in locals before one volatile publish, so readers never
             // see partial masks.
-            System.Threading.Volatile.Write(ref _combatProtectionSnapshot, new CombatProtectionSnapshot(_sessionGeneration, roster, masks));
+            System.Threading.Volatile.Write(ref _combatProtectionSnapshot, new CombatProtectionSnapshot(_sessionGeneration, rosterMask, masks));
         }
         private bool CombatProtectionWithoutNativeRead(CombatProtectionSnapshot previous, int first, int second)
         {

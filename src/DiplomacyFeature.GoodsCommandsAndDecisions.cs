@@ -452,7 +452,7 @@ namespace StrongholdEuropeDE.Runtime
         {
             int lordId = -1;
             int bestMargin = -1;
-            int firstPlayer = int.MaxValue;
+            int bestPlayer = int.MaxValue;
             InternalAIC best = default(InternalAIC);
             int lordCount = ScriptExtenderNativeBridge.AicCount();
             foreach (int player in coalition.MemberPlayerIds.OrderBy(value => value))
@@ -464,7 +464,7 @@ namespace StrongholdEuropeDE.Runtime
                 // The lord with the highest send-goods margin supplies the personality, and ties
                 // go to the lowest player number. Members without a captured, in-range lord are
                 // skipped.
-                if (margin > bestMargin || (margin == bestMargin && player < firstPlayer)) { bestMargin = margin; lordId = aic; firstPlayer = player; best = candidate; }
+                if (margin > bestMargin || (margin == bestMargin && player < bestPlayer)) { bestMargin = margin; lordId = aic; bestPlayer = player; best = candidate; }
             }
             // A coalition where no member has a usable lord cannot be initialised.
             if (lordId < 0) throw new InvalidOperationException("diplomacy V2 coalition has no personality signal");

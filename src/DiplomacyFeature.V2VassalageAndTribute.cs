@@ -575,11 +575,11 @@ namespace StrongholdEuropeDE.Runtime
             }
             // Read once and used for both the break decision and the log line, so the two always
             // agree.
-            int realizedTreachery =
+            int breachSensitivity =
                 DiplomacyV2StateMachine.BreachSensitivityOf(v2);
             bool breaks =
                 DiplomacyV2Vassalage.RejectionBreaksRelation(
-                    v2, realizedTreachery);
+                    v2, breachSensitivity);
             // Closed only after the break decision has been taken on the open request.
             DiplomacyV2Vassalage.CloseEqualityRequest(v2, day);
             Log(
@@ -587,7 +587,7 @@ namespace StrongholdEuropeDE.Runtime
                 "coalition=" + coalition.CoalitionId +
                 "|status=equality_refused|resolve=" +
                 DiplomacyV2Vassalage.RebellionResolve(
-                    v2, realizedTreachery).ToString(
+                    v2, breachSensitivity).ToString(
                     CultureInfo.InvariantCulture) +
                 "|threshold=" +
                 DiplomacyV2Vassalage.RebellionBreakThreshold.ToString(

@@ -27,7 +27,7 @@ namespace StrongholdEuropeDE.Runtime
             foreach (int id in SendableGoods)
             {
                 if (id == GoldGoodId) continue;
-                int amount = Math.Max(0, player.GetGoodAmount(_localPlayer, (eGoods)unchecked((short)id)));
+                int amount = Math.Max(0, player.GetGoodAmount(_localPlayer, (eGoods)id));
                 economy = SaturatingAdd(economy, SaturatingMultiply(amount, _frozenPrices[id]));
             }
             economy = SaturatingAdd(

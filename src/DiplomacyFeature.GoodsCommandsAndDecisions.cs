@@ -535,7 +535,7 @@ namespace StrongholdEuropeDE.Runtime
             // The coalition is urgent when its military is below two thirds of the opposing
             // military. Example: 60 × 3 = 180 < 100 × 2 = 200. Decimal math avoids overflow, and
             // an opposition of 0 counts as 1, so only a military of 0 is urgent then.
-            bool militarilyUrgent = (decimal)Math.Max(0, coalition.Military) * 3m < (decimal)Math.Max(1L, enemyMilitary) * 2m;
+            bool militarilyUrgent = Math.Max(0, coalition.Military) * 3m < Math.Max(1L, enemyMilitary) * 2m;
             DiplomacyV2StateMachine.UpdateStrategicContext(relation, gameDay, coalition.Target,
                 economy, military, coalition.Economy, coalition.Military, members, capitals, allies,
                 enemyEconomy, enemyMilitary, militarilyUrgent);

@@ -63,7 +63,7 @@ namespace StrongholdEuropeDE.Runtime
                 if (_relations.TryGetValue(coalition.CoalitionId, out restored) &&
                     restored.V2 != null &&
                     restored.V2.PendingVassalOverlordPlayerId > 0)
-                    AskV2Subjugation(
+                    WithdrawV2RestoredSubjugation(
                         coalition,
                         restored,
                         restored.V2.PendingVassalOverlordPlayerId,

@@ -95,7 +95,7 @@ namespace StrongholdEuropeDE.Runtime
             }
         }
 
-        private void AskV2Subjugation(
+        private void WithdrawV2RestoredSubjugation(
             CoalitionState coalition, RelationState relation,
             int overlordPlayer, int day)
         {

@@ -137,7 +137,7 @@ namespace StrongholdEuropeDE.Runtime
         private bool _goodsTransfersUnavailable;
         private readonly Stopwatch _gateWatch = new Stopwatch();
         private long _lastObservedNativeDay = -1L;
-        private int _uiStepBudget = 40;
+        private int _uiStepBudget = LogLineBudget;
         private int _rareStepBudget = 200;
         private int _transferRollbackAttempts;
         private const int GoodsTransferRollbackGiveUp = 10;

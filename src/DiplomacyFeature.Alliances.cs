@@ -654,9 +654,9 @@ namespace StrongholdEuropeDE.Runtime
             }
             // On success, the owned assignments are exactly the requested partition.
             _ownedAssignedTeams.Clear();
-            foreach (var authenticated in partition)
+            foreach (var assignment in partition)
             {
-                _ownedAssignedTeams[authenticated.Key] = authenticated.Value;
+                _ownedAssignedTeams[assignment.Key] = assignment.Value;
             }
             Log("team_transaction", "status=committed|reason=" + reason + "|partition=" + PartitionText(partition));
             return true;

@@ -623,8 +623,8 @@ namespace StrongholdEuropeDE.Runtime {
                 // Health is clamped to 0 to max, and max is at least 1, so there is no division by
                 // zero and the value never exceeds the cost. Example: cost 120 at 35 of 100 health
                 // gives 42, and cost 10 at 1 of 3 health gives ceil(3.33) = 4.
-                long fullValue = unchecked( (long)Math.Ceiling((decimal)cost * currentHealth / maxHealth) );
-                military = SaturatingAdd(military, fullValue);
+                long healthScaledValue = unchecked( (long)Math.Ceiling((decimal)cost * currentHealth / maxHealth) );
+                military = SaturatingAdd(military, healthScaledValue);
             }
             coalition.Economy = economy; coalition.Military = military;
             coalition.SendGoodsMargin = CoalitionMargin(coalition);

@@ -477,12 +477,12 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         // one coalition. The partition keys must cover the whole roster, including the local
         // player.
         HashSet<int> competingRosterPlayers = new HashSet<int>(_roster.Where(player => player != _localPlayer));
-        int[] teamMembers = saved.Coalitions.SelectMany(coalition => coalition.MemberPlayerIds).ToArray();
+        int[] coalitionMembers = saved.Coalitions.SelectMany(coalition => coalition.MemberPlayerIds).ToArray();
         // Every rostered player has exactly one native team. Team zero on a loaded
         // save is therefore not a bootstrap marker; it is a corrupt partition.
         if (!new HashSet<int>(saved.TeamPartition.Keys).SetEquals(rosterSet) ||
-            teamMembers.Length != teamMembers.Distinct().Count() ||
-            !new HashSet<int>(teamMembers).SetEquals(competingRosterPlayers))
+            coalitionMembers.Length != coalitionMembers.Distinct().Count() ||
+            !new HashSet<int>(coalitionMembers).SetEquals(competingRosterPlayers))
         {
             throw new InvalidDataException("diplomacy save player partition does not match the roster");
         }

@@ -228,7 +228,7 @@ namespace StrongholdEuropeDE.Runtime
             // Each name picks a branch of the switch. "time" takes the default branch.
             string[] names = new string[] { "players", "units", "buildings", "tribes", "tiles", "projectiles", "time" };
             object[] touched = new object[names.Length];
-            int fresh = 0;
+            int warmed = 0;
             for (int index = 0; index < names.Length; index++)
             {
                 try
@@ -245,14 +245,14 @@ namespace StrongholdEuropeDE.Runtime
                     }
                     // One manager that throws or is null does not stop the others. For example,
                     // one failure gives "managers=6/7".
-                    if (touched[index] != null) fresh++;
+                    if (touched[index] != null) warmed++;
                 }
                 catch (Exception exception)
                 {
                     Log("warmup", "status=failed|manager=" + Safe(names[index]) + "|reason=" + Safe(exception.GetType().Name));
                 }
             }
-            Log("warmup", "status=done|managers=" + fresh.ToString(CultureInfo.InvariantCulture) + "/" + names.Length.ToString(CultureInfo.InvariantCulture));
+            Log("warmup", "status=done|managers=" + warmed.ToString(CultureInfo.InvariantCulture) + "/" + names.Length.ToString(CultureInfo.InvariantCulture));
         }
 
         // Lane-gate diagnostics. The first step that sets a new worst time

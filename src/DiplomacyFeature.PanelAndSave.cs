@@ -128,10 +128,10 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
         if (!relationAllied)
         {
             DemandItem pendingDemand = relation.Demand?.Items.FirstOrDefault(item => item.RemainingAmount > 0);
-            string pendingStatus = Text("Feind — ", "Enemy — ") + StatusText(relation, coalition);
+            string enemyStatus = Text("Feind — ", "Enemy — ") + StatusText(relation, coalition);
             vm.AlliesSelectedGoods = pendingDemand == null
-                ? pendingStatus
-                : WithVanillaGoodsIconSpacing(pendingStatus);
+                ? enemyStatus
+                : WithVanillaGoodsIconSpacing(enemyStatus);
             SetProperty(vm, "AlliesRequestedGoodsCurrent", pendingDemand == null
                 ? null : GetAlliesGoodsIcon(pendingDemand.GoodId));
             vm.AlliesSelectedOrder = V2ActionHint(relation, coalition);

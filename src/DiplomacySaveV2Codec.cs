@@ -10,10 +10,8 @@ namespace StrongholdEuropeDE.Runtime
     internal static class DiplomacySaveV2Codec
     {
         /// <summary>
-        /// ReadAdvanced reads SubmissionPressureRuleVersion only when the schema is at least this
-        /// constant, not at least a fixed number. Raising this value therefore also changes which
-        /// older saves are expected to carry that field. Every new field needs its own numbered
-        /// branch in ReadAdvanced, appended after the last one.
+        /// Every new field needs its own numbered branch in ReadAdvanced, appended after the last
+        /// one.
         /// </summary>
         internal const int SchemaVersion = 12;
         private const int MinimumSupportedSchemaVersion = 2;
@@ -1575,10 +1573,10 @@ namespace StrongholdEuropeDE.Runtime
                 state.PendingRelationshipDecisionDay = reader.ReadInt32();
                 state.PendingRelationshipDecisionContract = ReadRelationshipContract(reader);
             }
-            // Saves written at the current schema carry the rule version here. Older saves restart
-            // submission pressure instead: the days are set to 0 and the last compared day to -1,
-            // even for schemas 9 to 11, which did read both values earlier.
-            if (schemaVersion >= SchemaVersion)
+            // Saves from schema 12 on carry the rule version here. Older saves restart submission
+            // pressure instead: the days are set to 0 and the last compared day to -1, even for
+            // schemas 9 to 11, which did read both values earlier.
+            if (schemaVersion >= 12)
             {
                 state.SubmissionPressureRuleVersion = reader.ReadInt32();
             }

@@ -388,7 +388,7 @@ namespace StrongholdEuropeDE.Runtime
                 // this order: the schema 2 upgrade, then the vassal contract cleanup for schemas
                 // below 7, then the restore of equality responses for schemas below 9. Each later
                 // step works on the values the earlier steps produced.
-                if (schema == MinimumSupportedSchemaVersion)
+                if (schema == 2)
                 {
                     UpgradeSchema2State(state);
                 }

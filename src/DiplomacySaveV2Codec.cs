@@ -915,7 +915,7 @@ namespace StrongholdEuropeDE.Runtime
 
         /// <summary>
         /// The vassalage and tribute active flags must agree. An inactive contract must hold the
-        /// sentinel values: -1 for parties and days, 0 for amounts. The day + 20L sum and the
+        /// sentinel values: -1 for parties and days, 0 for amounts. The cooldown sum and the
         /// due-day sum are done in long arithmetic, so large days cannot overflow int.
         /// </summary>
         private static void ValidateVassalContract(
@@ -931,7 +931,7 @@ namespace StrongholdEuropeDE.Runtime
                 s.VassalReleases < 0 || s.VassalRebellions < 0 ||
                 s.TributePaidCycles > 1000000 || s.TributeDefaults > 1000000 ||
                 s.VassalReleases > 1000000 || s.VassalRebellions > 1000000 ||
-                s.VassalEqualityNextAllowedDay < 0 || s.VassalEqualityNextAllowedDay > day + 20L ||
+                s.VassalEqualityNextAllowedDay < 0 || s.VassalEqualityNextAllowedDay > (long)day + DiplomacyV2Vassalage.EqualityRequestCooldownDays ||
                 active != DiplomacyV2Tribute.IsActive(s))
             {
                 throw new InvalidDataException("V2 vassal and tribute contract is inconsistent");

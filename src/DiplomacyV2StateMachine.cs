@@ -466,7 +466,7 @@ namespace StrongholdEuropeDE.Runtime
             DiplomacyRules rules)
         {
             // Uses good 15, which GoodCategory maps to Gold, with no needs.
-            return RecordGiftDetailed(relation, gameDay, 15, giftValue, target, margin,
+            return RecordGiftDetailed(relation, gameDay, DiplomacyV2Tribute.GoldGoodId, giftValue, target, margin,
                 mapFingerprint, null, true, rules).OfferAlliance;
         }
 

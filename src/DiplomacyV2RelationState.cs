@@ -175,11 +175,11 @@ namespace StrongholdEuropeDE.Runtime
                 || s.PendingVassalActionOverlordPlayerId < 1 || s.PendingVassalActionOverlordPlayerId > 8
                 || s.PendingVassalActionVassalPlayerId == s.PendingVassalActionOverlordPlayerId
                 || s.PendingVassalActionReleaseCount != s.VassalReleases) return false;
-            DiplomacyV2VassalActionKind k = s.PendingVassalAction;
+            DiplomacyV2VassalActionKind kind = s.PendingVassalAction;
             // Subjugation is answered by the local player as the would-be vassal. It must echo the
             // current offer's overlord, offer day and tribute exactly, with the tribute between 25
             // and 1000. It fails while vassalage is already active or an ultimatum is outstanding.
-            if (IsSubjugation(k))
+            if (IsSubjugation(kind))
                 return !DiplomacyV2Vassalage.IsActive(s) && s.PendingVassalActionVassalPlayerId == local
                     && s.PendingVassalActionSinceDay == -1 && s.PendingVassalActionOverlordPlayerId == s.PendingVassalOverlordPlayerId
                     && s.PendingVassalActionRequestDay == s.PendingVassalOfferDay && s.PendingVassalActionQuoteAmount == s.PendingVassalTributeAmount
@@ -193,13 +193,13 @@ namespace StrongholdEuropeDE.Runtime
                 || s.PendingVassalActionQuoteAmount != 0) return false;
             // Only the overlord answers an equality request, and only while that same request,
             // identified by its day, is still open.
-            if (IsEquality(k))
+            if (IsEquality(kind))
                 return s.VassalOverlordPlayerId == local && DiplomacyV2Vassalage.EqualityRequestOpen(s)
                     && s.PendingVassalActionRequestDay == s.VassalEqualityRequestedDay;
             // Release belongs to the overlord and ClaimEquality to the vassal. Neither answers a
             // request, so both keep request day -1.
-            return s.PendingVassalActionRequestDay == -1 && ((k == DiplomacyV2VassalActionKind.Release && s.VassalOverlordPlayerId == local)
-                || (k == DiplomacyV2VassalActionKind.ClaimEquality && s.VassalPlayerId == local));
+            return s.PendingVassalActionRequestDay == -1 && ((kind == DiplomacyV2VassalActionKind.Release && s.VassalOverlordPlayerId == local)
+                || (kind == DiplomacyV2VassalActionKind.ClaimEquality && s.VassalPlayerId == local));
         }
 
         /// <summary>

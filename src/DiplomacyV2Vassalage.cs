@@ -152,8 +152,8 @@ namespace StrongholdEuropeDE.Runtime
                 0,
                 MidpointRounding.AwayFromZero);
             return (int)Math.Max(
-                (decimal)MinimumTributeAmount,
-                Math.Min((decimal)MaximumTributeAmount, proportional));
+                MinimumTributeAmount,
+                Math.Min(MaximumTributeAmount, proportional));
         }
 
         /// <summary>

@@ -172,7 +172,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 	{
 		// Skirmish players use their computer name and others use the platform name. A missing
 		// game state or a blank name falls back to "Unknown ruler".
-		string name = ((lastGameState == null) ? null : (lastGameState.is_skirmish_player(player) ? OnScreenText.getComputerName((int)lastGameState.computer_register[player], (int)lastGameState.computer_names[player]) : Platform_Multiplayer.Instance.getPlayerName(player, fCopyPlayer: false)));
+		string name = ((lastGameState == null) ? null : (lastGameState.is_skirmish_player(player) ? OnScreenText.getComputerName(lastGameState.computer_register[player], lastGameState.computer_names[player]) : Platform_Multiplayer.Instance.getPlayerName(player, fCopyPlayer: false)));
 		if (!string.IsNullOrWhiteSpace(name))
 		{
 			return name.Trim();

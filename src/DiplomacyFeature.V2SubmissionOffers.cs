@@ -92,7 +92,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
             // the good tribute is arranged in and logged as gold. Skipping it keeps gold from
             // being added on top of GetPlayerGold. Example: 500 gold plus 10 of a good at frozen
             // price 8 gives 580 before production.
-            value = SaturatingAdd(value, SaturatingMultiply(Math.Max(0, manager.GetGoodAmount(vassalPlayer, (eGoods)(short)good)), _frozenPrices[good]));
+            value = SaturatingAdd(value, SaturatingMultiply(Math.Max(0, manager.GetGoodAmount(vassalPlayer, (eGoods)good)), _frozenPrices[good]));
         }
         value = SaturatingAdd(value, V2ProductionEconomy(new HashSet<int>{ vassalPlayer }));
         return value;

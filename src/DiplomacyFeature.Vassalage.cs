@@ -266,14 +266,14 @@ namespace StrongholdEuropeDE.Runtime {
                 EngineInterface.PlayState state=GameData.Instance==null?null:GameData.Instance.lastGameState;
                 if(state==null||state.skirmish_player_requesting_type==null||state.skirmish_player_requesting_amount==null)return;
                 // Requesting arrays are indexed by player id; slots past their length are skipped.
-                for(int target=1;target<=8;target++){if(target>=state.skirmish_player_requesting_type.Length||target>=state.skirmish_player_requesting_amount.Length)continue;
-                    int good=state.skirmish_player_requesting_type[target],amount=state.skirmish_player_requesting_amount[target];
+                for(int requester=1;requester<=8;requester++){if(requester>=state.skirmish_player_requesting_type.Length||requester>=state.skirmish_player_requesting_amount.Length)continue;
+                    int good=state.skirmish_player_requesting_type[requester],amount=state.skirmish_player_requesting_amount[requester];
                     // Forgetting the pair here means a later identical request from this vassal is
                     // cancelled again.
-                    if(!V2VassalRequestForbidden(target,_localPlayer)||good<=0||amount<=0){_v2VassalRequestCancelGood[target]=0;_v2VassalRequestCancelAmount[target]=0;continue;}
+                    if(!V2VassalRequestForbidden(requester,_localPlayer)||good<=0||amount<=0){_v2VassalRequestCancelGood[requester]=0;_v2VassalRequestCancelAmount[requester]=0;continue;}
                     // The pair is recorded before the cancel is sent, so a failed or ignored
                     // cancel is not retried until the good or amount changes.
-                    if(_v2VassalRequestCancelGood[target]!=good||_v2VassalRequestCancelAmount[target]!=amount){_v2VassalRequestCancelGood[target]=good;_v2VassalRequestCancelAmount[target]=amount;try{EngineInterface.GameAction(Enums.GameActionCommand.PLAYER_REQUEST_CANCEL,target,0,0);}catch{}}
+                    if(_v2VassalRequestCancelGood[requester]!=good||_v2VassalRequestCancelAmount[requester]!=amount){_v2VassalRequestCancelGood[requester]=good;_v2VassalRequestCancelAmount[requester]=amount;try{EngineInterface.GameAction(Enums.GameActionCommand.PLAYER_REQUEST_CANCEL,requester,0,0);}catch{}}
                 }
             }
         }        private void QueueV2BreachNotice(string coalitionId,int targetPlayer,string detail){

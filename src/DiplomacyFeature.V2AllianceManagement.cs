@@ -117,7 +117,7 @@ internal sealed partial class DiplomacyFeature : IExtensionFeature
 					{
 						owner = building->r_PlayerIdOwner;
 					}
-					else if (((int)tiles.GetTilePropertyFlag(tileId) & 0x102) == 256)
+					else if (((int)tiles.GetTilePropertyFlag(tileId) & 0x102) == (int)TilePropertyFlag.HasOwner)
 					{
 						owner = tiles.GetTilePlayerOwnerId(tileId);
 					}

@@ -622,7 +622,7 @@ namespace StrongholdEuropeDE.Runtime
                 }
                 catch
                 {
-                    // Build-35 saves have no native-completion proof. Their
+                    // Older saves have no native-completion proof. Their
                     // restore-order contract remains snapshot ownership.
                 }
             }

@@ -338,22 +338,22 @@ namespace StrongholdEuropeDE.Runtime
                     cost,
                     SaturatingMultiply(
                         Math.Max(0, definition.Wood),
-                        _frozenPrices[2]));
+                        _frozenPrices[(int)eGoods.Wood]));
                 cost = SaturatingAdd(
                     cost,
                     SaturatingMultiply(
                         Math.Max(0, definition.Stone),
-                        _frozenPrices[4]));
+                        _frozenPrices[(int)eGoods.Stone]));
                 cost = SaturatingAdd(
                     cost,
                     SaturatingMultiply(
                         Math.Max(0, definition.Iron),
-                        _frozenPrices[6]));
+                        _frozenPrices[(int)eGoods.Iron]));
                 cost = SaturatingAdd(
                     cost,
                     SaturatingMultiply(
                         Math.Max(0, definition.Pitch),
-                        _frozenPrices[7]));
+                        _frozenPrices[(int)eGoods.Pitch]));
                 cost = SaturatingAdd(cost, Math.Max(0, definition.Gold));
                 total = SaturatingAdd(
                     total,

@@ -311,7 +311,7 @@ namespace StrongholdEuropeDE.Runtime
             // The 25% step is fixed as 125/100 with truncation, computed in long so large amounts
             // cannot overflow. 100 becomes 125, 10 becomes 12 and is raised to the floor of 25,
             // and 900 becomes 1125 and is capped at 1000.
-            long improved = (amount * 125L) / 100L;
+            long improved = (amount * (100L + OfferImprovementPercent)) / 100L;
             // The minimum tribute is the same floor CanStageQuote, CanAcceptQuote and Validate
             // enforce.
             if (improved < DiplomacyV2Vassalage.MinimumTributeAmount)
